@@ -82,7 +82,7 @@ internal static class ConfigurationValidator
         if (s.Kind == ActionKind.GameCommand && (string.IsNullOrWhiteSpace(s.GameId) || string.IsNullOrWhiteSpace(s.GameCommand) || s.Amount is < 1 or > 100)) Fail("Invalid game command.");
         MaxLen(s.MediaPath, 1024, "Step media path"); MaxLen(s.SceneName, 256, "Step scene name"); MaxLen(s.SourceName, 256, "Step source name"); MaxLen(s.MinecraftCommand, 1000, "Step Minecraft command");
         // The method is upper-cased before the lookup, so "post" is accepted as POST.
-        if (s.Kind == ActionKind.Http && !HttpMethods.Contains(s.HttpMethod.ToUpperInvariant(), StringComparer.Ordinal)) Fail("Unsupported HTTP method."); if (s.HoldMilliseconds is < 0 or > 10000) Fail("Hold duration is out of range.");
+        if (s.Kind == ActionKind.Webhook && !HttpMethods.Contains(s.HttpMethod.ToUpperInvariant(), StringComparer.Ordinal)) Fail("Unsupported HTTP method."); if (s.HoldMilliseconds is < 0 or > 10000) Fail("Hold duration is out of range.");
         // IsFinite runs first because the range patterns alone let NaN through, since every
         // comparison with NaN is false. The Screen range of 1..5 applies to every step kind.
         if (!double.IsFinite(s.Volume) || s.Volume is < 0 or > 1) Fail("Volume is out of range."); if (!double.IsFinite(s.DurationSeconds) || s.DurationSeconds is < 0 or > 3600) Fail("Duration is out of range."); if (s.Screen is < 1 or > 5) Fail("Screen must be between 1 and 5."); if (s.Amount is < 0 or > 1_000_000) Fail("Amount is out of range.");

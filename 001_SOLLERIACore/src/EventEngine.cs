@@ -1000,7 +1000,7 @@ public sealed partial class EventEngine : IAsyncDisposable
             {
                 token.ThrowIfCancellationRequested();
                 // Points steps change balances inside the engine and never reach the executor.
-                var isPointsStep = raw.Kind is ActionKind.AddPoints or ActionKind.SubtractPoints;
+                var isPointsStep = raw.Kind is ActionKind.AddPoints or ActionKind.RemovePoints;
                 if (isPointsStep)
                 {
                     ApplyPointsStep(raw, item);

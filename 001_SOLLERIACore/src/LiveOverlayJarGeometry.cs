@@ -230,15 +230,15 @@ public static class LiveOverlayJar
             : drop == 0 ? 118 : 88.6) - Math.Pow(column / 44, 2) * (drop == 0 ? 10 : 4) + (Hash(slot + 99) - 0.5) * 1.8;
 
         return new JarOverflowPath(
-            ScaleRadius: scaleRadius,
-            EntryX: drop + jump * hull.EntryRatio,
-            EntryY: hull.EntryY,
-            ThroatX: drop + throatX,
-            ThroatY: throatY,
-            NotchX: drop + notchX,
-            NotchY: notchY,
-            LandingX: column,
-            LandingY: landingY);
+            Radius: scaleRadius,
+            StartX: drop + jump * hull.EntryRatio,
+            StartY: hull.EntryY,
+            LandX: drop + throatX,
+            LandY: throatY,
+            LipX: drop + notchX,
+            LipY: notchY,
+            EndX: column,
+            EndY: landingY);
     }
 }
 

@@ -36,7 +36,7 @@ public sealed record LiveSessionCheckpoint(
     /// Counters alone do not count as activity: Likes of 500 with an empty Seen and a stopped
     /// countdown gives false.
     /// </summary>
-    public bool HasActivity => Seen.Length > 0 || Countdown.State != CountdownState.Stopped;
+    public bool HasActivity => Seen.Length > 0 || Countdown.State != CountdownState.Idle;
 
     /// <summary>
     /// Init-only and outside the positional parameters, so it stays null unless an object
