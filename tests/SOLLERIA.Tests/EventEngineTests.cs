@@ -52,3 +52,36 @@ public class EventEngineTests
         await Task.CompletedTask;
     }
 }
+
+public class CheckpointTests
+{
+    sealed class NoOpExecutor : IActionExecutor
+    {
+        public Task ExecuteAsync(ActionStep step, LiveEvent context, CancellationToken cancellationToken) => Task.CompletedTask;
+    }
+
+    [Fact]
+    public async Task CheckpointIsWrittenAndRestoredOnlyIntoAFreshEngine()
+    {
+        var overlays = new LiveOverlayStore("p");
+        await using var engine = new EventEngine(new NoOpExecutor()) { AcceptedEventSink = e => overlays.Apply(e) };
+        overlays.StartSession(engine.GetSnapshot().SessionId);
+        await engine.ProcessAsync(new LiveEvent { Id = "g1", Kind = TriggerKind.Gift, UserId = "u1", UserName = "Ann", GiftId = "rose", GiftName = "Rose", Count = 2, CoinsPerGift = 5 });
+        var countdown = new CountdownTimer();
+        countdown.Start();
+
+        var saved = engine.CaptureRun("p", overlays, countdown);
+        Assert.True(saved.HasActivity);
+
+        await using var restored = new EventEngine(new NoOpExecutor());
+        var restoredCountdown = new CountdownTimer();
+        Assert.False(restored.RestoreRun(saved, "other", new LiveOverlayStore("p"), restoredCountdown));
+        Assert.True(restored.RestoreRun(saved, "p", new LiveOverlayStore("p"), restoredCountdown));
+        var snapshot = restored.GetSnapshot();
+        Assert.Equal((2L, 10L, saved.SessionId), (snapshot.Gifts, snapshot.Coins, snapshot.SessionId));
+        Assert.Equal(CountdownState.Running, restoredCountdown.GetSnapshot().State);
+        var duplicate = await restored.ProcessAsync(new LiveEvent { Id = "g1", Kind = TriggerKind.Gift, UserId = "u1", GiftId = "rose", CoinsPerGift = 5 });
+        Assert.True(duplicate.Duplicate);
+        Assert.False(engine.RestoreRun(saved, "p", overlays, countdown));
+    }
+}
