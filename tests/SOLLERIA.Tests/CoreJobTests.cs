@@ -67,3 +67,25 @@ public class CoreJobTests
         Assert.False(JarSizing.IsValid([new(1, 6), new(1, 8)]));
     }
 }
+
+public class OverlayStoreTests
+{
+    static AcceptedLiveEvent Gift(string session, string user, long coins) =>
+        new(session, Guid.NewGuid().ToString("N"), TriggerKind.Gift, user, user, "rose", "Rose", 1, coins, "", false, DateTimeOffset.UtcNow);
+
+    [Fact]
+    public void StoreRanksGiftsOfTheActiveSessionOnly()
+    {
+        var store = new LiveOverlayStore("p");
+        store.StartSession("s1");
+        store.Apply(Gift("s1", "ann", 5));
+        store.Apply(Gift("s1", "bob", 9));
+        store.Apply(Gift("old", "eve", 99));
+
+        var ranks = store.Read("p", LiveOverlayWidgets.GiftsTop)!.Items.Cast<LiveOverlayRank>().ToList();
+        Assert.Equal(["bob", "ann"], ranks.Select(rank => rank.UserId));
+        Assert.Null(store.Read("other", LiveOverlayWidgets.GiftsTop));
+        Assert.False(store.SetSettings("other", new LiveOverlaySettings()));
+        Assert.True(store.SetSettings("p", new LiveOverlaySettings()));
+    }
+}
