@@ -41,11 +41,11 @@ public sealed partial class StudioViewModel
             {
                 ChatSpeechDecision.Blank => "voice_err_blank",
                 ChatSpeechDecision.TooLong => "voice_err_too_long",
-                ChatSpeechDecision.TranslateTooLong => "voice_err_translate_long",
-                ChatSpeechDecision.TranslateInvalid => "voice_err_invalid",
+                ChatSpeechDecision.TooLongForVoice => "voice_err_translate_long",
+                ChatSpeechDecision.InvalidText => "voice_err_invalid",
                 ChatSpeechDecision.Blocked => "voice_err_blocked",
-                ChatSpeechDecision.PrefixSkipped => "voice_err_prefix",
-                ChatSpeechDecision.RedactedBlank => "voice_err_redacted_empty",
+                ChatSpeechDecision.SkippedPrefix => "voice_err_prefix",
+                ChatSpeechDecision.RedactedEmpty => "voice_err_redacted_empty",
                 _ => null
             };
             if (error != null) return error;

@@ -296,7 +296,7 @@ public sealed partial class StudioViewModel
         // TryBlock runs on the copy. On success the new entry is read from the end of the copy's
         // list, then added to the rows.
         var blockResult = ChatSpeechIdentity.TryBlock(copy, viewer);
-        if (blockResult != ChatSpeechBlockResult.Success)
+        if (blockResult != ChatSpeechBlockResult.Added)
         {
             ClearSpeechPreview();
             // An already-blocked viewer is shown as a plain note; a full list or a refused viewer
@@ -304,7 +304,7 @@ public sealed partial class StudioViewModel
             SetSpeechLookupStatus(blockResult switch
             {
                 ChatSpeechBlockResult.AlreadyBlocked => "speech_lookup_already",
-                ChatSpeechBlockResult.Full => "speech_lookup_full",
+                ChatSpeechBlockResult.ListFull => "speech_lookup_full",
                 _ => "speech_lookup_invalid"
             }, blockResult != ChatSpeechBlockResult.AlreadyBlocked);
             return;
