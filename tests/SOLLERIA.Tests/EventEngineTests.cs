@@ -2,17 +2,18 @@ using SOLLERIA.Core;
 
 namespace SOLLERIA.Tests;
 
+sealed class RecordingExecutor : IActionExecutor
+{
+    public readonly TaskCompletionSource<(ActionStep Step, LiveEvent Context)> Ran = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    public Task ExecuteAsync(ActionStep step, LiveEvent context, CancellationToken cancellationToken)
+    {
+        Ran.TrySetResult((step, context));
+        return Task.CompletedTask;
+    }
+}
+
 public class EventEngineTests
 {
-    sealed class RecordingExecutor : IActionExecutor
-    {
-        public readonly TaskCompletionSource<(ActionStep Step, LiveEvent Context)> Ran = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        public Task ExecuteAsync(ActionStep step, LiveEvent context, CancellationToken cancellationToken)
-        {
-            Ran.TrySetResult((step, context));
-            return Task.CompletedTask;
-        }
-    }
 
     [Fact]
     public async Task GiftEventFiresTheRuleAction()
@@ -37,7 +38,7 @@ public class EventEngineTests
     }
 
     [Fact]
-    public async Task ChatFromBlockedViewerIsNotSpoken()
+    public void ChatFromBlockedViewerIsNotSpoken()
     {
         var settings = new ChatSpeechSettings();
         Assert.Equal(ChatSpeechBlockResult.Added, ChatSpeechIdentity.TryBlock(settings, new ChatSpeechViewer("7", "@Spam.Bot", "Spam", "")));
@@ -49,22 +50,16 @@ public class EventEngineTests
         Assert.True(accepted.IsAccepted);
         Assert.Equal("hello   world", accepted.Text);
         Assert.True(settings.IsValid());
-        await Task.CompletedTask;
     }
 }
 
 public class CheckpointTests
 {
-    sealed class NoOpExecutor : IActionExecutor
-    {
-        public Task ExecuteAsync(ActionStep step, LiveEvent context, CancellationToken cancellationToken) => Task.CompletedTask;
-    }
-
     [Fact]
     public async Task CheckpointIsWrittenAndRestoredOnlyIntoAFreshEngine()
     {
         var overlays = new LiveOverlayStore("p");
-        await using var engine = new EventEngine(new NoOpExecutor()) { AcceptedEventSink = e => overlays.Apply(e) };
+        await using var engine = new EventEngine(new RecordingExecutor()) { AcceptedEventSink = e => overlays.Apply(e) };
         overlays.StartSession(engine.GetSnapshot().SessionId);
         await engine.ProcessAsync(new LiveEvent { Id = "g1", Kind = TriggerKind.Gift, UserId = "u1", UserName = "Ann", GiftId = "rose", GiftName = "Rose", Count = 2, CoinsPerGift = 5 });
         var countdown = new CountdownTimer();
@@ -73,7 +68,7 @@ public class CheckpointTests
         var saved = engine.CaptureRun("p", overlays, countdown);
         Assert.True(saved.HasActivity);
 
-        await using var restored = new EventEngine(new NoOpExecutor());
+        await using var restored = new EventEngine(new RecordingExecutor());
         var restoredCountdown = new CountdownTimer();
         Assert.False(restored.RestoreRun(saved, "other", new LiveOverlayStore("p"), restoredCountdown));
         Assert.True(restored.RestoreRun(saved, "p", new LiveOverlayStore("p"), restoredCountdown));
