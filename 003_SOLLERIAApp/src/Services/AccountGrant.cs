@@ -3,7 +3,6 @@
  * media references, and AccountGrant converts itself into a GameEntitlement.
  */
 using System.Text.Json.Serialization;
-using SOLLERIA.App.Security;
 namespace SOLLERIA.App.Services;
 internal record AccountGrant(string GameId, DateTimeOffset? ExpiresAt, string? Kind = null)
 {

@@ -284,3 +284,9 @@ internal static class RelaySpeechOutput
         catch (COMException) { return string.Empty; }
     }
 }
+
+/// <summary>An active audio output: its endpoint id and friendly name.</summary>
+public sealed record SpeechOutputDevice(string Id, string Name);
+
+/// <summary>The listed outputs, sorted by name, and the name of the system's default output.</summary>
+public sealed record SpeechOutputInventory(IReadOnlyList<SpeechOutputDevice> Devices, string DefaultName);

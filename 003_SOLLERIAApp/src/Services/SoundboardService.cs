@@ -13,9 +13,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Windows;
 using System.Windows.Input;
-using SOLLERIA.App.Models;
-using SOLLERIA.Core.Steam;
-using NAudio.Vorbis;
 using NAudio.Wave;
 
 namespace SOLLERIA.App.Services;

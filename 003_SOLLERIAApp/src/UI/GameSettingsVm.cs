@@ -23,7 +23,6 @@ using SOLLERIA.Core;
 
 using SOLLERIA.App.Services;
 
-using SOLLERIA.App.Views;
 
 
 

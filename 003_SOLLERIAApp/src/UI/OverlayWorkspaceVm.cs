@@ -433,7 +433,7 @@ public sealed class OverlayWorkspaceVm : ObservableObject
             ShowChatViewer(recent);
             return;
         }
-        if (result?.Status == TikTokProfileLookupStatus.Success
+        if (result?.Status == TikTokProfileLookupStatus.Found
             && result.Viewer is { } viewer && viewer.Handle == handle)
         {
             ShowChatViewer(viewer);

@@ -16,12 +16,9 @@ using System.Windows.Threading;
 using System.Windows.Media;
 using SOLLERIA.App.Services;
 using SOLLERIA.App.Services.TikTok;
-using SOLLERIA.App.Services.Actions;
 using SOLLERIA.Core;
 using System;
 using System.Threading;
-using SOLLERIA.App.Services.Overlays;
-using SOLLERIA.App.Services.Voice;
 
 namespace SOLLERIA.App.UI;
 

@@ -22,7 +22,6 @@ using System.Windows.Input;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using NAudio.Wave;
-using NAudio.Vorbis;
 using ICSharpCode.SharpZipLib.BZip2;
 using ICSharpCode.SharpZipLib.Tar;
 using SOLLERIA.App.Services;

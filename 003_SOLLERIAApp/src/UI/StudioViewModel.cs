@@ -17,11 +17,8 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Threading;
-using SOLLERIA.App.Host;
 using SOLLERIA.App.Services;
 using SOLLERIA.App.Services.TikTok;
-using SOLLERIA.App.UI.Automation;
-using SOLLERIA.App.Update;
 using SOLLERIA.Core;
 
 namespace SOLLERIA.App.UI

@@ -167,7 +167,7 @@ internal sealed class ChannelConnection : IAsyncDisposable
             TimeSpan delay = NormalRetry;
             try
             {
-                await _source.RunAsync(
+                await _source.ListenAsync(
                     handle,
                     room => publishObservation(room, false),
                     room => publishObservation(room, true),
