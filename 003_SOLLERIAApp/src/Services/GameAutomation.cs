@@ -91,7 +91,7 @@ public sealed class GameAutomation(StudioRuntime runtime)
 			if (string.IsNullOrWhiteSpace(binding.Id) || binding.Id.Length > 64 || !ids.Add(binding.Id) || binding.Name is null || binding.Name.Length > 200 || !Enum.IsDefined(binding.Trigger) || !Enum.IsDefined(binding.Match) || binding.Threshold is < 1 or > 1000000000000L || binding.Amount < command.Minimum || binding.Amount > command.Maximum) throw new ArgumentException("Invalid game event.");
 			// Gift and command fields must be non-null for every trigger, and command text must be
 			// non-blank only for command triggers.
-			if (binding.GiftId is null || binding.GiftName is null || binding.CommandText is null || binding.GiftId.Length > 100 || binding.GiftName.Length > 200 || binding.CommandText.Length > 200 || (binding.Trigger == TriggerKind.Command && string.IsNullOrWhiteSpace(binding.CommandText))) throw new ArgumentException("Invalid game trigger.");
+			if (binding.GiftId is null || binding.GiftName is null || binding.CommandText is null || binding.GiftId.Length > 100 || binding.GiftName.Length > 200 || binding.CommandText.Length > 200 || (binding.Trigger == TriggerKind.Chat && string.IsNullOrWhiteSpace(binding.CommandText))) throw new ArgumentException("Invalid game trigger.");
 			if (!double.IsFinite(binding.CooldownSeconds) || binding.CooldownSeconds < 0 || binding.CooldownSeconds > 86400 || !double.IsFinite(binding.UserCooldownSeconds) || binding.UserCooldownSeconds < 0 || binding.UserCooldownSeconds > 86400) throw new ArgumentException("Invalid cooldown.");
 		}
 	}
@@ -109,7 +109,7 @@ public sealed class GameAutomation(StudioRuntime runtime)
 			{
 				// An id such as "game:<runId>:<bindingId>" is shared by the action and its rule,
 				// so the rule's ActionId points at its own action.
-				var id = "game:" + _runId + ":" + binding.Id; snapshot.Actions.Add(new() { Id = id, Name = binding.Name, Steps = new() { new() { Kind = ActionKind.GameSimulation, GameId = ActiveGameId, GameCommand = binding.CommandId, Amount = binding.Amount } } });
+				var id = "game:" + _runId + ":" + binding.Id; snapshot.Actions.Add(new() { Id = id, Name = binding.Name, Steps = new() { new() { Kind = ActionKind.GameCommand, GameId = ActiveGameId, GameCommand = binding.CommandId, Amount = binding.Amount } } });
 				snapshot.Rules.Add(new() { Id = id, Name = binding.Name, ActionId = id, Trigger = binding.Trigger, Threshold = binding.Threshold, GiftId = binding.GiftId, GiftName = binding.GiftName, CommandText = binding.CommandText, Match = binding.Match, CooldownSeconds = binding.CooldownSeconds, UserCooldownSeconds = binding.UserCooldownSeconds });
 			}
 			return snapshot;

@@ -50,8 +50,8 @@ public static class ProjectMedia
                 ActionStep step = action.Steps[s];
                 // Only non-blank paths on these three step kinds count. HarnessMedia maps to
                 // ActionImage, ObsPlayback to ActionAudio, and ObsMedia to ActionVideo.
-                if (!string.IsNullOrWhiteSpace(step.MediaPath) && step.Kind is ActionKind.HarnessMedia or ActionKind.ObsMedia or ActionKind.ObsPlayback)
-                    yield return new(project.Id, project.Name, step.Kind == ActionKind.HarnessMedia ? MediaUseKind.ActionImage : step.Kind == ActionKind.ObsPlayback ? MediaUseKind.ActionAudio : MediaUseKind.ActionVideo, action.Id, step.Id, s, action.Name, step.Screen, step.MediaPath);
+                if (!string.IsNullOrWhiteSpace(step.MediaPath) && step.Kind is ActionKind.Image or ActionKind.Video or ActionKind.Audio)
+                    yield return new(project.Id, project.Name, step.Kind == ActionKind.Image ? MediaUseKind.ActionImage : step.Kind == ActionKind.Audio ? MediaUseKind.ActionAudio : MediaUseKind.ActionVideo, action.Id, step.Id, s, action.Name, step.Screen, step.MediaPath);
             }
         }
         for (int p = 0; p < project.Soundboard.Pads.Count; p++)

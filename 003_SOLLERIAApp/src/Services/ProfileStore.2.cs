@@ -70,7 +70,7 @@ public sealed class ProfileStore
             Name = "เพิ่มบล็อก",
             Steps = [new()
             {
-                Kind = ActionKind.HarnessHttp,
+                Kind = ActionKind.Webhook,
                 Url = "http://127.0.0.1:47865/harness/action",
                 BodyJson = "{\"action\":\"add-block\",\"count\":1,\"sender\":{\"userId\":\"{{userId}}\",\"displayName\":\"{{displayName}}\",\"avatarUrl\":\"{{avatarUrl}}\"}}"
             }]
@@ -80,7 +80,7 @@ public sealed class ProfileStore
             Name = "กระโดด",
             Steps = [new()
             {
-                Kind = ActionKind.Key,
+                Kind = ActionKind.Keypress,
                 TargetProcess = "SOLLERIA.Harness",
                 Keys = "SPACE"
             }]
@@ -90,7 +90,7 @@ public sealed class ProfileStore
             Name = "แจ้งเตือนผู้ติดตาม",
             Steps = [new()
             {
-                Kind = ActionKind.Talking,
+                Kind = ActionKind.TextToSpeech,
                 Text = "ขอบคุณ {{user}}",
                 DurationSeconds = 3
             }]
@@ -100,10 +100,10 @@ public sealed class ProfileStore
         // same objects placed in Actions just above.
         result.Configuration.Rules = includeExamples ? [
             new() { Name = "ได้รับกุหลาบ", Trigger = TriggerKind.Gift, GiftName = "Rose", ActionId = heart.Id },
-            new() { Name = "ทุก 100 หัวใจ", Trigger = TriggerKind.PointsReached, Threshold = 100, ActionId = jump.Id },
+            new() { Name = "ทุก 100 หัวใจ", Trigger = TriggerKind.Like, Threshold = 100, ActionId = jump.Id },
             new() { Name = "มีผู้ติดตามใหม่", Trigger = TriggerKind.Follow, ActionId = thanks.Id },
-            new() { Name = "!block", Trigger = TriggerKind.Command, CommandText = "!block", ActionId = heart.Id },
-            new() { Name = "!jump", Trigger = TriggerKind.Command, CommandText = "!jump", ActionId = jump.Id }
+            new() { Name = "!block", Trigger = TriggerKind.Chat, CommandText = "!block", ActionId = heart.Id },
+            new() { Name = "!jump", Trigger = TriggerKind.Chat, CommandText = "!jump", ActionId = jump.Id }
         ] : [];
         // Each of these seven overlay ids gets a fresh preference object, and assigning through
         // the indexer replaces any entry already there.

@@ -29,8 +29,8 @@ public sealed class RehearsalLayout
     public static IReadOnlyList<string> SourcesToReconnect(GameProject project) =>
         // Actions may transiently reference a further screen; live comment-based rows must end at five.
         project.Configuration.Actions.SelectMany(action => action.Steps)
-            .Where(step => step.Kind is ActionKind.WallImage or ActionKind.WallVideo
-                or ActionKind.WallClear or ActionKind.ScreenCssEffect or ActionKind.ScreenIframe)
+            .Where(step => step.Kind is ActionKind.Image or ActionKind.Video
+                or ActionKind.Alert or ActionKind.Animation or ActionKind.Audio)
             .Select(step => "screen-" + Math.Clamp(step.Screen, 1, 5))
             .Concat((project.Rehearsal.Layers ?? []).OfType<RehearsalLayer>().Select(layer => layer.Source))
             .Distinct(StringComparer.Ordinal)

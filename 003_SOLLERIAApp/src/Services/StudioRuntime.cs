@@ -454,9 +454,9 @@ public sealed class StudioRuntime : IAsyncDisposable
     /// </summary>
     internal void PublishGameGift(AcceptedLiveEvent evt)
     {
-        if (evt.Kind is TriggerKind.GiftStreak or
+        if (evt.Kind is TriggerKind.Gift or
             TriggerKind.Chat or
-            TriggerKind.GiftCombo ||
+            TriggerKind.Gift ||
             (evt.Kind == TriggerKind.Gift &&
              evt.Count > 0 &&
              !string.IsNullOrEmpty(evt.GiftId)))
@@ -513,7 +513,7 @@ public sealed class StudioRuntime : IAsyncDisposable
         // Apply returns the key of the latest-gift entry it updated, if any; that key decides
         // whether the latest avatar is offered.
         var latestUpdated = LiveOverlays.Apply(accepted);
-        if (accepted.Kind is TriggerKind.Gift or TriggerKind.GiftStreak &&
+        if (accepted.Kind is TriggerKind.Gift or TriggerKind.Gift &&
             liveAvatar.Length > 0 &&
             accepted.UserId.Length > 0 &&
             LiveOverlays.IsVisibleRank(accepted.UserId, accepted.SessionId))

@@ -218,12 +218,12 @@ public sealed class GameBindingVm : ObservableObject, IDataErrorInfo
         : "";
 
     public bool ShowGift => Trigger == TriggerKind.Gift;
-    public bool ShowThreshold => Trigger is TriggerKind.Like or TriggerKind.Coin;
-    public bool ShowCommand => Trigger is TriggerKind.ChatCommand or TriggerKind.Keyword;
+    public bool ShowThreshold => Trigger is TriggerKind.Like or TriggerKind.Coins;
+    public bool ShowCommand => Trigger is TriggerKind.Chat or TriggerKind.Chat;
     /// <summary>
     /// Any trigger other than Coin gets the likes label.
     /// </summary>
-    public string ThresholdLabel => Trigger == TriggerKind.Coin ? Localization.T("events_every_coins") : Localization.T("events_every_likes");
+    public string ThresholdLabel => Trigger == TriggerKind.Coins ? Localization.T("events_every_coins") : Localization.T("events_every_likes");
     /// <summary>
     /// The key is built from the enum name, for example "trigger_Gift".
     /// </summary>
@@ -243,11 +243,11 @@ public sealed class GameBindingVm : ObservableObject, IDataErrorInfo
     {
         TriggerKind.Gift => "Icon.Gift",
         TriggerKind.Like => "Icon.Heart",
-        TriggerKind.Coin => "Icon.Coins",
+        TriggerKind.Coins => "Icon.Coins",
         TriggerKind.Follow => "Icon.UserPlus",
-        TriggerKind.ChatCommand => "Icon.Chat",
-        TriggerKind.Subscribe => "Icon.Sparkle",
-        TriggerKind.Webhook => "Icon.Link",
+        TriggerKind.Chat => "Icon.Chat",
+        TriggerKind.Subscription => "Icon.Sparkle",
+        TriggerKind.Custom => "Icon.Link",
         _ => "Icon.Custom"
     };
 
@@ -261,8 +261,8 @@ public sealed class GameBindingVm : ObservableObject, IDataErrorInfo
         TriggerKind.Gift => !string.IsNullOrWhiteSpace(GiftName) && !string.IsNullOrWhiteSpace(GiftId)
             ? GiftName + " · #" + GiftId
             : (!string.IsNullOrWhiteSpace(GiftId) ? "#" + GiftId : (string.IsNullOrWhiteSpace(GiftName) ? Localization.T("events_any_gift") : GiftName)),
-        TriggerKind.Like or TriggerKind.Coin => Localization.F("events_every_n", ThresholdText),
-        TriggerKind.ChatCommand or TriggerKind.Keyword => string.IsNullOrWhiteSpace(CommandText) ? Localization.T("events_any_message") : CommandText,
+        TriggerKind.Like or TriggerKind.Coins => Localization.F("events_every_n", ThresholdText),
+        TriggerKind.Chat or TriggerKind.Chat => string.IsNullOrWhiteSpace(CommandText) ? Localization.T("events_any_message") : CommandText,
         _ => Localization.T("events_condition_none")
     };
 
@@ -329,7 +329,7 @@ public sealed class GameBindingVm : ObservableObject, IDataErrorInfo
                 case nameof(CommandText):
                     // Text is required only for ChatCommand; an empty Keyword text matches any
                     // message, as ConditionLabel shows.
-                    if (Trigger == TriggerKind.ChatCommand && string.IsNullOrWhiteSpace(CommandText))
+                    if (Trigger == TriggerKind.Chat && string.IsNullOrWhiteSpace(CommandText))
                         return Localization.T("err_command_required");
                     if (CommandText.Length > 200) return Localization.F("err_too_long", 200);
                     break;

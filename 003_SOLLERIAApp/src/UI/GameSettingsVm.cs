@@ -108,7 +108,7 @@ public sealed partial class GameSettingsVm : ObservableObject, IDataErrorInfo, I
         CommandOptions = Capabilities.Select(c => new GameCommandOption(c)).ToList();
         // Each option's resource key is the prefix plus the enum name, e.g. TriggerKind.Like gives
         // "trigger_Like".
-        TriggerOptions = new[] { TriggerKind.Gift, TriggerKind.Follow, TriggerKind.Chat, TriggerKind.Like, TriggerKind.GiftCount, TriggerKind.Click }
+        TriggerOptions = new[] { TriggerKind.Gift, TriggerKind.Follow, TriggerKind.Chat, TriggerKind.Like, TriggerKind.Coins, TriggerKind.Custom }
             .Select(t => new LocalizedOption(t, "trigger_" + t)).ToList();
         MatchOptions = new[] { CommandMatch.AtLeast, CommandMatch.AtMost, CommandMatch.Contains, CommandMatch.Equals }
             .Select(m => new LocalizedOption(m, "match_" + m)).ToList();

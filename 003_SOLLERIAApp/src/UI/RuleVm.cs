@@ -189,13 +189,13 @@ public sealed class RuleVm : ObservableObject, System.ComponentModel.IDataErrorI
     /// Like and CoinTotal share the threshold input; ThresholdLabel switches its caption between
     /// coins and likes.
     /// </summary>
-    public bool ShowThreshold => Trigger is TriggerKind.Like or TriggerKind.CoinTotal;
+    public bool ShowThreshold => Trigger is TriggerKind.Like or TriggerKind.Coins;
     /// <summary>
     /// Comment and QuestionNickname share the command input, but only Comment requires it to be
     /// filled in.
     /// </summary>
-    public bool ShowCommand => Trigger is TriggerKind.Comment or TriggerKind.QuestionNickname;
-    public string ThresholdLabel => Trigger == TriggerKind.CoinTotal
+    public bool ShowCommand => Trigger is TriggerKind.Chat or TriggerKind.Chat;
+    public string ThresholdLabel => Trigger == TriggerKind.Coins
         ? Localization.T("events_every_coins")
         : Localization.T("events_every_likes");
 
@@ -223,11 +223,11 @@ public sealed class RuleVm : ObservableObject, System.ComponentModel.IDataErrorI
     {
         TriggerKind.Gift => "Icon.Gift",
         TriggerKind.Like => "Icon.Heart",
-        TriggerKind.CoinTotal => "Icon.Coins",
+        TriggerKind.Coins => "Icon.Coins",
         TriggerKind.Follow => "Icon.UserPlus",
-        TriggerKind.Comment => "Icon.Chat",
-        TriggerKind.ChannelPoint => "Icon.Sparkle",
-        TriggerKind.ExternalLink => "Icon.Link",
+        TriggerKind.Chat => "Icon.Chat",
+        TriggerKind.Subscription => "Icon.Sparkle",
+        TriggerKind.Custom => "Icon.Link",
         _ => "Icon.Custom",
     };
 
@@ -239,8 +239,8 @@ public sealed class RuleVm : ObservableObject, System.ComponentModel.IDataErrorI
             ? GiftName + " · #" + GiftId
             : !string.IsNullOrWhiteSpace(GiftId) ? "#" + GiftId
             : string.IsNullOrWhiteSpace(GiftName) ? Localization.T("events_any_gift") : GiftName,
-        TriggerKind.Like or TriggerKind.CoinTotal => Localization.F("events_every_n", ThresholdText),
-        TriggerKind.Comment or TriggerKind.QuestionNickname =>
+        TriggerKind.Like or TriggerKind.Coins => Localization.F("events_every_n", ThresholdText),
+        TriggerKind.Chat or TriggerKind.Chat =>
             string.IsNullOrWhiteSpace(CommandText) ? Localization.T("events_any_message") : CommandText,
         _ => Localization.T("events_condition_none"),
     };
@@ -273,7 +273,7 @@ public sealed class RuleVm : ObservableObject, System.ComponentModel.IDataErrorI
             NumberInput.TryDouble(CooldownText, 0, 86400, out _) ? "" : NumberInput.RangeError(0, 86400),
         nameof(UserCooldownText) =>
             NumberInput.TryDouble(UserCooldownText, 0, 86400, out _) ? "" : NumberInput.RangeError(0, 86400),
-        nameof(CommandText) => Trigger == TriggerKind.Comment && string.IsNullOrWhiteSpace(CommandText)
+        nameof(CommandText) => Trigger == TriggerKind.Chat && string.IsNullOrWhiteSpace(CommandText)
             ? Localization.T("err_command_required")
             : CommandText.Length > 200 ? Localization.F("err_too_long", 200) : "",
         nameof(Name) => Name.Length > 200 ? Localization.F("err_too_long", 200) : "",

@@ -274,9 +274,9 @@ public sealed class StepVm : ObservableObject, IDataErrorInfo
 
     public bool ShowWebhook => Kind == ActionKind.Webhook;
     public bool ShowKeypress => Kind == ActionKind.Keypress;
-    public bool ShowText => Kind is ActionKind.Vrchat or ActionKind.Chatbox or ActionKind.Tts or ActionKind.Chat;
+    public bool ShowText => Kind is ActionKind.Alert or ActionKind.Animation or ActionKind.TextToSpeech or ActionKind.ChatMessage;
     public bool ShowMedia => Kind is ActionKind.Image or ActionKind.Audio or ActionKind.Video;
-    public bool ShowDisplay => Kind is ActionKind.Vrchat or ActionKind.Chatbox or ActionKind.Image or ActionKind.Audio or ActionKind.Video;
+    public bool ShowDisplay => Kind is ActionKind.Alert or ActionKind.Animation or ActionKind.Image or ActionKind.Audio or ActionKind.Video;
     private int _audioStartMs, _audioEndMs;
     public int AudioStartMs
     {
@@ -300,20 +300,20 @@ public sealed class StepVm : ObservableObject, IDataErrorInfo
     /// <summary>
     /// Audio with a file shows the clip editor instead of the volume control.
     /// </summary>
-    public bool ShowVolume => Kind is ActionKind.Video or ActionKind.Tts || (Kind == ActionKind.Audio && !ShowAudioClip);
-    public bool ShowScene => Kind is ActionKind.SwitchScene or ActionKind.ShowSource;
-    public bool ShowSource => Kind == ActionKind.ShowSource;
+    public bool ShowVolume => Kind is ActionKind.Video or ActionKind.TextToSpeech || (Kind == ActionKind.Audio && !ShowAudioClip);
+    public bool ShowScene => Kind is ActionKind.ObsScene or ActionKind.ObsSource;
+    public bool ShowSource => Kind == ActionKind.ObsSource;
     public bool ShowMinecraft => Kind == ActionKind.MinecraftCommand;
     public bool ShowAmount => Kind is ActionKind.AddPoints or ActionKind.RemovePoints;
-    public bool ShowChatNote => Kind == ActionKind.Chat;
-    public bool ShowTtsNote => Kind == ActionKind.Tts;
-    public bool ShowObsNote => Kind is ActionKind.SwitchScene or ActionKind.ShowSource;
+    public bool ShowChatNote => Kind == ActionKind.ChatMessage;
+    public bool ShowTtsNote => Kind == ActionKind.TextToSpeech;
+    public bool ShowObsNote => Kind is ActionKind.ObsScene or ActionKind.ObsSource;
     public bool ShowPointsNote => Kind is ActionKind.AddPoints or ActionKind.RemovePoints;
     public bool ShowRconNote => Kind == ActionKind.MinecraftCommand;
 
     /// <summary>Kinds that only occur in saved tiles and legacy actions.</summary>
     public static bool IsLegacyKindValue(ActionKind kind) =>
-        kind is ActionKind.SwitchScene or ActionKind.ShowSource or ActionKind.Chat
+        kind is ActionKind.ObsScene or ActionKind.ObsSource or ActionKind.ChatMessage
             or ActionKind.AddPoints or ActionKind.RemovePoints;
     /// <summary>
     /// Shared cache, so each legacy kind gets one option object that every step reuses.
@@ -326,7 +326,7 @@ public sealed class StepVm : ObservableObject, IDataErrorInfo
     /// </summary>
     public static IReadOnlyList<LocalizedOption> GenericKindOptions
         => _genericKinds ??= Enum.GetValues<ActionKind>()
-            .Where(k => k != ActionKind.Game && !IsLegacyKindValue(k))
+            .Where(k => k != ActionKind.GameCommand && !IsLegacyKindValue(k))
             .Select(k => new LocalizedOption(k, "kind_" + k)).ToArray();
     private static IReadOnlyList<LocalizedOption>? _genericKinds;
     private IReadOnlyList<LocalizedOption>? _kindChoices;
@@ -375,21 +375,21 @@ public sealed class StepVm : ObservableObject, IDataErrorInfo
     {
         ActionKind.Webhook => "Icon.Webhook",
         ActionKind.Keypress => "Icon.Keyboard",
-        ActionKind.Vrchat => "Icon.Bell",
-        ActionKind.Chatbox => "Icon.Sparkle",
+        ActionKind.Alert => "Icon.Bell",
+        ActionKind.Animation => "Icon.Sparkle",
         ActionKind.Image => "Icon.Image",
         ActionKind.Audio => "Icon.Sound",
         ActionKind.Video => "Icon.Video",
-        ActionKind.Tts => "Icon.Speech",
-        ActionKind.SwitchScene or ActionKind.ShowSource => "Icon.Obs",
-        ActionKind.Chat => "Icon.Chat",
+        ActionKind.TextToSpeech => "Icon.Speech",
+        ActionKind.ObsScene or ActionKind.ObsSource => "Icon.Obs",
+        ActionKind.ChatMessage => "Icon.Chat",
         ActionKind.MinecraftCommand => "Icon.Cube",
         ActionKind.AddPoints => "Icon.PointsAdd",
         ActionKind.RemovePoints => "Icon.PointsRemove",
-        ActionKind.Game => "Icon.Library",
+        ActionKind.GameCommand => "Icon.Library",
         _ => "Icon.Actions",
     };
-    public bool IsInternalGame => Kind == ActionKind.Game;
+    public bool IsInternalGame => Kind == ActionKind.GameCommand;
     public bool IsGenericKind => !IsInternalGame;
 
     /// <summary>
@@ -401,12 +401,12 @@ public sealed class StepVm : ObservableObject, IDataErrorInfo
         ActionKind.Webhook => Url,
         ActionKind.Keypress => Keys,
         ActionKind.Image or ActionKind.Audio or ActionKind.Video => string.IsNullOrEmpty(MediaPath) ? Text : Path.GetFileName(MediaPath),
-        ActionKind.SwitchScene => SceneName,
-        ActionKind.ShowSource => SceneName + " / " + SourceName,
+        ActionKind.ObsScene => SceneName,
+        ActionKind.ObsSource => SceneName + " / " + SourceName,
         ActionKind.MinecraftCommand => MinecraftCommand,
         ActionKind.AddPoints => "+" + AmountText,
         ActionKind.RemovePoints => "−" + AmountText,
-        ActionKind.Game => _gameCommand,
+        ActionKind.GameCommand => _gameCommand,
         _ => Text,
     };
 

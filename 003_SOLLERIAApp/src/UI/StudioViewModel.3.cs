@@ -670,7 +670,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
         // before updating the step.
         double? natural = await Task.Run(() => VideoDuration.Read(preview.Path));
         // Si mientras se lee cambió de paso o de archivo el dato ya no corresponde.
-        if (ReferenceEquals(SelectedStep, step) && step.Kind == ActionKind.PlayVideo
+        if (ReferenceEquals(SelectedStep, step) && step.Kind == ActionKind.Video
             && step.StoredMediaPath == source)
             step.SetNaturalVideoDuration(natural);
     }

@@ -37,7 +37,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
             {
                 new()
                 {
-                    Kind = ActionKind.Chat,
+                    Kind = ActionKind.ChatMessage,
                     Text = "{{user}}",
                     DurationSeconds = 3,
                     TargetProcess = ""
@@ -198,10 +198,10 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
         // Video files replaced by this save are handed to the save, so they are only retired
         // once the configuration has been written.
         var retiredVideos = original?.Steps
-            .Where(old => old.Kind == ActionKind.VideoFile
+            .Where(old => old.Kind == ActionKind.Video
                           && MediaCatalog.TryParseReference(old.StoredMediaPath, out _)
                           && draft.Steps.Any(next => next.Id == old.Id
-                                                     && next.Kind == ActionKind.VideoFile
+                                                     && next.Kind == ActionKind.Video
                                                      && next.StoredMediaPath != old.StoredMediaPath
                                                      && MediaCatalog.TryParseReference(next.StoredMediaPath, out _)))
             .Select(step => step.StoredMediaPath)
@@ -275,7 +275,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
         if (SelectedAction == null) return;
         var step = new StepVm(new ActionStep
         {
-            Kind = ActionKind.Chat,
+            Kind = ActionKind.ChatMessage,
             Text = "{{user}}",
             DurationSeconds = 3,
             TargetProcess = ""
@@ -362,14 +362,14 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
             // Reading the video duration touches the file, so it stays off the dispatcher.
             var preview = _rt.Media.InspectPreview(reference);
             double? naturalVideo = null;
-            if (kind == ActionKind.VideoFile && preview.State == MediaPreviewState.Ready)
+            if (kind == ActionKind.Video && preview.State == MediaPreviewState.Ready)
                 naturalVideo = await Task.Run(() => VideoDuration.Read(preview.Path));
 
             if (SelectedAction?.Steps.Contains(step) != true) return; // The editor moved on and the copy (harmless) remains unreferenced.
             if (step.Kind != kind || step.StoredMediaPath != previous)
                 return; // Never overwrite a newer explicit field pick.
             step.SetStoredMedia(reference);
-            if (kind == ActionKind.VideoFile)
+            if (kind == ActionKind.Video)
                 step.SetNaturalVideoDuration(naturalVideo);
         }
         catch (OperationCanceledException) { }
@@ -444,7 +444,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
         var context = new LiveEvent
         {
             Id = Guid.NewGuid().ToString("N"),
-            Kind = TriggerKind.Simulation,
+            Kind = TriggerKind.Custom,
             UserId = TestSenderId,
             UserName = TestSenderName,
             Message = "test",

@@ -149,7 +149,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
     /// </summary>
     string PracticeReceipt(LiveEvent evt, EventReceipt receipt)
     {
-        var title = evt.Kind switch { TriggerKind.Gift => evt.GiftName, TriggerKind.Chat or TriggerKind.Command => evt.Message, _ => Localization.T("trigger_" + evt.Kind) };
+        var title = evt.Kind switch { TriggerKind.Gift => evt.GiftName, TriggerKind.Chat or TriggerKind.Chat => evt.Message, _ => Localization.T("trigger_" + evt.Kind) };
         if (string.IsNullOrWhiteSpace(title)) title = Localization.T("reh_title");
         var lines = new List<string>();
         foreach (var id in receipt.AdmittedActionIds)
@@ -161,13 +161,13 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
             foreach (var step in action.Steps)
             {
                 string target;
-                bool media = step.Kind is ActionKind.Voice or ActionKind.Sound or ActionKind.Reaction;
+                bool media = step.Kind is ActionKind.Image or ActionKind.Audio or ActionKind.Video;
                 if (media && _rt.Media.InspectPreview(step.MediaPath).State != MediaPreviewState.Ready)
                     target = Localization.T("reh_fix_media");
-                else if (media || step.Kind is ActionKind.Text or ActionKind.Alert)
+                else if (media || step.Kind is ActionKind.Animation or ActionKind.Alert)
                     target = Localization.F(_rehearsalReceivers.ContainsValue("screen-" + step.Screen)
                         ? "reh_to_screen" : "reh_add_screen", step.Screen);
-                else if (step.Kind is ActionKind.Wait or ActionKind.Overlay) continue;
+                else if (step.Kind is ActionKind.AddPoints or ActionKind.RemovePoints) continue;
                 else target = Localization.T("reh_external_skipped");
                 var line = title + " → " + action.Name + " → " + target;
                 if (!lines.Contains(line)) lines.Add(line);
@@ -477,7 +477,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
     /// True when any editor action has a scene switch or filter toggle step.
     /// </summary>
     public bool HasLegacyObsSteps => Actions.Any(a => a.Steps.Any(
-        s => s.Kind is ActionKind.SceneSwitch or ActionKind.FilterToggle));
+        s => s.Kind is ActionKind.ObsScene or ActionKind.ObsSource));
 
     /// <summary>The settings of one game. Returning to the game list discards it.</summary>
     public GameSettingsVm GameSettings { get => _gameSettings; private set { if (Set(ref _gameSettings, value)) Raise(nameof(IsGameSettingsOpen)); } }

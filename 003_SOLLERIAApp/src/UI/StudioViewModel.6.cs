@@ -328,7 +328,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
             {
                 // Gift events are first passed to the live gift catalogue, if there is one, and
                 // then every event goes to the engine.
-                if (evt.Kind == TriggerKind.GiftReceived) _rt.LiveGiftCatalogue?.ObserveLiveGift(evt);
+                if (evt.Kind == TriggerKind.Gift) _rt.LiveGiftCatalogue?.ObserveLiveGift(evt);
                 return _rt.Engine.ProcessAsync(evt, token);
             });
         _connection.Changed += QueueChannel;
@@ -430,7 +430,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
                 var startedAtUtc = status.Room.StartedAtUtc ?? DateTime.UtcNow;
                 await _rt.LogNotificationAsync(new SOLLERIA.Core.LiveEvent
                 {
-                    Kind = TriggerKind.Live,
+                    Kind = TriggerKind.Custom,
                     Username = status.Room.Username,
                     RoomId = status.Room.RoomId,
                     SourceType = SOLLERIA.Core.LiveEvent.StreamerClockSource,

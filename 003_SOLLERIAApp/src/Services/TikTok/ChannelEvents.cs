@@ -114,7 +114,7 @@ internal static class ChannelEvents
             {
                 var subscription = Read<Wire.WebcastSubscriptionNotifyMessage>(message.Payload);
                 common = subscription.Common; user = subscription.User;
-                evt.Kind = TriggerKind.Subscribe;
+                evt.Kind = TriggerKind.Subscription;
                 break;
             }
             default:
