@@ -17,6 +17,7 @@ using System.Windows.Controls;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using SOLLERIA.App;
+using Localization = SOLLERIA.App.Localization;
 using SOLLERIA.App.Services;
 using SOLLERIA.App.UI;
 

@@ -122,7 +122,7 @@ public sealed class CountdownStyleOption : ObservableObject
     }
 
     /// <summary>The selected tile shows the edited colours; the others show their presets.</summary>
-    public string DigitColor => Color(CountdownColorChannel.Text, _owner.DigitColor);
+    public string DigitColor => Color(CountdownColorChannel.Digit, _owner.DigitColor);
     public string PlateColor => Color(CountdownColorChannel.Plate, _owner.PlateColor);
 
     private string Color(CountdownColorChannel channel, string edited) =>

@@ -94,11 +94,11 @@ public sealed class CountdownVm : ObservableObject, IDataErrorInfo
             new CountdownStyleOption(this, CountdownStyle.Clean, "countdown_style_clean"),
             new CountdownStyleOption(this, CountdownStyle.Bold, "countdown_style_bold")
         };
-        _digitEditor = CreateColorEditor(CountdownColorChannel.Text, saved.DigitColor);
+        _digitEditor = CreateColorEditor(CountdownColorChannel.Digit, saved.DigitColor);
         _plateEditor = CreateColorEditor(CountdownColorChannel.Plate, saved.PlateColor);
         _frameEditor = CreateColorEditor(CountdownColorChannel.Frame, saved.FrameColor);
         _strokeEditor = CreateColorEditor(CountdownColorChannel.Stroke, saved.StrokeColor);
-        _glowEditor = CreateColorEditor(CountdownColorChannel.Effect, saved.GlowColor);
+        _glowEditor = CreateColorEditor(CountdownColorChannel.Glow, saved.GlowColor);
         ColorEditors = new[] { _digitEditor, _plateEditor, _frameEditor, _strokeEditor, _glowEditor };
         // One option per enum member, keyed "countdown_unit_" plus the member name.
         UnitOptions = Enum.GetValues<CountdownUnit>().Select(u => new LocalizedOption(u, "countdown_unit_" + u)).ToArray();
@@ -399,7 +399,7 @@ public sealed class CountdownVm : ObservableObject, IDataErrorInfo
         CountdownColorChannel.Plate => "countdown_plate_color",
         CountdownColorChannel.Frame => "countdown_frame_color",
         CountdownColorChannel.Stroke => "countdown_stroke_color",
-        CountdownColorChannel.Effect => _style == CountdownStyle.Clean ? "countdown_shadow_color" : "countdown_glow_color",
+        CountdownColorChannel.Glow => _style == CountdownStyle.Clean ? "countdown_shadow_color" : "countdown_glow_color",
         _ => "countdown_digit_color"
     };
 

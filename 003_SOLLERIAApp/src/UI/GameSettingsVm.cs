@@ -110,7 +110,7 @@ public sealed partial class GameSettingsVm : ObservableObject, IDataErrorInfo, I
         // "trigger_Like".
         TriggerOptions = new[] { TriggerKind.Gift, TriggerKind.Follow, TriggerKind.Chat, TriggerKind.Like, TriggerKind.Coins, TriggerKind.Custom }
             .Select(t => new LocalizedOption(t, "trigger_" + t)).ToList();
-        MatchOptions = new[] { CommandMatch.AtLeast, CommandMatch.AtMost, CommandMatch.Contains, CommandMatch.Equals }
+        MatchOptions = new[] { CommandMatch.Exact, CommandMatch.Prefix, CommandMatch.Contains }
             .Select(m => new LocalizedOption(m, "match_" + m)).ToList();
 
         // Empty until Load copies the saved values in.

@@ -91,7 +91,7 @@ public static class KeyCapture
         // can be shown before the main key arrives.
         if (IsModifier(key))
             return new KeyCaptureResult(KeyCaptureOutcome.ModifierOnly, ModifierText(modifiers));
-        if (key is Key.LeftWin or Key.RightWin || modifiers.HasFlag(ModifierKeys.Windows))
+        if (key is Key.LWin or Key.RWin || modifiers.HasFlag(ModifierKeys.Windows))
             return new KeyCaptureResult(KeyCaptureOutcome.Unsupported, "");
         var name = KeyName(key);
         if (name == null)

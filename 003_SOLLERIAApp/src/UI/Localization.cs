@@ -20,15 +20,15 @@ public sealed class Localization
 
     public IReadOnlyList<LanguageOption> Languages { get; } =
         [new("th", "ไทย"), new("en", "English"), new("zh-Hans", "简体中文")];
-    public string Language { get; private set; } = "th";
+    public string Code { get; private set; } = "th";
     public CultureInfo Culture { get; private set; } = CultureInfo.GetCultureInfo("th");
     public event EventHandler? LanguageChanged;
 
     /// <summary>Unsupported codes are ignored; an unchanged code raises nothing.</summary>
     public void SetLanguage(string code)
     {
-        if (!SupportedCodes.Contains(code) || code == Language) return;
-        Language = code;
+        if (!SupportedCodes.Contains(code) || code == Code) return;
+        Code = code;
         Culture = CultureInfo.GetCultureInfo(code);
         LanguageChanged?.Invoke(this, EventArgs.Empty);
     }
@@ -37,7 +37,7 @@ public sealed class Localization
 
     public static string T(string key) =>
         Table.TryGetValue(key, out var texts)
-        && (texts.TryGetValue(Instance.Language, out var text) || texts.TryGetValue("en", out text))
+        && (texts.TryGetValue(Instance.Code, out var text) || texts.TryGetValue("en", out text))
             ? text
             : char.ToUpperInvariant(key[0]) + key[1..].Replace('_', ' ');
 

@@ -19,5 +19,5 @@ public sealed class LocalizedOption : ObservableObject
 
     public string Key { get; }
 
-    public string Label => Localization.Instance[Key];
+    public string Label => Localization.T(Key);
 }

@@ -44,7 +44,7 @@ public static class StudioDialog
         // question; any other tone defaults to confirm.
         bool danger = tone == DialogTone.Danger || tone == DialogTone.Warning;
         var dialog = new StudioDialogWindow(title, message, tone, details);
-        dialog.AddButton(cancelText ?? Localization.T("common_cancel"), 0, "SecondaryButton", escape: true, isDefault: danger);
+        dialog.AddButton(cancelText ?? Localization.T("common_cancel"), 0, "SecondaryButton", isCancel: true, isDefault: danger);
         // Only Danger styles the confirm button as dangerous; Warning keeps the primary style.
         dialog.AddButton(confirmText, 1, tone == DialogTone.Danger ? "DangerButton" : "PrimaryButton", isDefault: !danger);
         // Any result other than 1 counts as declined.
@@ -57,16 +57,16 @@ public static class StudioDialog
     {
         var dialog = new StudioDialogWindow(title, message, tone, details);
         // The one button is both the escape and the default, so Enter and Escape both acknowledge.
-        dialog.AddButton(Localization.T("dialog_understood"), 0, "PrimaryButton", escape: true, isDefault: true);
+        dialog.AddButton(Localization.T("dialog_understood"), 0, "PrimaryButton", isCancel: true, isDefault: true);
         dialog.Run();
     }
 
     /// <summary>Save changes before leaving? Cancel means the user stayed put.</summary>
     public static UnsavedChoice AskUnsaved(string title, string message, string saveText = null, string discardText = null)
     {
-        var dialog = new StudioDialogWindow(title, message, DialogTone.Warning, icon: "Icon.Edit");
+        var dialog = new StudioDialogWindow(title, message, DialogTone.Warning, iconKey: "Icon.Edit");
         // Stay is both default and escape, so no single key discards work.
-        dialog.AddButton(Localization.T("dialog_stay"), 0, "SecondaryButton", escape: true, isDefault: true);
+        dialog.AddButton(Localization.T("dialog_stay"), 0, "SecondaryButton", isCancel: true, isDefault: true);
         // Buttons are added as stay, discard, save, while their codes are 0, 2, 1; the switch
         // below maps by code, not by order.
         dialog.AddButton(discardText ?? Localization.T("dialog_discard"), 2, "DangerButton");
@@ -88,8 +88,8 @@ public static class StudioDialog
     {
         var dialog = new StudioDialogWindow(title, null, DialogTone.Info);
         var input = dialog.AddInput(label, initial, maxLength);
-        dialog.AddButton(Localization.T("common_cancel"), 0, "SecondaryButton", escape: true);
-        dialog.AddButton(confirmText ?? Localization.T("common_ok"), 1, "PrimaryButton", isDefault: true, validate: () =>
+        dialog.AddButton(Localization.T("common_cancel"), 0, "SecondaryButton", isCancel: true);
+        dialog.AddButton(confirmText ?? Localization.T("common_ok"), 1, "PrimaryButton", isDefault: true, accept: () =>
         {
             // The validator sees the trimmed text; a non-null message is shown through ShowError
             // and false is returned to refuse the click.

@@ -53,7 +53,7 @@ namespace SOLLERIA.App.UI
         private int _result;
 
         public StudioDialogWindow(string title, string message, DialogTone tone,
-            IEnumerable<string>? details, string? iconKey = null)
+            IEnumerable<string>? details = null, string? iconKey = null)
         {
             // The window title gets a fixed prefix, while the heading and the automation name use
             // the bare title.
@@ -383,7 +383,7 @@ namespace SOLLERIA.App.UI
             _error.BringIntoView();
         }
 
-        public Button AddButton(string text, int result, string styleKey, bool isDefault, bool isCancel,
+        public Button AddButton(string text, int result, string styleKey, bool isDefault = false, bool isCancel = false,
             Func<bool>? accept = null)
         {
             // Labels sit in a wrapping TextBlock so long text can break over lines when the footer
@@ -418,11 +418,26 @@ namespace SOLLERIA.App.UI
                 // Setting DialogResult on a modal window closes it, which ends ShowDialog in Run.
                 DialogResult = true;
             };
+            button.Tag = accept;
             _buttons.Children.Add(button);
             // Adding Cancel, then OK as default, focuses OK; adding Cancel, then Save with no
             // default, focuses Cancel.
             _focusTarget = isDefault ? button : _focusTarget ?? button;
             return button;
+        }
+
+        /// <summary>Enables each button whose accept check passes now.</summary>
+        public void RefreshButtons()
+        {
+            foreach (var button in _buttons.Children.OfType<Button>())
+                if (button.Tag is Func<bool> accept) button.IsEnabled = accept();
+        }
+
+        /// <summary>Closes the dialog as accepted with the given code, 0 when none.</summary>
+        public void CloseAccepted(int? result)
+        {
+            _result = result ?? 0;
+            DialogResult = true;
         }
 
         /// <param name="preferredOwner">

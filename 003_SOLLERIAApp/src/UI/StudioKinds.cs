@@ -22,3 +22,11 @@ public enum UnsavedChoice { Cancel, Save, Discard }
 
 /// <summary>Where the last automatic save stands.</summary>
 public enum AutoSaveState { Saved, Pending, Invalid, Failed }
+
+/// <summary>The result codes of dialog buttons; the escape button's code is always 0.</summary>
+public static class DialogButtonRole
+{
+    public const int Cancel = 0;
+    public const int Primary = 1;
+    public const int Destructive = 2;
+}

@@ -121,7 +121,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
     /// Stores the localization key and error flag, then raises all three derived properties so the
     /// bound text and error styling update together.
     /// </summary>
-    private void SetSpeechLookupStatus(string key, bool isError)
+    private void SetSpeechLookupStatus(string key, bool isError = false)
     {
         _speechLookupKey = key;
         _speechLookupIsError = isError;

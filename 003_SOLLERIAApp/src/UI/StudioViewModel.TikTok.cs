@@ -376,7 +376,7 @@ public sealed partial class StudioViewModel
     /// <summary>
     /// A null key hides the status. The requery refreshes Play and Stop availability.
     /// </summary>
-    private void SetVoiceStatus(string? key, string kind)
+    private void SetVoiceStatus(string? key, string kind = "")
     {
         _voiceStatusKey = key;
         _voiceStatusKind = kind;
