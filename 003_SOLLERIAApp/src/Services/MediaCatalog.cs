@@ -204,6 +204,18 @@ public sealed class MediaCatalog
         }
     }
 
+    /// <summary>
+    /// The file a stored value shows: a managed copy for a reference, else the path itself.
+    /// </summary>
+    public MediaPreviewFile InspectPreview(string? stored)
+    {
+        if (string.IsNullOrWhiteSpace(stored)) return new(MediaPreviewState.Missing);
+        if (TryParseReference(stored, out var reference)) return PreviewOf(Path.Combine(_root, reference!.AssetId));
+        try { return IsReferenceLike(stored) ? new(MediaPreviewState.Missing) : PreviewOf(Path.GetFullPath(stored)); }
+        catch (Exception exception) when (exception is ArgumentException or NotSupportedException or IOException)
+        { return new(MediaPreviewState.Missing); }
+    }
+
     private static MediaPreviewFile PreviewOf(string path)
     {
         var info = new FileInfo(path);

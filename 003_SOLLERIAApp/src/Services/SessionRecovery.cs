@@ -167,7 +167,7 @@ public sealed class SessionRecovery : IAsyncDisposable
     /// </summary>
     public async Task FlushAsync()
     {
-        if (_runtime.Engine.Checkpoint() is not { } state || !state.HasActivity ||
+        if (_runtime.Engine.CaptureRun(_runtime.ActiveProjectId, _runtime.LiveOverlays, _runtime.Countdown) is not { } state || !state.HasActivity ||
             WindowsProtection.IsVolatile) return;
         await _writer.WaitAsync(_stop.Token).ConfigureAwait(false);
         try

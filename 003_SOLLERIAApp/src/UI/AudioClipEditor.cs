@@ -468,7 +468,7 @@ public sealed class AudioClipEditor : UserControl
             ApplyVolume();
             WaveOutEvent player = new()
             {
-                DesiredLatency = 75,
+                BufferMilliseconds = 25,
                 NumberOfBuffers = 3
             };
             _player = player;

@@ -135,7 +135,7 @@ internal static class ChannelEvents
             ? user.UserId.ToString(System.Globalization.CultureInfo.InvariantCulture)
             : evt.Handle;
         if (evt.UserId.Length == 0) return false;
-        evt.UserName = LiveOverlayText.Clean(user.Nickname);
+        evt.UserName = LiveOverlayText.Clean(user.Nickname, 40);
         // The display name falls back to the handle, then to the user id.
         if (evt.UserName.Length == 0) evt.UserName = evt.Handle.Length > 0 ? evt.Handle : evt.UserId;
         // Thumbnail URLs are tried before medium ones, and the first one that SafeAvatarOrEmpty

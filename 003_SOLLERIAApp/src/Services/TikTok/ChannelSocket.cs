@@ -48,7 +48,7 @@ internal static class ChannelSocket
                 do
                 {
                     part = await socket.ReceiveAsync(block.AsMemory(), deadline.Token);
-                    if (part.MessageType == WebSocketMessageType.Close) throw new ChannelFailure(ChannelState.Closed, Room: room);
+                    if (part.MessageType == WebSocketMessageType.Close) throw new ChannelFailure(ChannelState.Closed, room: room);
                     // Text frames, and messages over 1 MiB once reassembled, are rejected.
                     if (part.MessageType != WebSocketMessageType.Binary || frameBytes.Length + part.Count > 1024 * 1024) throw new InvalidDataException("Invalid room frame.");
                     frameBytes.Write(block, 0, part.Count);
