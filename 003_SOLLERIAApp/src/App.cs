@@ -212,7 +212,7 @@ public partial class App : Application
         // server's time rather than the local clock.
         _runtime = new StudioRuntime(
             root,
-            games: account is null ? null : new GameLibrary(
+            gameLibrary: account is null ? null : new GameLibrary(
                 [new GameCatalogueEntry("mz-harness", "library_harness_title", "library_harness_desc", true, false, false),
                  new GameCatalogueEntry("farm-208", "farm_title", "farm_desc", false, true, false)],
                 account.Games.Select(grant => grant.ToEntitlement()), serverTime: account.ServerTime));
@@ -465,7 +465,7 @@ public partial class App : Application
     {
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
         StudioDialog.Inform(Localization.T("status_startup_failed"), Localization.T("dialog_startup_hint"),
-            DialogTone.Error, ex.Message);
+            DialogTone.Error, [ex.Message]);
         Shutdown(1);
     }
 
@@ -480,7 +480,7 @@ public partial class App : Application
         try
         {
             StudioDialog.Inform(Localization.T("dialog_error_title"),
-                Localization.T("status_unexpected_error"), DialogTone.Error, e.Exception.Message);
+                Localization.T("status_unexpected_error"), DialogTone.Error, [e.Exception.Message]);
         }
         catch (InvalidOperationException) { }
     }

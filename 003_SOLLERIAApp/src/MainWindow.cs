@@ -32,7 +32,7 @@ public sealed class MainWindow : Window
 
     public void InitializeUpdates(string directory) => UpdateDirectory = directory;
 
-    internal void ShowAccount(StudioAccount account) => _account.Text = account.DisplayName;
+    internal void ShowAccount(StudioAccount account) => _account.Text = account.Name;
 
     public void RequestSignOut() => SignOutRequested?.Invoke(this, EventArgs.Empty);
     public void RequestAdmin() => AdminRequested?.Invoke(this, EventArgs.Empty);

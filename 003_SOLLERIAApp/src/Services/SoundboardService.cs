@@ -131,7 +131,7 @@ internal sealed record SoundWaveform(int DurationMs, float[] Peaks)
         // Duration is kept at no less than 1 ms.
         var provider = reader.ToSampleProvider(); int duration = (int)Math.Clamp(reader.TotalTime.TotalMilliseconds, 1, int.MaxValue);
         long frames = Math.Max(1, reader.Length / 4); var peaks = new float[180]; var mono = new float[8192]; long position = 0;
-        for (int read; (read = provider.Read(mono, 0, mono.Length)) > 0;)
+        for (int read; (read = provider.Read(mono.AsSpan())) > 0;)
         {
             // Cancellation is checked once per 8192-sample block.
             cancellation.ThrowIfCancellationRequested();

@@ -60,6 +60,7 @@ internal sealed class CommonMessageData
 internal sealed class Image
 {
     [ProtoMember(1)] public List<string> UrlList { get; set; } = [];
+    [ProtoMember(2)] public string Resource { get; set; } = "";
 }
 
 [ProtoContract]
