@@ -1,6 +1,7 @@
 /*
  * The studio's local HTTP server on 127.0.0.1 at the port saved in the settings. It takes live
- * events from outside tools at /api/events, checked against the profile's write key, and answers
+ * events from outside tools at /api/events and harness actions at /harness/action, both checked
+ * against the profile's write key, and answers
  * overlay pages: the effects they should play at /overlay/effects and the completion of a played
  * effect at /overlay/complete, both checked against the read key.
  */
@@ -40,6 +41,20 @@ public sealed class LocalStudioHost : IAsyncDisposable
             if (evt is null) return Results.BadRequest();
             return Results.Json(await _runtime.Engine.ProcessAsync(evt, context.RequestAborted), Json);
         });
+        app.MapPost("/harness/action", async (HttpContext context) =>
+        {
+            if (!HasKey(context, _runtime.Document.WriteKey)) return Results.Unauthorized();
+            // An action sent for another project than the active one is stale and is dropped.
+            if (context.Request.Headers[SafeWebhook.ProjectHeader] is { Count: > 0 } project
+                && project.ToString() != _runtime.ActiveProjectId) return Results.Conflict();
+            HarnessRequest? body;
+            try { body = await JsonSerializer.DeserializeAsync<HarnessRequest>(context.Request.Body, Json, context.RequestAborted); }
+            catch (JsonException) { return Results.BadRequest(); }
+            if (body?.Action is null) return Results.BadRequest();
+            try { _runtime.HarnessAction(body.Action, body.Count, body.Sender); }
+            catch (ArgumentException) { return Results.BadRequest(); }
+            return Results.NoContent();
+        });
         app.MapGet("/overlay/effects", (HttpContext context) =>
             HasKey(context, _runtime.Document.ReadKey) ? Results.Json(_runtime.ActiveEffects(), Json) : Results.Unauthorized());
         app.MapPost("/overlay/complete", (HttpContext context, string id, string token) =>
@@ -53,6 +68,8 @@ public sealed class LocalStudioHost : IAsyncDisposable
         await app.StartAsync();
         _app = app;
     }
+
+    private sealed record HarnessRequest(string? Action, int Count = 1, ViewerIdentity? Sender = null);
 
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
