@@ -149,6 +149,26 @@ internal sealed partial class GiftSoundPlayer : IAsyncDisposable
         finally { clock.Stop(); player.Close(); _playing = null; _ended = null; }
     }
 
+    /// <summary>
+    /// The worker: resolves each clip's media to its stored file and plays it on the dispatcher as
+    /// many times as the clip repeats, until a Stop moves the generation on.
+    /// </summary>
+    private async Task PlayQueueAsync()
+    {
+        try
+        {
+            await foreach (var clip in _clips.Reader.ReadAllAsync(_stop.Token).ConfigureAwait(false))
+            {
+                string filename;
+                try { if (!_media.TryGet(_media.Resolve(clip.Media, _stop.Token), out filename, out _)) continue; }
+                catch (ArgumentException) { continue; }
+                for (var i = 0; i < clip.Repeats && clip.Generation == Volatile.Read(ref _generation); i++)
+                    await _dispatcher!.InvokeAsync(() => PlayClipAsync(clip, filename)).Task.Unwrap().ConfigureAwait(false);
+            }
+        }
+        catch (OperationCanceledException) { }
+    }
+
     public async ValueTask DisposeAsync()
     {
         _clips.Writer.TryComplete();

@@ -102,7 +102,7 @@ internal sealed class LatestGiftAvatar : IAsyncDisposable
 
     internal static async Task<byte[]?> DownloadPortraitAsync(Uri uri, CancellationToken token)
         => GiftCatalogue.DecodeThumbnail(await GiftCatalogue.DownloadAsync(
-            uri, MaxPortraitBytes, portraitImage: true, token).ConfigureAwait(false), 256);
+            uri, MaxPortraitBytes, image: true, token).ConfigureAwait(false), 256);
 
     /// <summary>
     /// An unusable address clears the picture rather than keeping an old one. Unlike OfferPortrait,

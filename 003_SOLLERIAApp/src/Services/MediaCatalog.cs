@@ -216,6 +216,21 @@ public sealed class MediaCatalog
         { return new(MediaPreviewState.Missing); }
     }
 
+    /// <summary>
+    /// Deletes a retired video copy; false when it could not be deleted and should be tried again.
+    /// </summary>
+    internal bool ReclaimVideoCopy(string stored)
+    {
+        if (!TryParseReference(stored, out var reference)) return false;
+        try
+        {
+            File.Delete(Path.Combine(_root, reference!.AssetId));
+            _paths.TryRemove(reference.AssetId, out _);
+            return true;
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { return false; }
+    }
+
     private static MediaPreviewFile PreviewOf(string path)
     {
         var info = new FileInfo(path);
