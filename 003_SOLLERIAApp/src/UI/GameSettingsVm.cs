@@ -102,7 +102,7 @@ public sealed partial class GameSettingsVm : ObservableObject, IDataErrorInfo, I
         _testViewer = testViewer;
         // Capabilities are read once, so command options and default commands reflect the game at
         // construction time.
-        Capabilities = rt.Gameplay.Describe(gameId);
+        Capabilities = rt.Gameplay.GetCapabilities(gameId);
 
         // The selectable surface is exactly what the owned game asks the Studio to bridge.
         CommandOptions = Capabilities.Select(c => new GameCommandOption(c)).ToList();
@@ -433,6 +433,26 @@ public sealed partial class GameSettingsVm : ObservableObject, IDataErrorInfo, I
 
     // ---------------- test output ----------------
 
+    /// <summary>
+    /// Starts the game, or starts it again when it runs, so it opens with the saved starting blocks
+    /// and jump strength.
+    /// </summary>
+    private void TestOptions()
+    {
+        FlushNow();
+        if (_saveState is AutoSaveState.Failed or AutoSaveState.Invalid) { ShowTest(Localization.T("game_test_fix_first"), true); return; }
+        if (!CanPlay) { ShowTest(AccessNote, true); return; }
+        try
+        {
+            if (IsRunning) _rt.Gameplay.Start(GameId); else _startGame();
+            if (IsRunning) ShowTest(Localization.T("game_test_options"), false);
+        }
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException)
+        {
+            ShowTest(Localization.T("game_test_failed") + " " + ex.Message, true);
+        }
+    }
+
     private void TestBinding(GameBindingVm? row)
     {
         if (row == null) return;
@@ -513,7 +533,7 @@ public sealed partial class GameSettingsVm : ObservableObject, IDataErrorInfo, I
     private void Duplicate(GameBindingVm? source)
     {
         if (source == null || Bindings.Count >= MaxBindings) return;
-        var copy = source.Clone(enabled: true, name: Localization.F("copy_of", source.DisplayName));
+        var copy = source.Clone(newId: true, name: Localization.F("copy_of", source.DisplayName));
         Bindings.Insert(Bindings.IndexOf(source) + 1, copy);
         // A failed save takes the copy out again, so the list matches storage.
         if (!Persist()) Bindings.Remove(copy);
@@ -614,7 +634,7 @@ public sealed partial class GameSettingsVm : ObservableObject, IDataErrorInfo, I
             draft.GiftName = name;
             draft.IsGiftChoiceConfirmed = true;
             RefreshEditingGift();
-        }, showNone: true, requireChoice: true);
+        }, allowAnyGift: true);
     }
 
     private void OpenEditor(GameBindingVm? original)
@@ -629,7 +649,7 @@ public sealed partial class GameSettingsVm : ObservableObject, IDataErrorInfo, I
         // Editing clones the row, so Cancel leaves it untouched. A new mapping starts as a Gift
         // trigger with threshold 100, using the first capability and its Minimum, or an empty
         // command and amount 1 when there are none.
-        var draft = original?.Clone() ?? new GameBindingVm(new GameEventBinding
+        var draft = original?.Clone(newId: false) ?? new GameBindingVm(new GameEventBinding
         {
             Name = Localization.T("game_mapping_new_name"),
             Trigger = TriggerKind.Gift, Threshold = 100,

@@ -116,7 +116,7 @@ public sealed partial class GiftSoundsVm : ObservableObject, IDisposable
         if(rows.Count>=64){_status(Localization.T("sound_rule_limit"),true);return;}
         // Gift rules also clash when either id matches the other as a variant, checked in both
         // directions.
-        if(rows.Any(rule=>rule.Key==row.Key||(rule.Kind=="gift"&&row.Kind=="gift"&&(_runtime.MatchesSoundGiftVariant(rule.GiftId,row.GiftId)||_runtime.MatchesSoundGiftVariant(row.GiftId,rule.GiftId))))){_status(Localization.T("sound_rule_duplicate"),true);return;}
+        if(rows.Any(rule=>rule.Key==row.Key||(rule.Kind=="gift"&&row.Kind=="gift"&&(_runtime.MatchesSoundGiftVariant(rule.GiftId,row.GiftId,row.Coins)||_runtime.MatchesSoundGiftVariant(row.GiftId,rule.GiftId,rule.Coins))))){_status(Localization.T("sound_rule_duplicate"),true);return;}
         // An edited rule keeps its slot: editing index 2 of 5 inserts into the remaining 4 at
         // index 2; a new rule goes last.
         var slot=Selected==null?rows.Count:_saved.Rules.IndexOf(Selected);rows.Insert(Math.Clamp(slot,0,rows.Count),row);

@@ -843,7 +843,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
             // it was.
             if (id.Length > 0) SetTestGift(id, name);
             RefreshSelectedRuleGift();
-        }, allowNone: true, persist: true);
+        }, allowAnyGift: true);
     }
 
     // --- Filtros de la barra lateral ---
