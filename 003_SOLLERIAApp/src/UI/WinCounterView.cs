@@ -4,6 +4,7 @@
  * follows its view model through a weak listener, measures the display text, draws it as outlined
  * geometry and animates when the score moves.
  */
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
