@@ -19,6 +19,7 @@ public sealed class ChatSpeechSettings
     public double Volume { get; set; } = 0.85;
     public string OutputDeviceId { get; set; } = string.Empty;
     public List<string> BlockTerms { get; set; } = [];
+    public List<string> AllowTerms { get; set; } = [];
     public bool SkipBangPrefix { get; set; } = true;
     public bool SkipSlashPrefix { get; set; } = true;
     public bool SkipStarPrefix { get; set; } = true;
@@ -57,6 +58,7 @@ public sealed class ChatSpeechSettings
         Volume = Volume,
         OutputDeviceId = OutputDeviceId ?? string.Empty,
         BlockTerms = [.. BlockTerms ?? []],
+        AllowTerms = [.. AllowTerms ?? []],
         SkipBangPrefix = SkipBangPrefix,
         SkipSlashPrefix = SkipSlashPrefix,
         SkipStarPrefix = SkipStarPrefix,

@@ -30,6 +30,9 @@ internal static class WindowsInput
     [DllImport("user32.dll")]
     private static extern bool SetForegroundWindow(nint window);
 
+    /// <summary>Keys can be sent only on Windows.</summary>
+    public static bool IsAvailable => OperatingSystem.IsWindows();
+
     public static IReadOnlyList<byte> ParseKeys(string text)
     {
         var keys = new List<byte>();

@@ -150,10 +150,10 @@ public sealed partial class StudioViewModel : ObservableObject, System.Component
             p => CanMove(p as StepVm ?? SelectedStep, 1));
         BrowseMediaCommand = new RelayCommand(_ => _ = BrowseMediaAsync(), _ => SelectedStep?.ShowMedia == true && !_mediaPickInProgress);
         // Key recording is only offered when the runtime's key backend reports it is available.
-        RecordKeysCommand = new RelayCommand(p => ToggleKeyRecording(p as StepVm ?? SelectedStep), _ => _rt.Keys.Backend.IsAvailable);
+        RecordKeysCommand = new RelayCommand(p => ToggleKeyRecording(p as StepVm ?? SelectedStep), _ => WindowsInput.IsAvailable);
         TestStepCommand = new RelayCommand(_ => _ = TestStepAsync(), _ => SelectedStep != null && !IsTesting);
         TestActionCommand = new RelayCommand(p => TestActionAsync(p as ActionVm), p => p is ActionVm && !IsTesting && !IsEditorOpen);
-        OpenMediaLibraryCommand = new RelayCommand(_ => _ = OpenMediaLibraryAsync(), _ => !_libraryBusy && !_backupBusy);
+        OpenMediaLibraryCommand = new RelayCommand(_ => _ = ReplaceMediaAsync(), _ => !_libraryBusy && !_backupBusy);
         PortableBackupCommand = new RelayCommand(p => RunBackupAsync(p as string), _ => !_backupBusy);
         SaveCommand = new RelayCommand(_ => SaveAll());
         AddRuleCommand = new RelayCommand(_ => OpenEventEditor(null), _ => !IsEditorOpen);
@@ -311,7 +311,7 @@ public sealed partial class StudioViewModel : ObservableObject, System.Component
     /// The default avatar loader. The constructor hands the optional avatarLoader to
     /// InitializeLiveChannel.
     /// </summary>
-    private Func<string, CancellationToken, Task<System.Windows.Media.ImageSource?>> _loadChannelAvatar = DownloadSpeechAvatarAsync;
+    private Func<string, CancellationToken, Task<System.Windows.Media.ImageSource?>> _loadChannelAvatar = GetAvatarAsync;
     private string _channelHandle = "";
     private string _toastKey = "";
     private string _speechShortcutNoteKey = "";

@@ -500,7 +500,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
         { PreviewSettings(); return; }
         try
         {
-            GameSettings = new GameSettingsVm(_rt, gameId, GiftPicker, ShowStatus, OpenHarness, StopGame, LeaveGameSettings,
+            GameSettings = new GameSettingsVm(gameId, _rt, GiftPicker, ShowStatus, OpenHarness, StopGame, LeaveGameSettings,
                 () => TestContext());
         }
         catch (ArgumentException ex) { ShowStatus(Localization.T("status_game_start_failed") + " " + ex.Message, true); }

@@ -393,8 +393,9 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
     }
 
     private void QueueChannel(ChannelStatus status) =>
-        _channelUi.BeginInvoke(() => ApplyChannel(status));
+        _channelUi.BeginInvoke(() => ApplyChannelStatusCore(status));
 
+#if CHANNEL_REQUEST_STATUS // left out: a repeat of ApplyChannelStatusCore, see README
     private async void ApplyChannel(ChannelStatus status)
     {
         _channel = status;
@@ -459,6 +460,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
         }
         RefreshChannelLabels();
     }
+#endif
 
     private void ShowChannelToast(string key)
     {
@@ -524,6 +526,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
         _ => Localization.F("lib_action", use.ProjectName, use.Label, use.Index + 1, use.Screen)
     };
 
+#if SECTION_NAVIGATION // left out: needs a section navigation the studio does not have, see README
     private async Task OpenMediaLibraryAsync()
     {
         // If discarding unsaved settings is declined, navigation stops here.
@@ -536,6 +539,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
         Section = "media";
         onboardingScreen?.Leave();
     }
+#endif
     #endregion
 
 

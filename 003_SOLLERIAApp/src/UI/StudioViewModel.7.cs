@@ -73,7 +73,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
         ImageSource? image = null;
         // Any listed failure leaves image null, so the method returns without touching the
         // preview.
-        try { image = await Task.Run(() => DownloadSpeechAvatarAsync(url, cts.Token), cts.Token); }
+        try { image = await Task.Run(() => GetAvatarAsync(url, cts.Token), cts.Token); }
         catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException
             or IOException or NotSupportedException or InvalidOperationException or ArgumentException
             or COMException) { }

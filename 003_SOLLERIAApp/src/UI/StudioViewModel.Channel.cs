@@ -194,7 +194,7 @@ public sealed partial class StudioViewModel
         {
             if (combo.SelectedItem is LibraryFile f)
             {
-                list.ItemsSource = f.Uses.Select(u => new LibraryRow(u)).ToArray();
+                list.ItemsSource = f.Uses.Select(u => new LibraryRow(u.Label, u)).ToArray();
                 list.SelectedIndex = 0;
                 // The image caption appears only when every use is an image kind. Any mix falls to
                 // the audio caption.

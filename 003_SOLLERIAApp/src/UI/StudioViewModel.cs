@@ -172,6 +172,7 @@ namespace SOLLERIA.App.UI
             return result;
         }
 
+#if PLATFORM_LINKS // left out: needs per-project platform connections, see README
         private void ShowRestoredLinks(IReadOnlyList<GameProject> projects)
         {
             StudioDialogWindow dialog = new(Localization.T("backup_links_title"), Localization.T("backup_links_intro"), DialogTone.Info);
@@ -277,5 +278,6 @@ namespace SOLLERIA.App.UI
             dialog.AddButton(Localization.T("dialog_understood"), 0, "PrimaryButton", true, true);
             dialog.Run();
         }
+#endif
     }
 }
