@@ -6,6 +6,10 @@
  */
 using ProtoBuf;
 
+// The level protobuf-net uses by default, stated here so the serializer needs no look at the
+// assembly's other attributes.
+[module: CompatibilityLevel(CompatibilityLevel.Level200)]
+
 namespace SOLLERIA.App.Services.TikTok.Wire;
 
 [ProtoContract]
