@@ -21,16 +21,18 @@ public sealed class LocalStudioHost : IAsyncDisposable
 
     public LocalStudioHost(StudioRuntime runtime) => _runtime = runtime;
 
+    private int _port;
+
     /// <summary>The port in use while running, otherwise the saved one.</summary>
-    public int Port { get; private set; }
+    public int Port => _app is null ? _runtime.Document.Configuration.Settings.Port : _port;
     public bool Running => _app is not null;
 
     public async Task StartAsync()
     {
         if (_app is not null) return;
-        Port = _runtime.Document.Configuration.Settings.Port;
+        _port = _runtime.Document.Configuration.Settings.Port;
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.ConfigureKestrel(server => server.Listen(IPAddress.Loopback, Port));
+        builder.WebHost.ConfigureKestrel(server => server.Listen(IPAddress.Loopback, _port));
         var app = builder.Build();
         app.MapPost("/api/events", async (HttpContext context) =>
         {

@@ -27,7 +27,7 @@ internal static class ObsConnection
         if (hello["d"]?["authentication"] is { } auth)
         {
             string hash(string text) => Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
-            identify["authentication"] = hash(hash(settings.ObsPassword + auth["salt"]) + auth["challenge"]);
+            identify["authentication"] = hash(hash(settings.ObsPassword + (string?)auth["salt"]) + (string?)auth["challenge"]);
         }
         await SendAsync(socket, 1, identify, timeout.Token);
         if ((int?)(await ReceiveAsync(socket, timeout.Token))["op"] != 2) throw new InvalidOperationException("OBS refused the connection.");

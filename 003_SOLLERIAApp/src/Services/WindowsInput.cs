@@ -13,7 +13,7 @@ namespace SOLLERIA.App.Services;
 
 internal static class WindowsInput
 {
-    private const uint KeyUp = 2;
+    private const uint Extended = 1, KeyUp = 2;
     private static readonly ConcurrentDictionary<byte, byte> Held = new();
     private static readonly Dictionary<string, byte> Named = new(StringComparer.OrdinalIgnoreCase)
     {
@@ -62,7 +62,7 @@ internal static class WindowsInput
         }
         try
         {
-            foreach (var key in keys) { Held[key] = key; keybd_event(key, 0, 0, 0); }
+            foreach (var key in keys) { Held[key] = key; keybd_event(key, 0, Flags(key), 0); }
             await Task.Delay(holdMilliseconds, token);
         }
         finally
@@ -78,6 +78,12 @@ internal static class WindowsInput
 
     private static void Release(byte key)
     {
-        if (Held.TryRemove(key, out _)) keybd_event(key, 0, KeyUp, 0);
+        if (Held.TryRemove(key, out _)) keybd_event(key, 0, Flags(key) | KeyUp, 0);
     }
+
+    /// <summary>
+    /// The navigation keys and Divide are extended keys; without the flag Windows reads them as
+    /// their number pad twins, so Up would type 8 while Num Lock is on.
+    /// </summary>
+    private static uint Flags(byte key) => key is (>= 0x21 and <= 0x28) or 0x2D or 0x2E or 0x6F ? Extended : 0;
 }

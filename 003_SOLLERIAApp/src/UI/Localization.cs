@@ -36,7 +36,7 @@ public sealed class Localization
     public string Number(long value) => value.ToString("N0", Culture);
 
     public static string T(string key) =>
-        Table.TryGetValue(key, out var texts)
+        key.Length == 0 ? "" : Table.TryGetValue(key, out var texts)
         && (texts.TryGetValue(Instance.Code, out var text) || texts.TryGetValue("en", out text))
             ? text
             : char.ToUpperInvariant(key[0]) + key[1..].Replace('_', ' ');
