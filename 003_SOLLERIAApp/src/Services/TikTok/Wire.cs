@@ -2,7 +2,8 @@
  * The subset of the platform's webcast protobuf messages that ChannelSocket, ChannelRoomViewer,
  * ChannelEvents and GiftCatalogue read and write, as protobuf-net contracts. Only the fields the
  * code touches are declared; protobuf-net skips the others on read. Field numbers follow the
- * protocol's published message layout.
+ * protocol as it is publicly described; DisplayId, SubscribeInfo and Team have no number known
+ * here and carry numbers of their own.
  */
 using ProtoBuf;
 
