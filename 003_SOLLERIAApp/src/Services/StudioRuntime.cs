@@ -448,15 +448,12 @@ public sealed class StudioRuntime : IAsyncDisposable
     internal LatestGiftAvatar LatestAvatar { get; }
     internal event Action<string, AcceptedLiveEvent>? GameGift;
     /// <summary>
-    /// Streaks, chat and combos are always forwarded; a plain gift is forwarded only with a
-    /// positive count and a non-empty gift id. Each event is tagged with the project active at that
-    /// moment.
+    /// Chat is always forwarded; a gift is forwarded only with a positive count and a non-empty
+    /// gift id. Each event is tagged with the project active at that moment.
     /// </summary>
     internal void PublishGameGift(AcceptedLiveEvent evt)
     {
-        if (evt.Kind is TriggerKind.Gift or
-            TriggerKind.Chat or
-            TriggerKind.Gift ||
+        if (evt.Kind is TriggerKind.Chat ||
             (evt.Kind == TriggerKind.Gift &&
              evt.Count > 0 &&
              !string.IsNullOrEmpty(evt.GiftId)))
