@@ -93,7 +93,7 @@ public sealed class MediaCatalog
     private static bool MatchesActionType(SOLLERIA.Core.ActionKind kind, string type) => kind switch
     {
         SOLLERIA.Core.ActionKind.Image => type.StartsWith("image/", StringComparison.Ordinal),
-        SOLLERIA.Core.ActionKind.TextToSpeech => type.StartsWith("audio/", StringComparison.Ordinal),
+        SOLLERIA.Core.ActionKind.Audio => type.StartsWith("audio/", StringComparison.Ordinal),
         SOLLERIA.Core.ActionKind.Video => type.StartsWith("video/", StringComparison.Ordinal),
         _ => false
     };
