@@ -510,7 +510,7 @@ public sealed class StudioRuntime : IAsyncDisposable
         // Apply returns the key of the latest-gift entry it updated, if any; that key decides
         // whether the latest avatar is offered.
         var latestUpdated = LiveOverlays.Apply(accepted);
-        if (accepted.Kind is TriggerKind.Gift or TriggerKind.Gift &&
+        if (accepted.Kind == TriggerKind.Gift &&
             liveAvatar.Length > 0 &&
             accepted.UserId.Length > 0 &&
             LiveOverlays.IsVisibleRank(accepted.UserId, accepted.SessionId))

@@ -219,7 +219,7 @@ public sealed class GameBindingVm : ObservableObject, IDataErrorInfo
 
     public bool ShowGift => Trigger == TriggerKind.Gift;
     public bool ShowThreshold => Trigger is TriggerKind.Like or TriggerKind.Coins;
-    public bool ShowCommand => Trigger is TriggerKind.Chat or TriggerKind.Chat;
+    public bool ShowCommand => Trigger == TriggerKind.Chat;
     /// <summary>
     /// Any trigger other than Coin gets the likes label.
     /// </summary>
@@ -262,7 +262,7 @@ public sealed class GameBindingVm : ObservableObject, IDataErrorInfo
             ? GiftName + " · #" + GiftId
             : (!string.IsNullOrWhiteSpace(GiftId) ? "#" + GiftId : (string.IsNullOrWhiteSpace(GiftName) ? Localization.T("events_any_gift") : GiftName)),
         TriggerKind.Like or TriggerKind.Coins => Localization.F("events_every_n", ThresholdText),
-        TriggerKind.Chat or TriggerKind.Chat => string.IsNullOrWhiteSpace(CommandText) ? Localization.T("events_any_message") : CommandText,
+        TriggerKind.Chat => string.IsNullOrWhiteSpace(CommandText) ? Localization.T("events_any_message") : CommandText,
         _ => Localization.T("events_condition_none")
     };
 

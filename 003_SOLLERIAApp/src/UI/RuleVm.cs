@@ -194,7 +194,7 @@ public sealed class RuleVm : ObservableObject, System.ComponentModel.IDataErrorI
     /// Comment and QuestionNickname share the command input, but only Comment requires it to be
     /// filled in.
     /// </summary>
-    public bool ShowCommand => Trigger is TriggerKind.Chat or TriggerKind.Chat;
+    public bool ShowCommand => Trigger == TriggerKind.Chat;
     public string ThresholdLabel => Trigger == TriggerKind.Coins
         ? Localization.T("events_every_coins")
         : Localization.T("events_every_likes");
@@ -240,7 +240,7 @@ public sealed class RuleVm : ObservableObject, System.ComponentModel.IDataErrorI
             : !string.IsNullOrWhiteSpace(GiftId) ? "#" + GiftId
             : string.IsNullOrWhiteSpace(GiftName) ? Localization.T("events_any_gift") : GiftName,
         TriggerKind.Like or TriggerKind.Coins => Localization.F("events_every_n", ThresholdText),
-        TriggerKind.Chat or TriggerKind.Chat =>
+        TriggerKind.Chat =>
             string.IsNullOrWhiteSpace(CommandText) ? Localization.T("events_any_message") : CommandText,
         _ => Localization.T("events_condition_none"),
     };

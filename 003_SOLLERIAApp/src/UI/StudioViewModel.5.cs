@@ -149,7 +149,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
     /// </summary>
     string PracticeReceipt(LiveEvent evt, EventReceipt receipt)
     {
-        var title = evt.Kind switch { TriggerKind.Gift => evt.GiftName, TriggerKind.Chat or TriggerKind.Chat => evt.Message, _ => Localization.T("trigger_" + evt.Kind) };
+        var title = evt.Kind switch { TriggerKind.Gift => evt.GiftName, TriggerKind.Chat => evt.Message, _ => Localization.T("trigger_" + evt.Kind) };
         if (string.IsNullOrWhiteSpace(title)) title = Localization.T("reh_title");
         var lines = new List<string>();
         foreach (var id in receipt.AdmittedActionIds)
