@@ -24,11 +24,7 @@ public sealed class TikTokPublicProfileClient
     {
         var address = new Uri("https://www.tiktok.com/api-live/user/room/?aid=1988&app_name=tiktok_web" +
             "&device_platform=web_pc&user_is_login=false&sourceType=54&uniqueId=" + Uri.EscapeDataString(handle));
-        using var response = await _client.GetAsync(address, HttpCompletionOption.ResponseHeadersRead, token);
-        TikTokChannelSource.CheckHttp(response);
-        await using var stream = await response.Content.ReadAsStreamAsync(token);
-        var bytes = await TikTokChannelSource.ReadLimitedAsync(stream, 512 * 1024, token);
-        return Parse(bytes);
+        return Parse(await TikTokChannelSource.FetchRoomAsync(_client, address, token));
     }
 
     internal static TikTokProfileLookupResult Parse(byte[] bytes)

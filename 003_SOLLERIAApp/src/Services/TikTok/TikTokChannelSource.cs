@@ -631,7 +631,7 @@ internal sealed class TikTokChannelSource : IChannelSource, IDisposable
     /// Statuses are checked before the body is read, so error bodies are not read; accepted bodies
     /// are capped at 512 KiB.
     /// </summary>
-    private static async Task<byte[]> FetchRoomAsync(HttpClient client, Uri address, CancellationToken token)
+    internal static async Task<byte[]> FetchRoomAsync(HttpClient client, Uri address, CancellationToken token)
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, address);
         request.Headers.Accept.ParseAdd("application/json");
