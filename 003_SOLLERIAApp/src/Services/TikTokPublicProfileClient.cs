@@ -2,7 +2,8 @@
  * Looks a creator's handle up through the platform's public user lookup, the one the channel
  * source falls back to for rooms, and turns the user it names into a ChatSpeechViewer. The
  * platform's "no such user" status gives NotFound; any other status, or a user without an id,
- * gives Failed. HTTP errors are thrown to the caller, which reports them as a failed lookup.
+ * gives Failed, and so do refused requests and unreadable bodies; network errors are thrown to
+ * the caller, which reports them as a failed lookup.
  */
 using System.Net.Http;
 using System.Text.Json;
@@ -24,7 +25,11 @@ public sealed class TikTokPublicProfileClient
     {
         var address = new Uri("https://www.tiktok.com/api-live/user/room/?aid=1988&app_name=tiktok_web" +
             "&device_platform=web_pc&user_is_login=false&sourceType=54&uniqueId=" + Uri.EscapeDataString(handle));
-        return Parse(await TikTokChannelSource.FetchRoomAsync(_client, address, token));
+        // The room fetch reports HTTP refusals as channel failures; the lookup's callers expect a
+        // result, so a missing user reads as NotFound and any other refusal or bad body as Failed.
+        try { return Parse(await TikTokChannelSource.FetchRoomAsync(_client, address, token)); }
+        catch (ChannelFailure failure) when (failure.State == ChannelState.NotFound) { return new(TikTokProfileLookupStatus.NotFound); }
+        catch (Exception error) when (error is ChannelFailure or JsonException) { return new(TikTokProfileLookupStatus.Failed); }
     }
 
     internal static TikTokProfileLookupResult Parse(byte[] bytes)
