@@ -39,7 +39,7 @@ public sealed partial class MainWindow : Window
         _vm = viewModel;
         DataContext = viewModel;
         Closing += (_, e) => { if (!e.Cancel && !_vm.ConfirmPendingEdits("confirm_close_unsaved")) e.Cancel = true; };
-        Closed += (_, _) => UnregisterHotkeys();
+        Closed += (_, _) => { UnregisterHotkeys(); _hwnd = IntPtr.Zero; };
         StateChanged += (_, _) => _vm.SetWindowShown(WindowState != WindowState.Minimized);
         PreviewKeyDown += OnPreviewKeyDown;
         SourceInitialized += (_, _) =>
