@@ -2,11 +2,14 @@
  * The studio's local HTTP server on 127.0.0.1 at the port saved in the settings. It takes live
  * events from outside tools at /api/events and harness actions at /harness/action, both checked
  * against the profile's write key, and answers
- * overlay pages: the effects they should play at /overlay/effects and the completion of a played
- * effect at /overlay/complete, both checked against the read key.
+ * overlay pages: the pages themselves (one embedded page that polls the JSON routes beside it),
+ * the effects they should play at /overlay/effects, their media at /overlay/media/{id} and the
+ * completion of a played effect at /overlay/complete, all checked against the read key. A state
+ * route given practice=1 reads the rehearsal session instead of the live one.
  */
 using System.Net;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -59,6 +62,77 @@ public sealed class LocalStudioHost : IAsyncDisposable
         });
         app.MapGet("/overlay/effects", (HttpContext context) =>
             HasKey(context, _runtime.Document.ReadKey) ? Results.Json(_runtime.ActiveEffects(), Json) : Results.Unauthorized());
+        // Audio and video media are served only while their effect's playback token still holds.
+        app.MapGet("/overlay/media/{id}", (HttpContext context, string id, string? effect, string? token) =>
+            !HasKey(context, _runtime.Document.ReadKey) ? Results.Unauthorized()
+                : effect is not null && _runtime.VerifyPlayback(effect, token!) != PlaybackCompletionResult.Completed ? Results.NotFound()
+                : _runtime.Media.TryGet(id, out var file, out var type) ? Results.File(file, type, enableRangeProcessing: true)
+                : Results.NotFound());
+        app.MapGet("/overlay/live/{project}/{key}/{widget}.html", (string project, string key, string widget) =>
+            Page(key, LiveOverlayWidgets.IsKnown(widget)));
+        app.MapGet("/overlay/live/{project}/{key}/{widget}.json", (HttpContext context, string project, string key, string widget, long after = 0) =>
+        {
+            if (!Matches(key, _runtime.Document.ReadKey)) return Results.Unauthorized();
+            var practice = IsPractice(context);
+            var state = (practice ? _runtime.Practice.Overlays : _runtime.LiveOverlays).Read(project, widget, after);
+            if (state is null) return Results.NotFound();
+            var portrait = practice ? null : widget switch
+            {
+                "latest-gift" => _runtime.LiveOverlays.CurrentLatestGiftKey(project) is { } latest ? _runtime.LatestAvatar.PathFor(latest) : null,
+                "top-gifter" => _runtime.LiveOverlays.CurrentLeaderKey(project) is { } leader ? _runtime.LeaderAvatar.PathFor(leader) : null,
+                _ => null,
+            };
+            // Rank rows and chat lines carry their viewer's portrait under the row's token or sequence.
+            var portraits = practice ? [] : state.Items
+                .SelectMany(item => item is LiveOverlayRankGroup group ? group.Ranks.Cast<object>() : [item])
+                .Select(item => item switch
+                {
+                    LiveOverlayRank rank => ("r" + rank.Token, _runtime.RankAvatars.PathFor(project, rank.UserId)),
+                    LiveOverlayChatItem chat => ("c" + chat.Sequence, _runtime.RankAvatars.PathFor(project, chat.UserId)),
+                    _ => ("", null),
+                })
+                .Where(row => row.Item2 is not null).DistinctBy(row => row.Item1)
+                .ToDictionary(row => row.Item1, row => row.Item2!);
+            return Results.Json(new { state, portrait, portraits }, Json);
+        });
+        app.MapGet("/overlay/live/{project}/{key}/avatar-icons/{token}.png", (string project, string key, string token) =>
+            !Matches(key, _runtime.Document.ReadKey) ? Results.Unauthorized()
+                : (_runtime.RankAvatars.Read(project, token) ?? _runtime.LatestAvatar.Read(project, token)
+                    ?? _runtime.LeaderAvatar.Read(project, token)) is { } png ? Results.Bytes(png, "image/png")
+                : Results.NotFound());
+        app.MapGet("/overlay/live/{project}/{key}/gift-icons/{gift}.png", (string project, string key, string gift) =>
+            !Matches(key, _runtime.Document.ReadKey) ? Results.Unauthorized()
+                : _runtime.LiveGiftCatalogue?.TryGetCachedThumbnail(gift) is { } icon ? Results.File(icon, "image/png")
+                : Results.NotFound());
+        app.MapGet("/overlay/wins/{project}/{key}/wins.html", (string project, string key) => Page(key));
+        app.MapGet("/overlay/wins/{project}/{key}/wins.json", (string project, string key) =>
+            !Matches(key, _runtime.Document.ReadKey) ? Results.Unauthorized()
+                : project != _runtime.ActiveProjectId ? Results.NotFound()
+                : Results.Json(_runtime.LoadWins(), Json));
+        app.MapGet("/overlay/countdown/{key}/countdown.html", (string key) => Page(key));
+        app.MapGet("/overlay/countdown/{key}/countdown.json", (HttpContext context, string key) =>
+            !Matches(key, _runtime.Document.ReadKey) ? Results.Unauthorized()
+                : Results.Json(new
+                {
+                    snapshot = (IsPractice(context) ? _runtime.Practice.Countdown : _runtime.Countdown).GetSnapshot(),
+                    look = _runtime.Document.Countdown,
+                }, Json));
+        app.MapGet("/overlay/actions/{project}/{key}/screen-{screen:int}.html", (string project, string key, int screen) =>
+            Page(key, screen is >= 1 and <= 5));
+        app.MapGet("/overlay/{kind}", (HttpContext context, string kind) =>
+            Page(context.Request.Query["key"].ToString(), kind is "actions" || StateKinds.Contains(kind)));
+        app.MapGet("/overlay/state/{kind}", (HttpContext context, string kind) =>
+        {
+            if (!HasKey(context, _runtime.Document.ReadKey)) return Results.Unauthorized();
+            if (!StateKinds.Contains(kind)) return Results.NotFound();
+            var practice = IsPractice(context);
+            return Results.Json(new
+            {
+                snapshot = (practice ? _runtime.Practice.Engine : _runtime.Engine).GetSnapshot(),
+                look = _runtime.Document.Overlays.GetValueOrDefault(kind) ?? new OverlayPreference(),
+                chat = practice ? Array.Empty<string>() : _runtime.ChatOutbox.ToArray(),
+            }, Json);
+        });
         app.MapPost("/overlay/complete", (HttpContext context, string id, string token) =>
             !HasKey(context, _runtime.Document.ReadKey) ? Results.Unauthorized()
                 : _runtime.CompletePlayback(id, token) switch
@@ -73,7 +147,29 @@ public sealed class LocalStudioHost : IAsyncDisposable
 
     private sealed record HarnessRequest(string? Action, int Count = 1, ViewerIdentity? Sender = null);
 
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
+    {
+        Converters = { new JsonStringEnumConverter() }
+    };
+
+    private static readonly string[] StateKinds = ["likes", "coins", "latest", "supporters", "chat"];
+
+    /// <summary>The one overlay page, shipped as an embedded resource; it reads its own address.</summary>
+    private static readonly Lazy<byte[]> OverlayPage = new(() =>
+    {
+        using var stream = typeof(LocalStudioHost).Assembly.GetManifestResourceStream("SOLLERIA.Overlay.overlay.html")!;
+        using var copy = new MemoryStream();
+        stream.CopyTo(copy);
+        return copy.ToArray();
+    });
+
+    private IResult Page(string key, bool known = true) =>
+        !Matches(key, _runtime.Document.ReadKey) ? Results.Unauthorized()
+            : known ? Results.Bytes(OverlayPage.Value, "text/html; charset=utf-8") : Results.NotFound();
+
+    private static bool IsPractice(HttpContext context) => context.Request.Query["practice"] == "1";
+
+    private static bool Matches(string given, string? expected) => !string.IsNullOrEmpty(expected) && given == expected;
 
     /// <summary>The key comes as the "key" query value or as a bearer token.</summary>
     private static bool HasKey(HttpContext context, string? expected)

@@ -1229,7 +1229,12 @@ public sealed class StudioRuntime : IAsyncDisposable
         var phantom = kind == "actions" ? "" : "&profile=" + ActiveProjectId;
         return $"http://127.0.0.1:{Host.Port}/overlay/{kind}?key={Document.ReadKey}&screen={Math.Clamp(screen, 1, 5)}{phantom}&view=.html";
     }
-    public IReadOnlyList<OverlayEffect> ActiveEffects() => Playback.ActiveEffects();
+    /// <summary>
+    /// The rehearsal's effects, marked as simulations, play on the same screens once it has started.
+    /// </summary>
+    public IReadOnlyList<OverlayEffect> ActiveEffects() => _practice.IsValueCreated
+        ? [.. Playback.ActiveEffects(), .. Practice.Playback.ActiveEffects()]
+        : Playback.ActiveEffects();
 
     /// <summary>
     /// Order matters: recovery closes first, then the media token is cancelled and the artwork
@@ -1275,11 +1280,14 @@ public sealed class StudioRuntime : IAsyncDisposable
     }
 
     /// <summary>
-    /// Both calls pass the effect id and token to playback, which decides the result.
+    /// Both calls pass the effect id and token to playback, which decides the result; an effect
+    /// the live playback does not know is looked up in the rehearsal's.
     /// </summary>
     public PlaybackCompletionResult CompletePlayback(string effectId, string token) =>
-        Playback.CompletePlayback(effectId, token);
+        Playback.CompletePlayback(effectId, token) is var result && result == PlaybackCompletionResult.NotFound && _practice.IsValueCreated
+            ? Practice.Playback.CompletePlayback(effectId, token) : result;
 
     public PlaybackCompletionResult VerifyPlayback(string effectId, string token) =>
-        Playback.VerifyPlayback(effectId, token);
+        Playback.VerifyPlayback(effectId, token) is var result && result == PlaybackCompletionResult.NotFound && _practice.IsValueCreated
+            ? Practice.Playback.VerifyPlayback(effectId, token) : result;
 }

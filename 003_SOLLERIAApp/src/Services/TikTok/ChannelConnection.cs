@@ -126,7 +126,7 @@ internal sealed class ChannelConnection : IAsyncDisposable
                     // The only publication site: the status observed by the UI, Diagnostics and
                     // (when identity activation assigns one) the receiver is the tuple broadcast here.
                     if (token.IsCancellationRequested || status.Equals(previous)) return;
-                    // Records compare by value, so publishing Observing for the same handle and
+                    // Records compare by value, so publishing Connecting for the same handle and
                     // room twice raises Changed only once.
                     previous = status;
                     Changed?.Invoke(status);
@@ -150,7 +150,7 @@ internal sealed class ChannelConnection : IAsyncDisposable
                         allowGuestRetry = true;
                     }
                     publish(new ChannelStatus(
-                        handle, active ? ChannelState.Active : ChannelState.Observing, room));
+                        handle, active ? ChannelState.Live : ChannelState.Connecting, room));
                 }
             }
 
@@ -165,6 +165,7 @@ internal sealed class ChannelConnection : IAsyncDisposable
             }
 
             TimeSpan delay = NormalRetry;
+            Func<Task>? hook = null;
             try
             {
                 await _source.ListenAsync(
@@ -180,72 +181,59 @@ internal sealed class ChannelConnection : IAsyncDisposable
                 // observation callback in this run.
                 var room = failure.Room ?? lastVerifiedRoom;
                 if (token.IsCancellationRequested) break;
+                // Every failure is published; the hooks are awaited after the attempt is closed so
+                // a cancellation while waiting ends the run quietly.
+                delay = failure.RetryAfter ?? NormalRetry;
                 switch (failure.State)
                 {
                     case ChannelState.InvalidHandle:
                     case ChannelState.Missing:
                     case ChannelState.Removed:
-                        // The InvalidOperationException throws in this switch are raised inside a
-                        // catch clause, so the sibling catches below do not handle them; they end
-                        // RunAsync and fault the selection task.
-                        if (room is null)
-                            throw new InvalidOperationException(
-                                "A 4xx offline status needs verified room context to drive identity state.");
+                    case ChannelState.Offline:
+                    case ChannelState.NotBroadcasting:
                         lock (_gate)
                         {
                             // break here leaves the switch, not the loop, so the attempt then
-                            // falls through to the normal 5-second delay.
+                            // falls through to the retry delay.
                             if (attempt.Token.IsCancellationRequested) break;
                             publish(new ChannelStatus(handle, failure.State, room));
                         }
-                        // continue skips the retry delay, so the next attempt starts as soon as
-                        // the source's offline hook returns.
-                        await _source.OnChannelOfflineAsync(room, token).ConfigureAwait(false);
-                        continue;
-                    case ChannelState.Requesting:
-                    case ChannelState.Offline:
-                    case ChannelState.NotBroadcasting:
-                        throw new InvalidOperationException(
-                            failure.State == ChannelState.Requesting
-                                ? "Verification is a channel tuning transition, not a terminal channel state."
-                                : "An offline resolved room is observation evidence, not a channel state.");
+                        // The next attempt starts as soon as the source's offline hook returns.
+                        if (room is not null) hook = () => _source.OnChannelOfflineAsync(room, token);
+                        break;
                     case ChannelState.CaptchaChallenge:
-                        if (room is null)
-                            throw new InvalidOperationException("A captcha XHR must identify its verified room.");
-                        // The retry hint, the clock's timestamp and its elapsed-time function are
-                        // passed in; the returned blockedUntil goes to the source's blocked hook.
-                        var blockedUntil = SoulCaptcha.Observe(room.Id, failure.RetryAfter,
-                            _clock.GetTimestamp(), _clock.GetElapsedTime);
                         lock (_gate)
                         {
                             if (attempt.Token.IsCancellationRequested) break;
                             publish(new ChannelStatus(handle, ChannelState.CaptchaChallenge, room));
                         }
-                        await _source.OnChannelBlockedAsync(room, blockedUntil, token).ConfigureAwait(false);
-                        continue;
+                        if (room is null) break;
+                        // The retry hint, the clock's timestamp and its elapsed-time function are
+                        // passed in; the returned blockedUntil goes to the source's blocked hook.
+                        var blockedUntil = SoulCaptcha.Observe(room.Id, failure.RetryAfter,
+                            _clock.GetTimestamp(), _clock.GetElapsedTime);
+                        hook = () => _source.OnChannelBlockedAsync(room, blockedUntil, token);
+                        break;
                     case ChannelState.RetryGuestSocket:
                         // The guest retry is granted once per active-feed observation: the flag is
                         // cleared here and set again only by another active frame.
+                        publish(new ChannelStatus(handle, ChannelState.RetryGuestSocket, lastVerifiedRoom));
                         if (_source is ExternalPipe && allowGuestRetry)
                         {
                             allowGuestRetry = false;
-                            publish(new ChannelStatus(handle, ChannelState.RetryGuestSocket, lastVerifiedRoom));
                             continue;
                         }
-                        throw new InvalidOperationException(
-                            "Guest webcast credentials may be retried only from verified endpoint state.");
+                        break;
                     case ChannelState.RetryVerifiedWebSocket:
                         // A verified socket retry is handed to the offline hook only for sources
                         // other than these two, and only once some room has been observed.
-                        if (_source is not MySelfReceiver && _source is not SoulExternalPipe && lastVerifiedRoom is not null)
-                        {
-                            await _source.OnChannelOfflineAsync(lastVerifiedRoom, token).ConfigureAwait(false);
-                            continue;
-                        }
-                        throw new InvalidOperationException(
-                            "A verified socket retry needs the observed room transport and verified credentials.");
+                        publish(new ChannelStatus(handle, failure.State, room));
+                        if (_source is not MySelfReceiver && _source is not SoulExternalPipe && lastVerifiedRoom is { } seen)
+                            hook = () => _source.OnChannelOfflineAsync(seen, token);
+                        break;
                     default:
-                        throw new InvalidOperationException($"Invalid channel failure {failure.State}.");
+                        publish(new ChannelStatus(handle, failure.State, room));
+                        break;
                 }
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested)
@@ -268,7 +256,6 @@ internal sealed class ChannelConnection : IAsyncDisposable
                     attempt.Dispose();
             }
 
-            // Fatal identity failures are terminal and intentionally have no self-retry.
             if (delay == TimeSpan.Zero && allowFreshRetry)
             {
                 allowFreshRetry = false;
@@ -278,7 +265,7 @@ internal sealed class ChannelConnection : IAsyncDisposable
             {
                 delay = NormalRetry;
             }
-            try { await Task.Delay(delay, token).ConfigureAwait(false); }
+            try { await (hook?.Invoke() ?? Task.Delay(delay, token)).ConfigureAwait(false); }
             catch (OperationCanceledException) { break; }
         }
     }
