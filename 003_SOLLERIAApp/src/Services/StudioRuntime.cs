@@ -28,9 +28,10 @@ public sealed class StudioRuntime : IAsyncDisposable
 {
     /// <summary>
     /// Owned gift-sound player; stopped on pause, session reset and when sounds are disabled, and
-    /// disposed last at shutdown.
+    /// disposed last at shutdown. It is made on first use, so a runtime without a window never
+    /// loads the media player.
     /// </summary>
-    private readonly GiftSoundPlayer _giftSoundPlayer;
+    private readonly Lazy<GiftSoundPlayer> _giftSoundPlayer;
     /// <summary>
     /// Background loop started at the end of the constructor; disposal completes the win queue and
     /// awaits this task so queued gifts are drained first.
@@ -78,8 +79,8 @@ public sealed class StudioRuntime : IAsyncDisposable
             project.GiftSounds = normalized;
             return () => project.GiftSounds = previous;
         });
-        if (applied && !normalized.Enabled)
-            _giftSoundPlayer.Stop();
+        if (applied && !normalized.Enabled && _giftSoundPlayer.IsValueCreated)
+            _giftSoundPlayer.Value.Stop();
         return applied;
     }
     public WinCounterSettings LoadWins() =>
@@ -291,7 +292,7 @@ public sealed class StudioRuntime : IAsyncDisposable
             gift.CoinsPerGift,
             MatchesSoundGiftVariant);
         if (rule is not null)
-            _giftSoundPlayer.Queue(
+            _giftSoundPlayer.Value.Queue(
                 rule.Media,
                 rule.Volume,
                 rule.Repeat ? gift.Count : 1,
@@ -373,7 +374,7 @@ public sealed class StudioRuntime : IAsyncDisposable
         Document = Store.Load();
         GameProjects.Ensure(Document);
         Media = new MediaCatalog(Store.DirectoryPath);
-        _giftSoundPlayer = new GiftSoundPlayer(Media);
+        _giftSoundPlayer = new(() => new GiftSoundPlayer(Media));
         Document.Countdown = (Document.Countdown
             ?? new CountdownPreferences()).Normalized();
         Countdown = new CountdownTimer(Document.Countdown, countdownTime);
@@ -422,7 +423,7 @@ public sealed class StudioRuntime : IAsyncDisposable
             AcceptedEventSink = AcceptLiveOverlayEvent,
             SessionResetSink = session =>
             {
-                _giftSoundPlayer.Stop();
+                if (_giftSoundPlayer.IsValueCreated) _giftSoundPlayer.Value.Stop();
                 LiveOverlays.StartSession(session);
                 LatestAvatar.Clear();
                 LeaderAvatar.Clear();
@@ -1158,7 +1159,7 @@ public sealed class StudioRuntime : IAsyncDisposable
     {
         Engine.Pause();
         Playback.Clear();
-        _giftSoundPlayer.Stop();
+        if (_giftSoundPlayer.IsValueCreated) _giftSoundPlayer.Value.Stop();
         WindowsInput.ReleaseAll();
     });
     public void Resume() => Gameplay.WithLock(Engine.Resume);
@@ -1264,7 +1265,7 @@ public sealed class StudioRuntime : IAsyncDisposable
         await LatestAvatar.DisposeAsync();
         await LeaderAvatar.DisposeAsync();
         await RankAvatars.DisposeAsync();
-        await _giftSoundPlayer.DisposeAsync();
+        if (_giftSoundPlayer.IsValueCreated) await _giftSoundPlayer.Value.DisposeAsync();
     }
 
     /// <summary>

@@ -237,7 +237,12 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
             // The step-by-step practice lines are appended only for accepted events in practice
             // mode.
             if (!onAir && receipt.Accepted)
+            {
+                // The saved rehearsal stack's visible rows are the screens the practice effects reach.
+                _rehearsalReceivers.Clear();
+                foreach (var layer in _rt.LoadRehearsal().Layers) SetRehearsalReceiver(layer.Id, layer.Visible ? layer.Source : null!);
                 LastReceiptText += PracticeReceipt(e, receipt);
+            }
         }
         catch (Exception ex)
         {
