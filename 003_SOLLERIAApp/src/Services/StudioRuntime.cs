@@ -28,9 +28,10 @@ public sealed class StudioRuntime : IAsyncDisposable
 {
     /// <summary>
     /// Owned gift-sound player; stopped on pause, session reset and when sounds are disabled, and
-    /// disposed last at shutdown.
+    /// disposed last at shutdown. It is made on first use, so a runtime without a window never
+    /// loads the media player.
     /// </summary>
-    private readonly GiftSoundPlayer _giftSoundPlayer;
+    private readonly Lazy<GiftSoundPlayer> _giftSoundPlayer;
     /// <summary>
     /// Background loop started at the end of the constructor; disposal completes the win queue and
     /// awaits this task so queued gifts are drained first.
@@ -78,8 +79,8 @@ public sealed class StudioRuntime : IAsyncDisposable
             project.GiftSounds = normalized;
             return () => project.GiftSounds = previous;
         });
-        if (applied && !normalized.Enabled)
-            _giftSoundPlayer.Stop();
+        if (applied && !normalized.Enabled && _giftSoundPlayer.IsValueCreated)
+            _giftSoundPlayer.Value.Stop();
         return applied;
     }
     public WinCounterSettings LoadWins() =>
@@ -291,7 +292,7 @@ public sealed class StudioRuntime : IAsyncDisposable
             gift.CoinsPerGift,
             MatchesSoundGiftVariant);
         if (rule is not null)
-            _giftSoundPlayer.Queue(
+            _giftSoundPlayer.Value.Queue(
                 rule.Media,
                 rule.Volume,
                 rule.Repeat ? gift.Count : 1,
@@ -373,7 +374,7 @@ public sealed class StudioRuntime : IAsyncDisposable
         Document = Store.Load();
         GameProjects.Ensure(Document);
         Media = new MediaCatalog(Store.DirectoryPath);
-        _giftSoundPlayer = new GiftSoundPlayer(Media);
+        _giftSoundPlayer = new(() => new GiftSoundPlayer(Media));
         Document.Countdown = (Document.Countdown
             ?? new CountdownPreferences()).Normalized();
         Countdown = new CountdownTimer(Document.Countdown, countdownTime);
@@ -422,7 +423,7 @@ public sealed class StudioRuntime : IAsyncDisposable
             AcceptedEventSink = AcceptLiveOverlayEvent,
             SessionResetSink = session =>
             {
-                _giftSoundPlayer.Stop();
+                if (_giftSoundPlayer.IsValueCreated) _giftSoundPlayer.Value.Stop();
                 LiveOverlays.StartSession(session);
                 LatestAvatar.Clear();
                 LeaderAvatar.Clear();
@@ -1158,7 +1159,7 @@ public sealed class StudioRuntime : IAsyncDisposable
     {
         Engine.Pause();
         Playback.Clear();
-        _giftSoundPlayer.Stop();
+        if (_giftSoundPlayer.IsValueCreated) _giftSoundPlayer.Value.Stop();
         WindowsInput.ReleaseAll();
     });
     public void Resume() => Gameplay.WithLock(Engine.Resume);
@@ -1229,7 +1230,12 @@ public sealed class StudioRuntime : IAsyncDisposable
         var phantom = kind == "actions" ? "" : "&profile=" + ActiveProjectId;
         return $"http://127.0.0.1:{Host.Port}/overlay/{kind}?key={Document.ReadKey}&screen={Math.Clamp(screen, 1, 5)}{phantom}&view=.html";
     }
-    public IReadOnlyList<OverlayEffect> ActiveEffects() => Playback.ActiveEffects();
+    /// <summary>
+    /// The rehearsal's effects, marked as simulations, play on the same screens once it has started.
+    /// </summary>
+    public IReadOnlyList<OverlayEffect> ActiveEffects() => _practice.IsValueCreated
+        ? [.. Playback.ActiveEffects(), .. Practice.Playback.ActiveEffects()]
+        : Playback.ActiveEffects();
 
     /// <summary>
     /// Order matters: recovery closes first, then the media token is cancelled and the artwork
@@ -1259,7 +1265,7 @@ public sealed class StudioRuntime : IAsyncDisposable
         await LatestAvatar.DisposeAsync();
         await LeaderAvatar.DisposeAsync();
         await RankAvatars.DisposeAsync();
-        await _giftSoundPlayer.DisposeAsync();
+        if (_giftSoundPlayer.IsValueCreated) await _giftSoundPlayer.Value.DisposeAsync();
     }
 
     /// <summary>
@@ -1275,11 +1281,14 @@ public sealed class StudioRuntime : IAsyncDisposable
     }
 
     /// <summary>
-    /// Both calls pass the effect id and token to playback, which decides the result.
+    /// Both calls pass the effect id and token to playback, which decides the result; an effect
+    /// the live playback does not know is looked up in the rehearsal's.
     /// </summary>
     public PlaybackCompletionResult CompletePlayback(string effectId, string token) =>
-        Playback.CompletePlayback(effectId, token);
+        Playback.CompletePlayback(effectId, token) is var result && result == PlaybackCompletionResult.NotFound && _practice.IsValueCreated
+            ? Practice.Playback.CompletePlayback(effectId, token) : result;
 
     public PlaybackCompletionResult VerifyPlayback(string effectId, string token) =>
-        Playback.VerifyPlayback(effectId, token);
+        Playback.VerifyPlayback(effectId, token) is var result && result == PlaybackCompletionResult.NotFound && _practice.IsValueCreated
+            ? Practice.Playback.VerifyPlayback(effectId, token) : result;
 }
