@@ -25,7 +25,7 @@ public sealed partial class GiftSoundsVm
             }
             else
             {
-                var dialog = new OpenFileDialog { Filter = Localization.T("kind_Audio") + "|" + MediaCatalog.ActionMediaMask(ActionKind.Audio), CheckFileExists = true };
+                var dialog = new OpenFileDialog { Filter = Localization.T("kind_Audio") + "|" + "*.mp3;*.wav", CheckFileExists = true };
                 if (dialog.ShowDialog() != true) return;
                 name = Path.GetFileName(dialog.FileName);
                 file = await _runtime.ImportMediaAsync(dialog.FileName);

@@ -14,7 +14,7 @@ public sealed partial class SoundboardVm
 {
     private async Task AddAsync()
     {
-        var dialog = new OpenFileDialog { Filter = Localization.T("kind_Audio") + "|" + MediaCatalog.ActionMediaMask(ActionKind.Audio), CheckFileExists = true };
+        var dialog = new OpenFileDialog { Filter = Localization.T("kind_Audio") + "|" + "*.mp3;*.wav", CheckFileExists = true };
         if (dialog.ShowDialog() != true) return;
         var project = _project;
         _importing = true;

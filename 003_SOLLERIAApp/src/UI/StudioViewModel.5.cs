@@ -502,6 +502,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
         {
             GameSettings = new GameSettingsVm(gameId, _rt, GiftPicker, ShowStatus, OpenHarness, StopGame, LeaveGameSettings,
                 () => TestContext());
+            GameSettings.Load();
         }
         catch (ArgumentException ex) { ShowStatus(Localization.T("status_game_start_failed") + " " + ex.Message, true); }
     }

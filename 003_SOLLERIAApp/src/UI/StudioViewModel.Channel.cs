@@ -198,7 +198,7 @@ public sealed partial class StudioViewModel
                 list.SelectedIndex = 0;
                 // The image caption appears only when every use is an image kind. Any mix falls to
                 // the audio caption.
-                status.Text = f.Uses.All(u => u.Kind is MediaUseKind.Art or MediaUseKind.GiftImage or MediaUseKind.ChatAvatar or MediaUseKind.BannerImage or MediaUseKind.Logo)
+                status.Text = f.Uses.All(u => u.Accepts(".png"))
                     ? Localization.T("lib_scope_image") : Localization.T("lib_scope_audio");
             }
         };
@@ -222,12 +222,10 @@ public sealed partial class StudioViewModel
 
         var impacted = choice is 2 ? file.Uses : [row.Use];
         // An extension is offered only if every impacted use accepts it. For example, impacted
-        // [Art, Alert] matches neither group, so the filter is empty and the incompatibility
-        // notice is shown.
+        // [Art, SoundPad] share none, so the filter is empty and the incompatibility notice is
+        // shown.
         var exts = new[] { ".png", ".jpg", ".jpeg", ".gif", ".webp", ".mp4", ".webm", ".mp3", ".wav", ".ogg" }
-            .Where(e => e is ".png" or ".jpg" or ".jpeg" or ".gif" or ".webp"
-                ? impacted.All(u => u.Kind is MediaUseKind.Art or MediaUseKind.GiftImage or MediaUseKind.ChatAvatar or MediaUseKind.BannerImage or MediaUseKind.Logo)
-                : impacted.All(u => u.Kind is MediaUseKind.SoundPad or MediaUseKind.Alert or MediaUseKind.GiftSound))
+            .Where(e => impacted.All(u => u.Accepts(e)))
             .Select(e => "*" + e);
         var filter = string.Join(";", exts);
         if (filter.Length == 0)
@@ -266,10 +264,10 @@ public sealed partial class StudioViewModel
             }
 
             // The visible slots follow the rewritten project files.
-            var affected = moved.Where(u => u.Kind is not (MediaUseKind.Art or MediaUseKind.GiftImage or MediaUseKind.ChatAvatar or MediaUseKind.BannerImage or MediaUseKind.Logo)).ToArray();
-            // Each audio use is matched to its action by Owner and its step by Slot. A use with no
+            var affected = moved;
+            // Each action-step use is matched to its action by Owner and its step by Slot. A use with no
             // matching action or step is skipped by the null-conditional calls.
-            foreach (var use in affected.Where(u => u.Kind is MediaUseKind.SoundPad or MediaUseKind.Alert or MediaUseKind.GiftSound))
+            foreach (var use in affected.Where(u => u.Kind is MediaUseKind.ActionImage or MediaUseKind.ActionAudio or MediaUseKind.ActionVideo))
             {
                 var action = Actions.FirstOrDefault(a => a.Id == use.Owner);
                 action?.Steps.FirstOrDefault(s => s.Id == use.Slot)?.SetStoredMedia(replacement);
