@@ -1,6 +1,7 @@
 /*
  * Speaks text through a speech relay. The endpoint is, in order: the signed-in account's shared
- * relay, the bundled relay the app started, or the bundled relay started now through ResolveLocal.
+ * relay, the bundled relay through ResolveLocal (which restarts one that died), or the bundled
+ * relay the app published.
  * The text and voice settings go out as one JSON POST with the endpoint's bearer token; the relay
  * answers with WAV or MP3 bytes, and the X-Speech-Playback header names a fallback voice it used.
  * The audio is then played on the chosen output device through RelaySpeechOutput.
@@ -53,9 +54,10 @@ internal static class RelaySpeech
     public static async Task<SpeechPlayback> SpeakAsync(string text, double volume, RelaySpeechTuning tuning,
         string deviceId, CancellationToken token)
     {
-        if (tuning.PlaybackRatio != 1) throw new RelaySpeechOutputSpeedException();
-        var endpoint = SharedAccountEndpoint?.Invoke() ?? BundledEndpoint
-            ?? (ResolveLocal is { } resolve ? await resolve() : null)
+        // Local pacing plays on the default output only, as the voice page's rule says.
+        if (tuning.PlaybackRatio != 1 && deviceId.Length > 0) throw new RelaySpeechOutputSpeedException();
+        var endpoint = SharedAccountEndpoint?.Invoke()
+            ?? (ResolveLocal is { } resolve ? await resolve() : BundledEndpoint)
             ?? throw new RelaySpeechException();
         using var request = new HttpRequestMessage(HttpMethod.Post, endpoint.Url)
         {
@@ -69,7 +71,7 @@ internal static class RelaySpeech
         var playback = response.Headers.TryGetValues("X-Speech-Playback", out var values) ? values.First() : "";
         if (playback == "windows-no-thai") throw new ThaiWindowsVoiceMissingException();
         var audio = await response.Content.ReadAsByteArrayAsync(token);
-        await RelaySpeechOutput.PlayAsync(audio, volume, deviceId, PlaybackLimit, token);
+        await RelaySpeechOutput.PlayAsync(audio, volume, deviceId, PlaybackLimit, token, tuning.PlaybackRatio);
         return playback switch
         {
             "google-translate" => SpeechPlayback.GoogleTranslate,

@@ -87,7 +87,8 @@ internal static class RelaySpeechOutput
         double volume,
         string deviceId,
         TimeSpan timeout,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        double ratio = 1)
     {
         cancellationToken.ThrowIfCancellationRequested();
         // Incrementing before comparing means two racing callers can't both take the last slot;
@@ -110,7 +111,7 @@ internal static class RelaySpeechOutput
         {
             try
             {
-                PlayOnWorker(audio, gain, deviceId, timeout, stop.Token, started);
+                PlayOnWorker(audio, gain, deviceId, timeout, stop.Token, started, ratio);
                 finished.TrySetResult();
             }
             catch (OperationCanceledException) { finished.TrySetCanceled(); }
@@ -201,7 +202,8 @@ internal static class RelaySpeechOutput
         string deviceId,
         TimeSpan timeout,
         CancellationToken stop,
-        TaskCompletionSource started)
+        TaskCompletionSource started,
+        double ratio)
     {
         using MMDeviceEnumerator enumerator = new();
         using MMDevice device = string.IsNullOrEmpty(deviceId)
@@ -222,7 +224,8 @@ internal static class RelaySpeechOutput
             Volatile.Write(ref failure, args.Exception);
             stopped.Set();
         };
-        output.Init(volume.ToWaveProvider());
+        // A ratio other than 1 plays the samples at a scaled rate, which WASAPI resamples.
+        output.Init((ratio == 1 ? (ISampleProvider)volume : new PacedSampleProvider(volume, (int)Math.Round(volume.WaveFormat.SampleRate * ratio))).ToWaveProvider());
         // Checked after Init and before Play, so a stop during device setup never starts audio.
         stop.ThrowIfCancellationRequested();
         output.Play();
@@ -230,7 +233,7 @@ internal static class RelaySpeechOutput
         started.TrySetResult();
         // A 10 s clip with a 30 s timeout waits at most 14 s; a zero-length clip or one longer
         // than the timeout allows waiting until the timeout.
-        TimeSpan audioDuration = reader.TotalTime + TimeSpan.FromSeconds(4);
+        TimeSpan audioDuration = reader.TotalTime / ratio + TimeSpan.FromSeconds(4);
         TimeSpan maximumWait = audioDuration < timeout && reader.TotalTime > TimeSpan.Zero
             ? audioDuration
             : timeout;
@@ -283,6 +286,13 @@ internal static class RelaySpeechOutput
         }
         catch (COMException) { return string.Empty; }
     }
+}
+
+/// <summary>The same samples announced at another rate, so they play faster or slower.</summary>
+internal sealed class PacedSampleProvider(ISampleProvider source, int rate) : ISampleProvider
+{
+    public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(rate, source.WaveFormat.Channels);
+    public int Read(Span<float> buffer) => source.Read(buffer);
 }
 
 /// <summary>An active audio output: its endpoint id and friendly name.</summary>
