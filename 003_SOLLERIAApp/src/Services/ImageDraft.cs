@@ -40,6 +40,11 @@ public sealed record MediaUse(string ProjectId, string ProjectName, MediaUseKind
 
 public static class ProjectMedia
 {
+    /// <summary>The extensions the media library offers for a replacement: those every use accepts.</summary>
+    public static IEnumerable<string> Offered(IEnumerable<MediaUse> uses) =>
+        new[] { ".png", ".jpg", ".jpeg", ".gif", ".webp", ".mp4", ".webm", ".mp3", ".wav", ".ogg" }
+            .Where(e => uses.All(u => u.Accepts(e)));
+
     private static IEnumerable<MediaUse> References(GameProject project)
     {
         for (int a = 0; a < project.Configuration.Actions.Count; a++)

@@ -224,9 +224,7 @@ public sealed partial class StudioViewModel
         // An extension is offered only if every impacted use accepts it. For example, impacted
         // [Art, SoundPad] share none, so the filter is empty and the incompatibility notice is
         // shown.
-        var exts = new[] { ".png", ".jpg", ".jpeg", ".gif", ".webp", ".mp4", ".webm", ".mp3", ".wav", ".ogg" }
-            .Where(e => impacted.All(u => u.Accepts(e)))
-            .Select(e => "*" + e);
+        var exts = ProjectMedia.Offered(impacted).Select(e => "*" + e);
         var filter = string.Join(";", exts);
         if (filter.Length == 0)
         {
