@@ -240,7 +240,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
             {
                 // The saved rehearsal stack's visible rows are the screens the practice effects reach.
                 _rehearsalReceivers.Clear();
-                foreach (var layer in _rt.LoadRehearsal().Layers) SetRehearsalReceiver(layer.Id, layer.Visible ? layer.Source : null!);
+                foreach (var layer in _rt.LoadRehearsal().Layers.Where(l => l.Visible)) SetRehearsalReceiver(layer.Id, layer.Source);
                 LastReceiptText += PracticeReceipt(e, receipt);
             }
         }
