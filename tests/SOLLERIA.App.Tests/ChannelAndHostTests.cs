@@ -45,7 +45,7 @@ public class ChannelAndHostTests
     }
 
     [Fact]
-    public async Task A_gift_posted_with_the_write_key_shows_on_the_live_widget_and_a_wrong_key_is_refused()
+    public async Task A_gift_posted_with_the_write_key_shows_on_the_live_widget_and_a_wrong_key_or_widget_is_refused()
     {
         var folder = Directory.CreateTempSubdirectory("solleria-host-");
         await using (var runtime = new StudioRuntime(folder.FullName))
@@ -74,6 +74,7 @@ public class ChannelAndHostTests
             var wrong = page.Replace(runtime.Document.ReadKey, runtime.Document.WriteKey);
             Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync(wrong.Replace(".html", ".json"))).StatusCode);
             Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync(wrong)).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync(page.Replace("latest-gift.html", "no-such-widget.json"))).StatusCode);
         }
         folder.Delete(true);
     }

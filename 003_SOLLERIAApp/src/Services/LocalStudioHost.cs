@@ -62,7 +62,8 @@ public sealed class LocalStudioHost : IAsyncDisposable
         });
         app.MapGet("/overlay/effects", (HttpContext context) =>
             HasKey(context, _runtime.Document.ReadKey) ? Results.Json(_runtime.ActiveEffects(), Json) : Results.Unauthorized());
-        // Audio and video media are served only while their effect's playback token still holds.
+        // Media is served with the read key; when an effect and token are given, only while that
+        // effect's playback token still holds.
         app.MapGet("/overlay/media/{id}", (HttpContext context, string id, string? effect, string? token) =>
             !HasKey(context, _runtime.Document.ReadKey) ? Results.Unauthorized()
                 : effect is not null && _runtime.VerifyPlayback(effect, token!) != PlaybackCompletionResult.Completed ? Results.NotFound()
@@ -73,6 +74,7 @@ public sealed class LocalStudioHost : IAsyncDisposable
         app.MapGet("/overlay/live/{project}/{key}/{widget}.json", (HttpContext context, string project, string key, string widget, long after = 0) =>
         {
             if (!Matches(key, _runtime.Document.ReadKey)) return Results.Unauthorized();
+            if (!LiveOverlayWidgets.IsKnown(widget)) return Results.NotFound();
             var practice = IsPractice(context);
             var state = (practice ? _runtime.Practice.Overlays : _runtime.LiveOverlays).Read(project, widget, after);
             if (state is null) return Results.NotFound();
