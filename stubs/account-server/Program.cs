@@ -1,6 +1,9 @@
 // STAND-IN for the SOLLERIA account server, which can't be had here. It answers only what
 // StudioAccounts calls, on https://localhost:<port>/ (default 5443) with a self-signed certificate
-// it makes for localhost (exported to localhost.cer beside the working directory for trusting).
+// it makes for localhost and standin.r2.cloudflarestorage.com (exported to localhost.cer in the
+// working directory for trusting). On port 443 it also stands in for the sound storage host: point
+// that name at this machine in the hosts file, and https://<name>.r2.cloudflarestorage.com/sounds/{id}
+// answers the bytes of the matching --sounds file.
 // There is no browser login: after /api/signin/start it calls the app's loopback /complete itself.
 // The account is this machine's user; it holds the free mz-harness game only (the paid farm-208
 // stays locked). Sounds are the .wav/.mp3 files in --sounds DIR; speech is the stand-in provider.
@@ -21,6 +24,7 @@ using var key = RSA.Create(2048);
 var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
 var names = new SubjectAlternativeNameBuilder();
 names.AddDnsName("localhost");
+names.AddDnsName("standin.r2.cloudflarestorage.com");
 request.CertificateExtensions.Add(names.Build());
 request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
 using var made = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
@@ -28,7 +32,7 @@ var certificate = X509CertificateLoader.LoadPkcs12(made.Export(X509ContentType.P
 File.WriteAllBytes("localhost.cer", certificate.Export(X509ContentType.Cert));
 
 var builder = WebApplication.CreateSlimBuilder(args);
-builder.WebHost.ConfigureKestrel(k => k.ListenLocalhost(port, o => o.UseHttps(certificate)));
+builder.WebHost.ConfigureKestrel(k => { k.ListenLocalhost(port, o => o.UseHttps(certificate)); k.ListenLocalhost(443, o => o.UseHttps(certificate)); });
 var app = builder.Build();
 var challenges = new ConcurrentDictionary<string, string>();
 var sessions = new ConcurrentDictionary<string, bool>();
@@ -71,9 +75,13 @@ app.MapGet("/api/account", (HttpContext context) =>
 app.MapPost("/api/signout", (HttpRequest r) => { sessions.TryRemove(r.Headers.Authorization.ToString().Replace("Bearer ", ""), out _); return Results.NoContent(); });
 app.MapGet("/api/sounds", (HttpRequest r) => !SignedIn(r) ? Results.Unauthorized() : Results.Json(Sounds().Select(s => new
     { sha256 = s.Sha, extension = s.Ext, name = Path.GetFileNameWithoutExtension(s.Path), bytes = new FileInfo(s.Path).Length })));
-// The app accepts only a storage-host link; that host can't be reached here, so downloads end there.
+// The app accepts only a storage-host link on port 443; the route below answers it once the hosts
+// file points that name here. The app sends no token there, so it asks for none.
 app.MapGet("/api/sounds/{id}/download", (string id, HttpRequest r) => !SignedIn(r) ? Results.Unauthorized()
     : Sounds().Any(s => s.Sha + s.Ext == id) ? Results.Json(new { url = $"https://standin.r2.cloudflarestorage.com/sounds/{id}" }) : Results.NotFound());
+app.MapGet("/sounds/{id}", (string id) => Sounds().FirstOrDefault(s => s.Sha + s.Ext == id) is { Path: not null } s
+    ? Results.Bytes(File.ReadAllBytes(s.Path), s.Ext == ".wav" ? "audio/wav" : "audio/mpeg") : Results.NotFound())
+    .RequireHost("*.r2.cloudflarestorage.com:443");
 app.MapPost("/api/speech", async (HttpRequest r, JsonElement body) =>
 {
     if (!SignedIn(r)) return Results.Unauthorized();
