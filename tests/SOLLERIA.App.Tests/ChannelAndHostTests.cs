@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json;
 using SOLLERIA.App.Services;
 using SOLLERIA.App.Services.TikTok;
+using SOLLERIA.App.UI;
 using SOLLERIA.Core;
 
 namespace SOLLERIA.App.Tests;
@@ -75,6 +76,29 @@ public class ChannelAndHostTests
             Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync(wrong.Replace(".html", ".json"))).StatusCode);
             Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync(wrong)).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync(page.Replace("latest-gift.html", "no-such-widget.json"))).StatusCode);
+        }
+        folder.Delete(true);
+    }
+
+    [Fact]
+    public async Task The_rehearsal_stack_shows_its_stored_rows_as_practice_pages_and_refuses_an_unknown_link()
+    {
+        var folder = Directory.CreateTempSubdirectory("solleria-rehearsal-");
+        await using (var runtime = new StudioRuntime(folder.FullName))
+        {
+            // The stack as the profile stores it; the profile save itself needs Windows' data protection.
+            runtime.Document.Projects.First(p => p.Id == runtime.ActiveProjectId).Rehearsal = new RehearsalLayout
+            { Layers = [RehearsalLayout.PlaceNew("countdown", 0), new RehearsalLayer { Source = "no-such-source" }] };
+            var statuses = new List<string>();
+            var stack = new RehearsalStackVm(runtime, (text, _) => statuses.Add(text));
+            stack.Reload();
+            stack.PastedLink = "http://localhost/not-an-overlay";
+            stack.AddLinkCommand.Execute(null);
+
+            var row = Assert.Single(stack.Rows);
+            Assert.Single(statuses);
+            Assert.Equal(runtime.CountdownOverlayUrl + "?practice=1", row.PreviewUrl);
+            Assert.Equal((.28 * 900, .44 * 900), (row.Left, row.Width));
         }
         folder.Delete(true);
     }

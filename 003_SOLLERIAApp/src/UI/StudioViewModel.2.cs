@@ -118,6 +118,7 @@ public sealed partial class StudioViewModel : ObservableObject, System.Component
         Soundboard = new SoundboardVm(runtime, ShowStatus);
         GiftSounds = new GiftSoundsVm(runtime, GiftPicker, ShowStatus);
         Wins = new WinCounterVm(runtime, ShowStatus, link => Copy(link, "ovw_status_copied"), GiftPicker);
+        Rehearsal = new RehearsalStackVm(runtime, ShowStatus);
         // The check runs on every call, so later changes to the speech shortcut or the win counter
         // keys are respected without rewiring.
         Soundboard.ShortcutReserved = code =>

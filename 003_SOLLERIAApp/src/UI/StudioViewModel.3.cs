@@ -40,6 +40,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
     public SoundboardVm Soundboard { get; }
     public GiftSoundsVm GiftSounds { get; }
     public WinCounterVm Wins { get; }
+    public RehearsalStackVm Rehearsal { get; }
     public CountdownVm CountdownTool { get; private set; }
     public OverlayWorkspaceVm OverlayWorkspace { get; }
     public ImageCreatorVm ImageCreator { get; }
@@ -390,6 +391,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
         GiftSounds.Reload();
         Wins.Reload();
         OverlayWorkspace.Reload();
+        Rehearsal.Reload();
         ImageCreator.ProjectChanged();
         // The image editor reopens its draft only if it is the visible page.
         if (Page == "images") ImageCreator.OpenDraft();
@@ -447,6 +449,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
             {
                 // Nunca se sale al aire sólo por entrar en Pruebas.
                 TestOnAir = false;
+                Rehearsal.Reload();
             }
             // Polls on entering or leaving the test page, so its state updates right away.
             if (wasTest || target == "test") Poll();
