@@ -159,19 +159,7 @@ public partial class OverlayWorkspaceView : UserControl
             _browser.CoreWebView2?.Navigate(uri.AbsoluteUri);
             return;
         }
-        // The browser only displays content: it runs in private mode, takes no focus and receives
-        // no mouse input.
-        var browser = new WebView2CompositionControl
-        {
-            CreationProperties = new CoreWebView2CreationProperties
-            {
-                UserDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SOLLERIA", "OverlayPreview"),
-                IsInPrivateModeEnabled = true,
-            },
-            DefaultBackgroundColor = System.Drawing.Color.FromArgb(27, 33, 64),
-            Focusable = false,
-            IsHitTestVisible = false,
-        };
+        var browser = PreviewBrowser(System.Drawing.Color.FromArgb(27, 33, 64));
         _browser = browser;
         BrowserSlot.Children.Add(browser);
         try
@@ -205,9 +193,7 @@ public partial class OverlayWorkspaceView : UserControl
             // initialization is not lost.
             core.Navigate(_previewUri.AbsoluteUri);
         }
-        catch (Exception ex) when (ex is
-            WebView2RuntimeNotFoundException or InvalidOperationException or IOException or UnauthorizedAccessException
-            or OperationCanceledException or DllNotFoundException or COMException or ArgumentException)
+        catch (Exception ex) when (PreviewUnavailable(ex))
         {
             // Keep the native event/caption editor usable on machines without WebView2.
             if (_browser == browser)
@@ -220,6 +206,28 @@ public partial class OverlayWorkspaceView : UserControl
             }
         }
     }
+
+    /// <summary>
+    /// A preview browser only displays content: it runs in private mode, takes no focus and
+    /// receives no mouse input. The overlays and test pages share its user data folder, so both
+    /// make it here with the same options.
+    /// </summary>
+    internal static WebView2CompositionControl PreviewBrowser(System.Drawing.Color background) => new()
+    {
+        CreationProperties = new CoreWebView2CreationProperties
+        {
+            UserDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SOLLERIA", "OverlayPreview"),
+            IsInPrivateModeEnabled = true,
+        },
+        DefaultBackgroundColor = background,
+        Focusable = false,
+        IsHitTestVisible = false,
+    };
+
+    /// <summary>The failures that mean WebView2 can't show a preview on this machine.</summary>
+    internal static bool PreviewUnavailable(Exception ex) => ex is
+        WebView2RuntimeNotFoundException or InvalidOperationException or IOException or UnauthorizedAccessException
+        or OperationCanceledException or DllNotFoundException or COMException or ArgumentException;
 
     private void SendSample()
     {
