@@ -189,7 +189,7 @@ public sealed class LiveOverlayWidgetSettings
         // into a new list; an unknown BoardLayout becomes "vertical" with no captions and "single"
         // otherwise; "pop" and "fade" are mapped to "ribbon" and "lantern" before the allowed
         // check; LatestSeconds 30 becomes 15.
-        return new(){
+        var normalized=new LiveOverlayWidgetSettings{
             Theme=Pick(Theme,LiveOverlaySchema.KnownThemes,"pearl"),Title=LiveOverlayText.Clean(Title,40),
             TitleFont=Pick(TitleFont,LiveOverlaySchema.Fonts,"rounded"),NameFont=Pick(NameFont,LiveOverlaySchema.Fonts,"sans"),
             TitleSizePercent=Math.Clamp(TitleSizePercent,70,160),NameSizePercent=Math.Clamp(NameSizePercent,70,160),
@@ -204,13 +204,15 @@ public sealed class LiveOverlayWidgetSettings
             ChatViewerColors=NormalizeChatViewerColors(ChatViewerColors),
             LeaderPortrait=LeaderPortrait,LeaderFrame=LeaderFrame,
             LeaderBadge=LeaderBadge,LeaderCoins=LeaderCoins,LeaderGlint=LeaderGlint,
-            LeaderText=NormalizeLeaderText(),
+            LeaderText=LeaderText,
             BoardLayout=BoardLayout is "single" or "vertical" or "horizontal"?BoardLayout:(captions.Count==0?"vertical":"single"),
             BoardSlots=Math.Clamp(BoardSlots,1,8),BoardEffect=Pick(BoardEffect,BoardEffects,"none"),
             CaptionItems=captions,
             CaptionRotationSeconds=Math.Clamp(CaptionRotationSeconds,2,60),CaptionAnimation=Pick(CaptionAnimation,LiveOverlaySchema.CaptionAnimations,"fade"),
             LatestMinCoins=Math.Clamp(LatestMinCoins,0,1000000),LatestSeconds=Math.Clamp(LatestSeconds,2,15),
             LatestAnimation=LatestAnimation switch{"pop"=>"ribbon","fade"=>"lantern",_=>Pick(LatestAnimation,LiveOverlaySchema.LatestAnimations,"mole")}};
+        normalized.LeaderText=normalized.NormalizeLeaderText();
+        return normalized;
     }
     /// <summary>
     /// Matching is ordinal and case-sensitive, so "Pearl" is not "pearl"; a null value gives the

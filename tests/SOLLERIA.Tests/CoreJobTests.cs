@@ -88,4 +88,12 @@ public class OverlayStoreTests
         Assert.False(store.SetSettings("other", new LiveOverlaySettings()));
         Assert.True(store.SetSettings("p", new LiveOverlaySettings()));
     }
+
+    [Fact]
+    public void LeaderTextFallsBackToTheWidgetsNormalizedLook()
+    {
+        var widget = new LiveOverlayWidgetSettings { TitleFont = "comic", TitleColor = "bad", LeaderText = new() { ["title"] = new("comic", 100, "bad", 1, "#000000") } };
+        var title = widget.Normalized().LeaderText["title"];
+        Assert.Equal(("rounded", "#FFFFFF"), (title.Font, title.Color));
+    }
 }
