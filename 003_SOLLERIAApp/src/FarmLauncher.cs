@@ -223,7 +223,7 @@ static class FarmLauncher
                     catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Trace.WriteLine(ex.Message); }
                 }
                 win.Closing += (_, _) => SaveCustumWindow();
-                var prefs = new[] { 75, 70, 55, 1, 1, 0, 0, 2, 0, 1, 100, 10, 1, 0xE03F, 0x71FC0, 2, 0, 100, 8 };
+                var prefs = new[] { 75, 70, 55, 1, 1, 0, 0, 2, 0, 1, 100, 10, 1, 0xE03F, 0x71FC0, 2, 0, 100, 8, 1 };
                 if ((!check || restore) && File.Exists(config)) prefs = ReadPrefs(File.ReadAllText(config)) ?? prefs;
                 // Does nothing when mode and size are unchanged, so messages that change other
                 // slots leave the window alone; before switching, it saves the current custom
