@@ -81,6 +81,16 @@ public class ChannelAndHostTests
     }
 
     [Fact]
+    public async Task Closing_while_a_rank_portrait_downloads_ends_quietly()
+    {
+        var started = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var cache = new RankPortraitCache(async (_, ct) => { started.TrySetResult(); await Task.Delay(Timeout.Infinite, ct); return []; });
+        cache.Offer("p", "ann", "https://p16-sign.tiktokcdn.com/ann.png");
+        await started.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await cache.DisposeAsync();
+    }
+
+    [Fact]
     public async Task The_rehearsal_stack_shows_its_stored_rows_as_practice_pages_and_refuses_an_unknown_link()
     {
         var folder = Directory.CreateTempSubdirectory("solleria-rehearsal-");

@@ -142,7 +142,8 @@ internal sealed class RankPortraitCache : IAsyncDisposable
         // disposed only after the worker has finished.
         _pending.Writer.TryComplete();
         _stop.Cancel();
-        await _worker;
+        try { await _worker; }
+        catch (OperationCanceledException) { }
         _stop.Dispose();
     }
 
