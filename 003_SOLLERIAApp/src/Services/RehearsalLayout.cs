@@ -50,7 +50,7 @@ public sealed class RehearsalLayout
         var origin = $"http://127.0.0.1:{runtime.Host.Port}/overlay";
         var path = projectId + "/" + runtime.Document.ReadKey;
         return source == "wins" ? origin + "/wins/" + path + "/wins.html"
-            : IsScreen(source) ? Link(runtime, source)
+            : IsScreen(source) ? $"{origin}/actions/{path}/{source}.html"
             : LiveOverlayWidgets.IsKnown(source) ? $"{origin}/live/{path}/{source}.html"
             : null;
     }
