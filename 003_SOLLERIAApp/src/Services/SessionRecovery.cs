@@ -169,9 +169,10 @@ public sealed class SessionRecovery : IAsyncDisposable
     {
         if (_runtime.Engine.CaptureRun(_runtime.ActiveProjectId, _runtime.LiveOverlays, _runtime.Countdown) is not { } state || !state.HasActivity ||
             WindowsProtection.IsVolatile) return;
-        await _writer.WaitAsync(_stop.Token).ConfigureAwait(false);
+        await _writer.WaitAsync().ConfigureAwait(false);
         try
         {
+            int generation = Volatile.Read(ref _generation);
             string projectId = _runtime.ActiveProjectId;
             // The run is captured again inside the writer lock, so the checkpoint above serves
             // only as a gate.
@@ -190,7 +191,6 @@ public sealed class SessionRecovery : IAsyncDisposable
             lock (_commit)
             {
                 if (_ended) return;
-                int generation = _generation;
                 // Writing to a temporary file and moving it over the target means a reader sees
                 // either the old or the new whole file.
                 string temporary = _file + ".tmp";
@@ -210,10 +210,10 @@ public sealed class SessionRecovery : IAsyncDisposable
     {
         _runtime.Engine.Changed -= MarkDirty;
         _stop.Cancel();
-        if (_loop is not null) await _loop.ConfigureAwait(false);
-        if (_restoreImages is not null) await _restoreImages.ConfigureAwait(false);
         try
         {
+            if (_loop is not null) await _loop.ConfigureAwait(false);
+            if (_restoreImages is not null) await _restoreImages.ConfigureAwait(false);
             if (_loop is not null) await FlushAsync().ConfigureAwait(false);
         }
         finally
