@@ -331,13 +331,24 @@ internal sealed class StudioAccounts : IDisposable
                 ct))
             {
                 var issued = await response.Content.ReadFromJsonAsync<SessionToken>(ct);
+                var previousToken = _token;
+                var previousSpeech = _sharedSpeech;
                 _token = issued?.Token;
-                if (!IsToken(_token))
+                try
                 {
-                    throw new InvalidDataException("Invalid sign-in session.");
+                    if (!IsToken(_token))
+                    {
+                        throw new InvalidDataException("Invalid sign-in session.");
+                    }
+                    stoppedAccount = await FetchAsync(ct)
+                        ?? throw new InvalidDataException("Invalid account.");
                 }
-                stoppedAccount = await FetchAsync(ct)
-                    ?? throw new InvalidDataException("Invalid account.");
+                catch
+                {
+                    _token = previousToken;
+                    _sharedSpeech = previousSpeech;
+                    throw;
+                }
                 var roaming = Encoding.ASCII.GetBytes(_token);
                 // The protected token goes to a uniquely named temporary file, which is then moved
                 // over the session file, so a failed write leaves any earlier file untouched.
