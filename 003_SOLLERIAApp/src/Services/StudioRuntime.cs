@@ -1041,41 +1041,44 @@ public sealed class StudioRuntime : IAsyncDisposable
     /// </summary>
     public GameProject CreateProject(string name, bool duplicateCurrent = false)
     {
-        GameProjects.Capture(Document);
-        var active = Document.Projects.First(p => p.Id == Document.ActiveProjectId);
-        GameProject next;
-        if (duplicateCurrent)
+        GameProject next = null!;
+        Gameplay.WithLock(() =>
         {
-            next = GameProjects.Copy(active);
-            next.Id = Guid.NewGuid().ToString("N");
-            foreach (var owned in next.GameConfigurations.Values)
-                foreach (var binding in owned.Bindings)
-                    binding.Id = Guid.NewGuid().ToString("N");
-            var map = new Dictionary<string, string>();
-            foreach (var action in next.Configuration.Actions)
+            GameProjects.Capture(Document);
+            var active = Document.Projects.First(p => p.Id == Document.ActiveProjectId);
+            if (duplicateCurrent)
             {
-                var id = Guid.NewGuid().ToString("N"); map[action.Id] = id; action.Id = id;
-                foreach (var step in action.Steps) step.Id = Guid.NewGuid().ToString("N");
+                next = GameProjects.Copy(active);
+                next.Id = Guid.NewGuid().ToString("N");
+                foreach (var owned in next.GameConfigurations.Values)
+                    foreach (var binding in owned.Bindings)
+                        binding.Id = Guid.NewGuid().ToString("N");
+                var map = new Dictionary<string, string>();
+                foreach (var action in next.Configuration.Actions)
+                {
+                    var id = Guid.NewGuid().ToString("N"); map[action.Id] = id; action.Id = id;
+                    foreach (var step in action.Steps) step.Id = Guid.NewGuid().ToString("N");
+                }
+                foreach (var rule in next.Configuration.Rules)
+                {
+                    rule.Id = Guid.NewGuid().ToString("N");
+                    if (map.TryGetValue(rule.ActionId, out var actionId)) rule.ActionId = actionId;
+                    rule.ActionIds = rule.ActionIds.Select(a => map.TryGetValue(a, out var newId) ? newId : a).ToList();
+                }
             }
-            foreach (var rule in next.Configuration.Rules)
+            else
             {
-                rule.Id = Guid.NewGuid().ToString("N");
-                if (map.TryGetValue(rule.ActionId, out var actionId)) rule.ActionId = actionId;
-                rule.ActionIds = rule.ActionIds.Select(a => map.TryGetValue(a, out var newId) ? newId : a).ToList();
+                next = new();
+                next.Configuration.Settings.Language = Document.Configuration.Settings.Language;
+                next.Configuration.Settings.Theme = Document.Configuration.Settings.Theme;
+                next.Configuration.Settings.Port = Document.Configuration.Settings.Port;
+                next.Configuration.Settings.ChatSpeech = Document.Configuration.Settings.ChatSpeech.Copy();
+                foreach (var key in Document.Overlays.Keys) next.Overlays[key] = new();
             }
-        }
-        else
-        {
-            next = new();
-            next.Configuration.Settings.Language = Document.Configuration.Settings.Language;
-            next.Configuration.Settings.Theme = Document.Configuration.Settings.Theme;
-            next.Configuration.Settings.Port = Document.Configuration.Settings.Port;
-            next.Configuration.Settings.ChatSpeech = Document.Configuration.Settings.ChatSpeech.Copy();
-            foreach (var key in Document.Overlays.Keys) next.Overlays[key] = new();
-        }
-        next.Name = GameProjects.ValidName(name);
-        Document.Projects.Add(next);
-        Store.Save(Document);
+            next.Name = GameProjects.ValidName(name);
+            Document.Projects.Add(next);
+            Store.Save(Document);
+        });
         return next;
     }
 
@@ -1131,8 +1134,11 @@ public sealed class StudioRuntime : IAsyncDisposable
     {
         var project = Document.Projects.FirstOrDefault(p => p.Id == id)
             ?? throw new ArgumentException("Unknown game project.");
-        project.Name = GameProjects.ValidName(name);
-        Store.Save(Document);
+        Gameplay.WithLock(() =>
+        {
+            project.Name = GameProjects.ValidName(name);
+            Store.Save(Document);
+        });
     }
 
     /// <summary>
@@ -1147,8 +1153,11 @@ public sealed class StudioRuntime : IAsyncDisposable
             ?? throw new ArgumentException("Unknown game project.");
         if (id == Document.ActiveProjectId)
             SwitchProject(Document.Projects.First(p => p.Id != id).Id);
-        Document.Projects.Remove(project);
-        Store.Save(Document);
+        Gameplay.WithLock(() =>
+        {
+            Document.Projects.Remove(project);
+            Store.Save(Document);
+        });
     }
 
     /// <summary>
