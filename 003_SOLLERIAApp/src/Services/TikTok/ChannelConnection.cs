@@ -80,7 +80,8 @@ internal sealed class ChannelConnection : IAsyncDisposable
                 {
                     // A host reload by this same ordered task is released by RunAsync itself and
                     // is immediately followed by the newly selected channel's connection attempt.
-                    await prior.ConfigureAwait(false);
+                    try { await prior.ConfigureAwait(false); }
+                    catch (Exception) { /* the previous selection's outcome does not gate this one */ }
                     if (handle.Length > 0) await RunAsync(handle, cancel.Token).ConfigureAwait(false);
                 }
                 finally
