@@ -628,6 +628,8 @@ internal sealed partial class ChannelRoomViewer
         {
             if (_closing) return;
             _closing = true;
+            _room.TrySetCanceled();
+            _frames.TryComplete(new OperationCanceledException());
             _reading.Cancel();
             _reading.Dispose();
             _idle?.Stop();
