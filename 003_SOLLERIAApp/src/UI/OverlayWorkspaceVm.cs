@@ -1484,6 +1484,7 @@ public sealed class OverlayWorkspaceVm : ObservableObject
         _saveDelay.Stop();
         _jarSample = false;
         LoadDrafts();
+        RefreshChatColors();
         RebuildSelection();
         ResetSamples();
         RaiseAll();
