@@ -152,6 +152,7 @@ public sealed class StepVm : ObservableObject, IDataErrorInfo
             if (Set(ref _mediaPath, value))
             {
                 Raise(nameof(Detail)); Raise(nameof(StoredMediaPath)); Raise(nameof(HasManagedMedia));
+                Raise(nameof(ShowAudioClip)); Raise(nameof(ShowVolume));
             }
         }
     }
@@ -174,8 +175,8 @@ public sealed class StepVm : ObservableObject, IDataErrorInfo
         {
             _mediaReference = null; _mediaDisplayName = null; MediaPath = stored;
         }
-        // ShowAudioClip and ShowVolume depend on StoredMediaPath, which the MediaPath setter does
-        // not announce for them.
+        // ShowAudioClip and ShowVolume depend on StoredMediaPath, which can change with the
+        // managed reference even when the MediaPath text stays the same.
         Raise(nameof(StoredMediaPath)); Raise(nameof(HasManagedMedia)); Raise(nameof(ShowAudioClip)); Raise(nameof(ShowVolume));
     }
 
