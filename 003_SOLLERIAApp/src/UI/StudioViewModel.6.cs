@@ -425,6 +425,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
             GiftPicker.SetLiveRoom(status.Room.RoomId);
             if (roomChanged && !_avatarFailedRooms.Contains(status.Room.RoomId)) _ = LoadAvatarAsync(status.Room);
             RefreshChannelLabels();
+            _notified = true;
             if (!wasNotified)
             {
                 // Rooms without a start time use the current time as the event time.
