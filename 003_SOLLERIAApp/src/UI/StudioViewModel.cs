@@ -253,19 +253,21 @@ namespace SOLLERIA.App.UI
                 {
                     try
                     {
-                        // TryPassword is copied from the project's PasswordProtected flag on the
-                        // dispatcher thread. It runs directly when already there, is queued with
-                        // BeginInvoke otherwise, and is skipped once shutdown has begun.
-                        void Render() => connection.TikTok.TryPassword = project.PasswordProtected;
+                        // TryPassword is copied from the project's PasswordProtected flag and the
+                        // status is shown on the dispatcher thread, in the bad tone for errors and
+                        // the dim tone for everything else. It runs directly when already there, is
+                        // queued with BeginInvoke otherwise, and is skipped once shutdown has begun.
+                        void Render()
+                        {
+                            connection.TikTok.TryPassword = project.PasswordProtected;
+                            feedback.Text = status;
+                            feedback.Foreground = Brush(error ? BrandTones.StatusBadName : BrandTones.DimName);
+                        }
                         if (Dispatcher.CheckAccess()) Render();
                         else if (!Dispatcher.HasShutdownStarted) Dispatcher.BeginInvoke(Render);
                     }
                     catch (System.ObjectDisposedException) { return; }
-                    // A disposed dispatcher returns before this point, leaving the feedback
-                    // untouched. Otherwise the status shows in the bad tone for errors and the dim
-                    // tone for everything else.
-                    feedback.Text = status;
-                    feedback.Foreground = Brush(error ? BrandTones.StatusBadName : BrandTones.DimName);
+                    // A disposed dispatcher returns here, leaving the feedback untouched.
                 }
 
                 // Wire gets the cookie path derived from the connection's TikTok settings and a
