@@ -50,8 +50,7 @@ public static class ChatSpeechFilter
 
         // The 1024 limit counts UTF-8 bytes of the redacted text, so multi-byte scripts reach it
         // with fewer characters.
-        var bytes = Encoding.UTF8.GetByteCount(redacted);
-        if (bytes > 1024)
+        if (Encoding.UTF8.GetByteCount(redacted) > 1024)
             return Skip(ChatSpeechDecision.TooLong);
         // Only the voice id "translate" gets the 100-rune cap; a surrogate pair counts as one
         // rune.

@@ -126,12 +126,11 @@ public static class ChatSpeechIdentity
         ArgumentNullException.ThrowIfNull(settings);
         // && binds tighter than ||, so each flag pairs with its own condition. MinimumTeamLevel is
         // floored at 1, so a fan-club level of 0 never qualifies through ReadTeam.
-        var selected = settings.ReadEveryone
+        return settings.ReadEveryone
             || settings.ReadTeam && evt.FanClubLevel >= Math.Max(1, settings.MinimumTeamLevel)
             || settings.ReadFollowers && evt.IsFollower
             || settings.ReadSuperfans && evt.IsSuperfan
             || settings.ReadModerators && (evt.IsModerator || evt.IsAdmin);
-        return selected;
     }
 
     public static ChatSpeechBlockResult TryBlock(
@@ -195,7 +194,7 @@ public static class ChatSpeechIdentity
     private static bool IsValidUserId(string? id)
     {
         return id is not null
-            && id.Length <= MaxDisplayNameLength
+            && id.Length <= EventEngine.MaxIdLength
             && !id.Any(char.IsControl);
     }
 }

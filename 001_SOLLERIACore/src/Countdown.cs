@@ -12,7 +12,7 @@ using System.Globalization;
 namespace SOLLERIA.Core;
 
 /// <summary>
-/// Server-authoritative countdown state machine (AD-010, DEC-011): monotonic wall-clock
+/// Server-authoritative countdown state machine: monotonic wall-clock
 /// accounting run from <see cref="TimeProvider.GetTimestamp"/> ticks, so adding gift time to an
 /// already-elapsed counter never needs recorded history. Each mutation re-anchors the running
 /// counter and increments a version; the UI is a pure function of <see cref="GetSnapshot"/>.
@@ -76,7 +76,7 @@ public sealed class CountdownTimer
     }
 
     /// <summary>
-    /// Replaces behaviour preferences and the gift-rule index (AD-010). A changed duration is
+    /// Replaces behaviour preferences and the gift-rule index. A changed duration is
     /// seeded into the remaining time only while the counter is idle.
     /// </summary>
     public void Configure(CountdownPreferences preferences)
@@ -170,7 +170,7 @@ public sealed class CountdownTimer
         }
     }
 
-    /// <summary>Manual adjustment from the Control App (DEC-008).</summary>
+    /// <summary>Manual adjustment from the Control App.</summary>
     /// <returns><c>false</c> only while the counter is expired.</returns>
     public bool Adjust(long seconds)
     {
@@ -185,7 +185,7 @@ public sealed class CountdownTimer
         }
     }
 
-    /// <summary>Applies an already-committed gift (AD-008); only a running or paused counter with gifts enabled takes gifts.</summary>
+    /// <summary>Applies an already-committed gift; only a running or paused counter with gifts enabled takes gifts.</summary>
     public bool ApplyGift(AcceptedGift gift)
     {
         ArgumentNullException.ThrowIfNull(gift);
@@ -221,7 +221,7 @@ public sealed class CountdownTimer
     }
 
     /// <summary>
-    /// Re-anchors remaining time from the monotonic clock (skew guard, AD-009/AD-010). Returns
+    /// Re-anchors remaining time from the monotonic clock (skew guard). Returns
     /// the remaining time; when <paramref name="rebase"/> is set the anchor and remaining time
     /// both advance to the observation instant so elapsed time is spent exactly once.
     /// </summary>
@@ -250,7 +250,7 @@ public sealed class CountdownTimer
         return remaining;
     }
 
-    /// <summary>Applies a bounded signed delta, clamping to [0, 100h] (AD-010).</summary>
+    /// <summary>Applies a bounded signed delta, clamping to [0, 100h].</summary>
     private void ApplyDelta(long seconds)
     {
         // Clamping the delta first keeps the tick multiplication in range; for example +500000
@@ -270,7 +270,7 @@ public sealed class CountdownTimer
             }
             else
             {
-                Expire(); // the <= 0 branch fires the expiry effect (DEC-011)
+                Expire(); // the <= 0 branch fires the expiry effect
             }
             return;
         }
@@ -299,7 +299,7 @@ public sealed class CountdownTimer
         => TimeSpan.FromTicks(preferences.DurationSeconds * TimeSpan.TicksPerSecond);
 
     /// <summary>
-    /// Persistence capture (T011, AD-010): the monotonic clock has no meaning across a restart,
+    /// Persistence capture: the monotonic clock has no meaning across a restart,
     /// so the state and remaining time are observed now; the wall-clock gap while closed then
     /// spends the counter through <see cref="RestoreRun"/>.
     /// </summary>
@@ -315,7 +315,7 @@ public sealed class CountdownTimer
     }
 
     /// <summary>
-    /// Restores a captured run (T011, AD-010). A running counter is charged for the real time
+    /// Restores a captured run. A running counter is charged for the real time
     /// elapsed since <paramref name="capturedAt"/> on the wall clock; reaching zero restores it
     /// as expired. A paused counter resumes paused.
     /// </summary>
@@ -367,10 +367,10 @@ public sealed class CountdownTimer
         _ => amount,
     };
 
-    /// <summary>Countdown ceiling (DEC-010, 100h) as a <see cref="TimeSpan"/> for clamping.</summary>
+    /// <summary>Countdown ceiling (100h) as a <see cref="TimeSpan"/> for clamping.</summary>
     private static readonly TimeSpan MaxRemaining = TimeSpan.FromTicks(MaxSeconds * TimeSpan.TicksPerSecond);
 
-    /// <summary>Largest representable remaining time (DEC-010, 100h).</summary>
+    /// <summary>Largest representable remaining time (100h).</summary>
     public const long MaxSeconds = 359999;
 }
 

@@ -74,7 +74,7 @@ public sealed class CountdownPreferences
                 GiftName = name.Length > MaxGiftIdLength
                     ? name[..MaxGiftIdLength]
                     : name,
-                Amount = Math.Clamp(source.Amount, -359_999, 359_999),
+                Amount = Math.Clamp(source.Amount, -CountdownTimer.MaxSeconds, CountdownTimer.MaxSeconds),
                 Unit = Enum.IsDefined(source.Unit) ? source.Unit : CountdownUnit.Seconds,
             });
         }
@@ -82,14 +82,14 @@ public sealed class CountdownPreferences
         // CoinThreshold stays between 1 and one billion.
         return new CountdownPreferences
         {
-            DurationSeconds = Math.Clamp(DurationSeconds, 1, 359_999),
+            DurationSeconds = Math.Clamp(DurationSeconds, 1, CountdownTimer.MaxSeconds),
             Style = Enum.IsDefined(Style) ? Style : CountdownStyle.Cute,
-            AdjustAmount = Math.Clamp(AdjustAmount, 1, 359_999),
+            AdjustAmount = Math.Clamp(AdjustAmount, 1, CountdownTimer.MaxSeconds),
             AdjustUnit = Enum.IsDefined(AdjustUnit)
                 ? AdjustUnit : CountdownUnit.Seconds,
             GiftRulesEnabled = GiftRulesEnabled,
             CoinThreshold = Math.Clamp(CoinThreshold, 1, MaxCoinThreshold),
-            CoinSeconds = Math.Clamp(CoinSeconds, 0, 359_999),
+            CoinSeconds = Math.Clamp(CoinSeconds, 0, CountdownTimer.MaxSeconds),
             GiftRules = rules,
             DigitColor = NormalizeColor(DigitColor),
             PlateColor = NormalizeColor(PlateColor),

@@ -23,7 +23,7 @@ public LiveSessionCheckpoint CaptureRun(string project, LiveOverlayStore overlay
 /// Every check returns false rather than throwing, and all of them run before the lock is taken.
 /// </summary>
 public bool RestoreRun(LiveSessionCheckpoint state,string project,LiveOverlayStore overlays,CountdownTimer countdown)
- { if(state.ProjectId!=project||!Guid.TryParseExact(state.SessionId,"N",out _)||state.Seen.Length>DedupHistory||state.Viewers.Count>MaxTrackedUsers||state.Overlays.Seed.Sum(j=>j.Drops)>120||state.Overlays.Tail.Sum(j=>j.Drops)>48||state.Overlays.Reserve.Count>2049||!Enum.IsDefined(state.Countdown.State))return false;
+ { if(state.ProjectId!=project||!Guid.TryParseExact(state.SessionId,"N",out _)||state.Seen.Length>DedupHistory||state.Viewers.Count>MaxTrackedUsers||state.Overlays.Seed.Sum(j=>j.Drops)>LiveOverlayStore.MaxJarItems||state.Overlays.Tail.Sum(j=>j.Drops)>LiveOverlayStore.MaxJarTailDrops||state.Overlays.Reserve.Count>2049||!Enum.IsDefined(state.Countdown.State))return false;
   lock(_gate)
   {
    // Restoring only into an unused engine avoids merging saved history with live state.

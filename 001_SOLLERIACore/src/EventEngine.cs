@@ -87,7 +87,7 @@ public sealed partial class EventEngine : IAsyncDisposable
     List<EventRule> _rules = [];
     ChatSpeechSettings _chatSpeech = new();
     DateTimeOffset _nextChatSpeechAt = DateTimeOffset.MinValue;
-    readonly ChatSpeechViewerIndex _recentViewers = new(256);
+    readonly ChatSpeechViewerIndex _recentViewers = new(ChatSpeechViewerIndex.DefaultCapacity);
     string _sessionId = NewId();
     /// <summary>
     /// Stamped on every work item. Any change makes items read earlier fail the round check when
@@ -497,7 +497,7 @@ public sealed partial class EventEngine : IAsyncDisposable
         var truncated = false;
         var queueFull = false;
         var now = _time.GetUtcNow();
-        HashSet<string>? exactGiftActions = null;
+        HashSet<string>? variantActions = null;
 
         foreach (var rule in _rules)
         {
@@ -507,7 +507,7 @@ public sealed partial class EventEngine : IAsyncDisposable
             }
             // Set when a gift-id rule fires only through MatchesGiftVariant and not by an
             // identical gift id.
-            var exactGift = false;
+            var variantMatch = false;
             long times;
             switch (rule.Trigger)
             {
@@ -521,7 +521,7 @@ public sealed partial class EventEngine : IAsyncDisposable
                         if (rule.GiftId != e.GiftId)
                         {
                             if (MatchesGiftVariant?.Invoke(rule.GiftId, e) != true) continue; // Gift id rule: its own id or a matching variant fires it.
-                            exactGift = true;
+                            variantMatch = true;
                         }
                     }
                     else if (!GiftMatches(rule.GiftName, e.GiftName))
@@ -605,7 +605,7 @@ public sealed partial class EventEngine : IAsyncDisposable
                 }
                 // A variant match skips actions that an exact rule for the event's gift id owns,
                 // and actions an earlier variant rule has already admitted for this event.
-                if (exactGift && (_exactGiftActions.Contains((e.GiftId, actionId)) || exactGiftActions?.Contains(actionId) == true)) continue;
+                if (variantMatch && (_exactGiftActions.Contains((e.GiftId, actionId)) || variantActions?.Contains(actionId) == true)) continue;
                 var repeats = times;
                 // Combo actions repeat once per gift in the event. Example: five gifts with a
                 // budget of twenty admit five copies.
@@ -618,7 +618,7 @@ public sealed partial class EventEngine : IAsyncDisposable
                     truncated = true;
                 }
                 var taken = TryAdmit(actionId, e, ask, batch, ref budget, out var full, out _);
-                if (exactGift && taken > 0) (exactGiftActions ??= []).Add(actionId);
+                if (variantMatch && taken > 0) (variantActions ??= []).Add(actionId);
                 if (taken > 0 && admittedActionIds is not null && !admittedActionIds.Contains(actionId)) admittedActionIds.Add(actionId);
                 queueFull |= full;
                 admitted += taken;
@@ -725,8 +725,7 @@ public sealed partial class EventEngine : IAsyncDisposable
         // whichever comes first.
         for (var index = 0; index < repetitions && budget > 0; index++)
         {
-            var item = new WorkItem(action, e, _round, _sessionId, batch);
-            if (!_channel.Writer.TryWrite(item))
+            if (!_channel.Writer.TryWrite(new WorkItem(action, e, _round, _sessionId, batch)))
             {
                 queueFull = true;
                 reason = "queue_full";
@@ -1000,8 +999,7 @@ public sealed partial class EventEngine : IAsyncDisposable
             {
                 token.ThrowIfCancellationRequested();
                 // Points steps change balances inside the engine and never reach the executor.
-                var isPointsStep = raw.Kind is ActionKind.AddPoints or ActionKind.RemovePoints;
-                if (isPointsStep)
+                if (raw.Kind is ActionKind.AddPoints or ActionKind.RemovePoints)
                 {
                     ApplyPointsStep(raw, item);
                     continue;

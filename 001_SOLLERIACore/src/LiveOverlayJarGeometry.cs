@@ -220,22 +220,22 @@ public static class LiveOverlayJar
         double notchY = hull.LipY - scaleRadius * 0.5;
         // Boat shifts entry, throat and notch 10 units right and uses a higher landing band;
         // landing X keeps the shared columns.
-        int drop = hull.Theme == "boat" ? 10 : 0;
+        int shiftX = hull.Theme == "boat" ? 10 : 0;
         bool top = slot < OutsideColumns.Length;
         // Row base minus a parabola in column / 44, plus ±0.9 jitter, so outer columns land
         // higher: pearl slot 0 near -44 lands about 111 - 10 = 101, slot 10 near -4 about 110.9,
         // and boat slot 12 near -44 about 88.6 - 4 = 84.6.
         double landingY = (top
-            ? drop == 0 ? 111 : 83.4
-            : drop == 0 ? 118 : 88.6) - Math.Pow(column / 44, 2) * (drop == 0 ? 10 : 4) + (Hash(slot + 99) - 0.5) * 1.8;
+            ? shiftX == 0 ? 111 : 83.4
+            : shiftX == 0 ? 118 : 88.6) - Math.Pow(column / 44, 2) * (shiftX == 0 ? 10 : 4) + (Hash(slot + 99) - 0.5) * 1.8;
 
         return new JarOverflowPath(
             Radius: scaleRadius,
-            StartX: drop + jump * hull.EntryRatio,
+            StartX: shiftX + jump * hull.EntryRatio,
             StartY: hull.EntryY,
-            LandX: drop + throatX,
+            LandX: shiftX + throatX,
             LandY: throatY,
-            LipX: drop + notchX,
+            LipX: shiftX + notchX,
             LipY: notchY,
             EndX: column,
             EndY: landingY);
@@ -289,8 +289,7 @@ public sealed class JarPile
         for (int i = 0; i < steps; i++)
         {
             double x = i - half;
-            double ceiling = radius + LiveOverlayJar.Wall;
-            if (!Hull.VesselRange(x, ceiling, out double lo, out double hi))
+            if (!Hull.VesselRange(x, radius + LiveOverlayJar.Wall, out double lo, out double hi))
             {
                 continue;
             }
@@ -305,9 +304,9 @@ public sealed class JarPile
                     continue;
                 }
 
-                // Centres within half2 of d.Y vertically would overlap d past the contact ratio.
-                double half2 = Math.Sqrt(contact * contact - dx * dx);
-                _blocks.Add((d.Y + half2, d.Y - half2));
+                // Centres within halfChord of d.Y vertically would overlap d past the contact ratio.
+                double halfChord = Math.Sqrt(contact * contact - dx * dx);
+                _blocks.Add((d.Y + halfChord, d.Y - halfChord));
             }
             // Sort by upper edge descending; a block covers every centre at or below it.
             _blocks.Sort(static (a, b) => b.U.CompareTo(a.U));

@@ -44,7 +44,7 @@ public sealed record LiveOverlayLeaderTextStyle(string Font,int SizePercent,stri
     /// takes the fallback's value, so SizePercent 200 becomes 160 and OutlineWidth -1 becomes 0;
     /// colours here need not be in LiveOverlaySchema.Colors.
     /// </summary>
-    internal LiveOverlayLeaderTextStyle Normalized(LiveOverlayLeaderTextStyle fallback)=>new(LiveOverlaySchema.Fonts.Contains(Font,StringComparer.Ordinal)?Font:fallback.Font,Math.Clamp(SizePercent,70,160),CountdownPreferences.NormalizeColor(Color)??fallback.Color,Math.Clamp(OutlineWidth,0,6),CountdownPreferences.NormalizeColor(OutlineColor)??fallback.OutlineColor);
+    internal LiveOverlayLeaderTextStyle Normalized(LiveOverlayLeaderTextStyle fallback)=>new(LiveOverlaySchema.Fonts.Contains(Font,StringComparer.Ordinal)?Font:fallback.Font,Math.Clamp(SizePercent,LiveOverlaySchema.MinTextSizePercent,LiveOverlaySchema.MaxTextSizePercent),CountdownPreferences.NormalizeColor(Color)??fallback.Color,Math.Clamp(OutlineWidth,0,LiveOverlaySchema.MaxStrokeWidth),CountdownPreferences.NormalizeColor(OutlineColor)??fallback.OutlineColor);
     /// <summary>
     /// Keys that NormalizeLeaderText keeps from LeaderText; a style under any other key is dropped.
     /// </summary>
@@ -72,7 +72,7 @@ public sealed class LiveOverlayWidgetSettings
     public string PanelColor{get;set;}="#263155";
     public string StrokeColor{get;set;}="#14182B";
     public bool StrokeEnabled{get;set;}=true;
-    public int StrokeWidth{get;set;}=1;
+    public int StrokeWidth{get;set;}=LiveOverlaySchema.DefaultStrokeWidth;
     public bool ScoreBesideName{get;set;}
     public int RankNameLength{get;set;}=18;
     public List<JarSizeTier>JarSizeTiers{get;set;}=JarSizing.Defaults();
@@ -112,17 +112,17 @@ public sealed class LiveOverlayWidgetSettings
     static List<LiveChatNameColor> NormalizeChatViewerColors(List<LiveChatNameColor>?colors){
         List<LiveChatNameColor> result=[];
         HashSet<string>keys=new(StringComparer.Ordinal);
-        foreach(var endpoint in colors??[]){
+        foreach(var entry in colors??[]){
             // Caps the accepted entries at 64; later entries are ignored.
             if(result.Count==MaxChatViewerColors)break;
-            if(endpoint is null||!ChatSpeechIdentity.TryNormalizeHandle(endpoint.Handle,out var key))continue;
+            if(entry is null||!ChatSpeechIdentity.TryNormalizeHandle(entry.Handle,out var key))continue;
             // The colour is checked before the handle is recorded, so an entry with a bad colour
             // does not block a later valid entry for the same handle; for duplicates, the first
             // valid entry wins.
-            if(CountdownPreferences.NormalizeColor(endpoint.Color) is not {}color||!keys.Add(key))continue;
+            if(CountdownPreferences.NormalizeColor(entry.Color) is not {}color||!keys.Add(key))continue;
             // The stored handle is the normalized key from TryNormalizeHandle, and the user id is
             // cleaned with a limit of 256.
-            result.Add(new(key,LiveOverlayText.Clean(endpoint.UserId,256),color));
+            result.Add(new(key,LiveOverlayText.Clean(entry.UserId,256),color));
         }
         return result;
     }
@@ -150,7 +150,7 @@ public sealed class LiveOverlayWidgetSettings
             "title"=>new(TitleFont,TitleSizePercent,TitleColor,stroke,StrokeColor),
             "coins"=>new(NameFont,NameSizePercent,AccentColor,stroke,StrokeColor),
             "badge"=>Theme switch{"cherry"=>new("serif",100,"#FFE3DD",1,"#804052"),"phoenix"=>new("serif",100,"#FFE09B",1,"#501B0E"),_=>new("serif",100,"#F9E4A0",1,"#283629")},
-            "initials"=>new("serif",100,Theme==@"cherry"?"#FFF3E8":"#FFF5D8",0,StrokeColor),
+            "initials"=>new("serif",100,Theme=="cherry"?"#FFF3E8":"#FFF5D8",0,StrokeColor),
             _=>new(NameFont,NameSizePercent,NameColor,stroke,StrokeColor)};
     }
     Dictionary<string,LiveOverlayLeaderTextStyle>NormalizeLeaderText(){
@@ -163,10 +163,10 @@ public sealed class LiveOverlayWidgetSettings
     public int BoardSlots{get;set;}=4;
     public string BoardEffect{get;set;}="none";
     public List<LiveOverlayCaptionItem>CaptionItems{get;set;}=[];
-    public int CaptionRotationSeconds{get;set;}=6;
+    public int CaptionRotationSeconds{get;set;}=LiveOverlaySchema.DefaultRotationSeconds;
     public string CaptionAnimation{get;set;}="fade";
-    public int LatestMinCoins{get;set;} = 1;
-    public int LatestSeconds{get;set;}=5;
+    public int LatestMinCoins{get;set;} = LiveOverlaySchema.DefaultLatestMinCoins;
+    public int LatestSeconds{get;set;}=LiveOverlaySchema.DefaultLatestSeconds;
     public string LatestAnimation{get;set;}="mole";
 
     /// <summary>
@@ -177,25 +177,25 @@ public sealed class LiveOverlayWidgetSettings
         HashSet<string>giftIds=new(StringComparer.Ordinal);
         foreach(var item in CaptionItems??[]){
             // At most 48 caption items are kept.
-            if(captions.Count>=48)break;
+            if(captions.Count>=LiveOverlaySchema.MaxCaptionItems)break;
             if(item is null)continue;
             var giftId=(item.GiftId??string.Empty).Trim();
             // The trimmed gift id must be 1 to 128 characters with no control characters and not
             // seen before, so " rose " after "rose" is dropped.
-            if(giftId.Length is 0 or > 128 || giftId.Any(char.IsControl) || !giftIds.Add(giftId))continue;
-            captions.Add(new(){GiftId=giftId,Caption=LiveOverlayText.Clean(item.Caption,40),Effect=Pick(item.Effect,BoardEffects,"inherit")});
+            if(giftId.Length is 0 or > LiveOverlaySchema.MaxGiftIdLength || giftId.Any(char.IsControl) || !giftIds.Add(giftId))continue;
+            captions.Add(new(){GiftId=giftId,Caption=LiveOverlayText.Clean(item.Caption,LiveOverlaySchema.MaxCaptionLength),Effect=Pick(item.Effect,BoardEffects,"inherit")});
         }
         // StrokeWidth stays at least 1 even when the stroke is off; valid jar tiers are copied
         // into a new list; an unknown BoardLayout becomes "vertical" with no captions and "single"
         // otherwise; "pop" and "fade" are mapped to "ribbon" and "lantern" before the allowed
         // check; LatestSeconds 30 becomes 15.
         var normalized=new LiveOverlayWidgetSettings{
-            Theme=Pick(Theme,LiveOverlaySchema.KnownThemes,"pearl"),Title=LiveOverlayText.Clean(Title,40),
+            Theme=Pick(Theme,LiveOverlaySchema.KnownThemes,"pearl"),Title=LiveOverlayText.Clean(Title,LiveOverlaySchema.MaxTitleLength),
             TitleFont=Pick(TitleFont,LiveOverlaySchema.Fonts,"rounded"),NameFont=Pick(NameFont,LiveOverlaySchema.Fonts,"sans"),
-            TitleSizePercent=Math.Clamp(TitleSizePercent,70,160),NameSizePercent=Math.Clamp(NameSizePercent,70,160),
+            TitleSizePercent=Math.Clamp(TitleSizePercent,LiveOverlaySchema.MinTextSizePercent,LiveOverlaySchema.MaxTextSizePercent),NameSizePercent=Math.Clamp(NameSizePercent,LiveOverlaySchema.MinTextSizePercent,LiveOverlaySchema.MaxTextSizePercent),
             TitleColor=Color(TitleColor,"#FFFFFF"),NameColor=Color(NameColor,"#FFFFFF"),AccentColor=Color(AccentColor,"#FF729E"),
-            PanelColor=Color(PanelColor,"#263155"),StrokeColor=Color(StrokeColor,"#14182B"),StrokeEnabled=StrokeEnabled,StrokeWidth=Math.Clamp(StrokeWidth,1,6),
-            ScoreBesideName=ScoreBesideName,RankNameLength=Math.Clamp(RankNameLength,2,18),
+            PanelColor=Color(PanelColor,"#263155"),StrokeColor=Color(StrokeColor,"#14182B"),StrokeEnabled=StrokeEnabled,StrokeWidth=Math.Clamp(StrokeWidth,LiveOverlaySchema.MinStrokeWidth,LiveOverlaySchema.MaxStrokeWidth),
+            ScoreBesideName=ScoreBesideName,RankNameLength=Math.Clamp(RankNameLength,LiveOverlaySchema.MinRankNameLength,LiveOverlaySchema.MaxRankNameLength),
             GroupSmallGifts=GroupSmallGifts&&!GroupAllGifts,
             JarSizeTiers=JarSizing.IsValid(JarSizeTiers)?JarSizeTiers.ToList():JarSizing.Defaults(),
             JarSeparateFromCoins=Math.Clamp(JarSeparateFromCoins,1,1000000),
@@ -208,8 +208,8 @@ public sealed class LiveOverlayWidgetSettings
             BoardLayout=BoardLayout is "single" or "vertical" or "horizontal"?BoardLayout:(captions.Count==0?"vertical":"single"),
             BoardSlots=Math.Clamp(BoardSlots,1,8),BoardEffect=Pick(BoardEffect,BoardEffects,"none"),
             CaptionItems=captions,
-            CaptionRotationSeconds=Math.Clamp(CaptionRotationSeconds,2,60),CaptionAnimation=Pick(CaptionAnimation,LiveOverlaySchema.CaptionAnimations,"fade"),
-            LatestMinCoins=Math.Clamp(LatestMinCoins,0,1000000),LatestSeconds=Math.Clamp(LatestSeconds,2,15),
+            CaptionRotationSeconds=Math.Clamp(CaptionRotationSeconds,LiveOverlaySchema.MinRotationSeconds,LiveOverlaySchema.MaxRotationSeconds),CaptionAnimation=Pick(CaptionAnimation,LiveOverlaySchema.CaptionAnimations,"fade"),
+            LatestMinCoins=Math.Clamp(LatestMinCoins,LiveOverlaySchema.MinLatestMinCoins,LiveOverlaySchema.MaxLatestMinCoins),LatestSeconds=Math.Clamp(LatestSeconds,LiveOverlaySchema.MinLatestSeconds,LiveOverlaySchema.MaxLatestSeconds),
             LatestAnimation=LatestAnimation switch{"pop"=>"ribbon","fade"=>"lantern",_=>Pick(LatestAnimation,LiveOverlaySchema.LatestAnimations,"mole")}};
         normalized.LeaderText=normalized.NormalizeLeaderText();
         return normalized;

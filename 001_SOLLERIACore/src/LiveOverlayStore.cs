@@ -166,7 +166,7 @@ public sealed class LiveOverlayStore
     public LatestGiftKey? Apply(AcceptedLiveEvent evt)
     {
         ArgumentNullException.ThrowIfNull(evt);
-        LatestGiftKey? initial;
+        LatestGiftKey? latestKey;
         lock (_gate) {
             if (_sessionId is null || !string.Equals(evt.SessionId, _sessionId, StringComparison.Ordinal)) {
                 return null;
@@ -181,11 +181,11 @@ public sealed class LiveOverlayStore
             }
             // The key pairs the latest-gift epoch with the new item's sequence, so a client can
             // tell a fresh gift from one it has already shown.
-            initial = !ReferenceEquals(_latestGift, priorLatestGift) && _latestGift is not null
+            latestKey = !ReferenceEquals(_latestGift, priorLatestGift) && _latestGift is not null
                 ? new LatestGiftKey(_projectId, _epochs[LiveOverlayWidgets.LatestGift], _latestGift.Sequence)
                 : null;
         }
-        return initial;
+        return latestKey;
     }
 
     /// <summary>
@@ -360,7 +360,7 @@ public sealed class LiveOverlayStore
     {
         var sequence = ++_sequence;
         var sender = Sender(evt);
-        var gift = LiveOverlayText.Clean(evt.GiftName, MaxHeartItems);
+        var gift = LiveOverlayText.Clean(evt.GiftName, EventEngine.MaxNameLength);
         var coins = EventCoins(evt.Count, evt.CoinsPerGift);
         // Gifts with no coin value or no user id still reach the latest-gift check, the gift board
         // and the jar, but skip both rankings.
@@ -454,23 +454,23 @@ public sealed class LiveOverlayStore
         // Example: a tail at 54 drops has an excess of 6; if the oldest entry has 20 drops and is
         // not attached, its first 6 drops are archived and it keeps 14.
         while (_jarTailDrops > MaxJarTailDrops) {
-            var efficient = _jarTail.Peek();
+            var oldest = _jarTail.Peek();
             var excess = _jarTailDrops - MaxJarTailDrops;
             // The client coalesces a trailing seed entry and the first tail entry into one drop.
             // Keep this partial overlap together so no action is ever counted twice.
             var attachedBoundary = _jarSeed.Count > 0
-                && _jarSeed[^1].Sequence == efficient.Sequence;
+                && _jarSeed[^1].Sequence == oldest.Sequence;
             // The whole entry is archived when it fits within the excess or is joined to the last
             // seed entry, which can leave the tail below its cap.
-            if (efficient.Drops <= excess || attachedBoundary) {
-                StoreOlderDrops(efficient, efficient.Drops);
+            if (oldest.Drops <= excess || attachedBoundary) {
+                StoreOlderDrops(oldest, oldest.Drops);
                 _jarTail.Dequeue();
-                _jarTailDrops -= efficient.Drops;
+                _jarTailDrops -= oldest.Drops;
             } else {
-                StoreOlderDrops(efficient, excess);
+                StoreOlderDrops(oldest, excess);
                 // JarEntry is a class, so these edits change the entry that is still in the queue.
-                efficient.Drops -= excess;
-                efficient.FirstDrop += excess;
+                oldest.Drops -= excess;
+                oldest.FirstDrop += excess;
                 _jarTailDrops -= excess;
             }
         }
@@ -747,9 +747,9 @@ public sealed class LiveOverlayStore
                 // Example: with FirstDrop 10, NextDrop 15 and ids 9, 10, 10, 14, only 10 and 14
                 // are kept, provided the scale still has budget left.
                 if (entry.Scale is >= 1 and <= 4 && entry.SeparateDrops is { } drops) {
-                    var stored = MaxArchivedJarDropsPerScale - _jarStoredSeparate[entry.Scale];
+                    var room = MaxArchivedJarDropsPerScale - _jarStoredSeparate[entry.Scale];
                     var distinct = drops.Where(n => n >= entry.FirstDrop && n < saved.NextDrop)
-                        .Distinct().Take(stored).ToArray();
+                        .Distinct().Take(room).ToArray();
                     entry = entry with { SeparateDrops = distinct };
                     _jarStoredSeparate[entry.Scale] += distinct.Length;
                 }

@@ -75,9 +75,9 @@ public static class WebhookPolicy
 
         // A trailing dot is dropped so "localhost." and "api.localhost." count as localhost names
         // in the public check.
-        string localhost = host.TrimEnd('.');
-        bool isLocalhostName = localhost.Equals("localhost", StringComparison.OrdinalIgnoreCase)
-                            || localhost.EndsWith(".localhost", StringComparison.OrdinalIgnoreCase);
+        string trimmedHost = host.TrimEnd('.');
+        bool isLocalhostName = trimmedHost.Equals("localhost", StringComparison.OrdinalIgnoreCase)
+                            || trimmedHost.EndsWith(".localhost", StringComparison.OrdinalIgnoreCase);
 
         // Local scope compares the host to exactly "localhost", unlike the broader name test used
         // for public scope, so "localhost." and "api.localhost" are refused here.
