@@ -282,10 +282,10 @@ public partial class App : Application
         Localization.Instance.SetLanguage(settings.Language);
         Theme.Apply(settings.Theme);
         RelaySpeech.SharedAccountEndpoint = _accounts is { } sharedAccounts ? sharedAccounts.GetSharedSpeechEndpoint : null;
-        var local = AppContext.BaseDirectory;
+        var appDirectory = AppContext.BaseDirectory;
         // A deployment that routes speech through its own relay doesn't need the bundled one.
         if (!RelaySpeech.HasConfiguredRelay &&
-            File.Exists(Path.Combine(local, "speech", "SOLLERIA.SpeechServer.exe")))
+            File.Exists(Path.Combine(appDirectory, "speech", "SOLLERIA.SpeechServer.exe")))
         {
             // Installing the resolver lets later callers restart the relay on demand. Awaiting the
             // first attempt means the main window opens with the endpoint either published or

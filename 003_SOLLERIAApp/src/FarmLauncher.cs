@@ -106,7 +106,7 @@ static class FarmLauncher
             }
             catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or OperationCanceledException or HttpRequestException)
             { vm.ShowStatus("ดาวน์โหลดไทยบ้านฟาร์มไม่สำเร็จ ตรวจอินเทอร์เน็ตและสิทธิ์แล้วลองใหม่", true); return false; }
-            finally { busy = false; farmCard.InstallLabel = package.Ready ? null! : Localization.T("farm_download"); }
+            finally { busy = false; farmCard.InstallLabel = package.Ready ? null : Localization.T("farm_download"); }
         }
         async void StartupLoad()
         {
@@ -215,14 +215,14 @@ static class FarmLauncher
                 // Records the size only while the bordered custom preset (mode 0, size 0) shows in
                 // the normal state, so preset or maximised sizes never overwrite it. Write
                 // failures only go to the trace.
-                void SaveCustumWindow()
+                void SaveCustomWindow()
                 {
                     if (lastMode != 0 || lastSize != 0 || win.WindowState != WindowState.Normal) return;
                     customWidth = (int)win.ActualWidth; customHeight = (int)win.ActualHeight;
                     try { File.WriteAllText(geometry, $"{customWidth},{customHeight}"); }
                     catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Trace.WriteLine(ex.Message); }
                 }
-                win.Closing += (_, _) => SaveCustumWindow();
+                win.Closing += (_, _) => SaveCustomWindow();
                 var prefs = new[] { 75, 70, 55, 1, 1, 0, 0, 2, 0, 1, 100, 10, 1, 0xE03F, 0x71FC0, 2, 0, 100, 8, 1 };
                 if ((!check || restore) && File.Exists(config)) prefs = ReadPrefs(File.ReadAllText(config)) ?? prefs;
                 // Does nothing when mode and size are unchanged, so messages that change other
@@ -232,7 +232,7 @@ static class FarmLauncher
                 {
                     int mode = p[5], size = p[6];
                     if (lastMode == mode && lastSize == size) return;
-                    SaveCustumWindow();
+                    SaveCustomWindow();
                     var area = SystemParameters.WorkArea;
                     // Borderless full screen: the style is changed in the normal state and only
                     // then maximised.

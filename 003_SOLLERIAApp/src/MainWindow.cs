@@ -96,16 +96,16 @@ public sealed partial class MainWindow : Window
         // Modifiers alone wait for the rest of the chord.
         if (KeyCapture.IsModifier(key) || e.IsRepeat) return;
         var code = SpeechToggleKeys.Capture(key, modifiers);
-        var soundboard = _vm.Soundboard.DesiredShortcutKeys;
+        var soundboardKeys = _vm.Soundboard.DesiredShortcutKeys;
         if (_vm.RecordingSpeechShortcut)
         {
-            if (code == 0 || soundboard.Contains(code) || code == _vm.Wins.PlusKey || code == _vm.Wins.MinusKey)
+            if (code == 0 || soundboardKeys.Contains(code) || code == _vm.Wins.PlusKey || code == _vm.Wins.MinusKey)
                 _vm.SetSpeechShortcutNote("speech_key_taken");
             else _vm.StoreSpeechShortcut(code);
             return;
         }
         var other = _vm.Wins.Recording == 1 ? _vm.Wins.MinusKey : _vm.Wins.PlusKey;
-        if (code == 0 || soundboard.Contains(code) || code == other || code == _vm.SpeechShortcut) _vm.Wins.KeyError();
+        if (code == 0 || soundboardKeys.Contains(code) || code == other || code == _vm.SpeechShortcut) _vm.Wins.KeyError();
         else _vm.Wins.SetKey(_vm.Wins.Recording, code);
     }
 

@@ -257,9 +257,8 @@ public sealed class GiftCatalogue
                     .Select(u => u.GetString() ?? "").FirstOrDefault(IsAllowedImage) ?? "";
             int kind = row.TryGetProperty("type", out var kindElement) &&
                        kindElement.TryGetInt32(out var parsedKind) ? parsedKind : 0;
-            string definitionId = id;
             // TryAdd keeps the first row when an ID repeats.
-            byId.TryAdd(definitionId, new GiftEntry(definitionId, name, coins, image, kind));
+            byId.TryAdd(id, new GiftEntry(id, name, coins, image, kind));
         }
         // A list in which every row was dropped counts as invalid, so callers never receive an
         // empty catalogue.
@@ -701,8 +700,8 @@ public sealed class GiftCatalogue
         var families = ClassifyGifts(catalogued.Values);
         // The preferred base is the last room list if there is one, else the active Thai IDs, else
         // every Thai ID.
-        var activeRooms = _lastRoomIds.Count > 0 ? _lastRoomIds : (active ?? thaiIds);
-        var preferred = new HashSet<string>(activeRooms, StringComparer.Ordinal);
+        var preferredBase = _lastRoomIds.Count > 0 ? _lastRoomIds : (active ?? thaiIds);
+        var preferred = new HashSet<string>(preferredBase, StringComparer.Ordinal);
         preferred.UnionWith(_seenInRoom.Where(merged.ContainsKey));
         // Variants count once: preferred IDs 1, 2 and 3, with 1 and 2 in one family, give a count
         // of 2.

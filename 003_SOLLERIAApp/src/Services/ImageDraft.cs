@@ -53,8 +53,8 @@ public static class ProjectMedia
             for (int s = 0; s < action.Steps.Count; s++)
             {
                 ActionStep step = action.Steps[s];
-                // Only non-blank paths on these three step kinds count. HarnessMedia maps to
-                // ActionImage, ObsPlayback to ActionAudio, and ObsMedia to ActionVideo.
+                // Only non-blank paths on these three step kinds count. Image maps to
+                // ActionImage, Audio to ActionAudio, and Video to ActionVideo.
                 if (!string.IsNullOrWhiteSpace(step.MediaPath) && step.Kind is ActionKind.Image or ActionKind.Video or ActionKind.Audio)
                     yield return new(project.Id, project.Name, step.Kind == ActionKind.Image ? MediaUseKind.ActionImage : step.Kind == ActionKind.Audio ? MediaUseKind.ActionAudio : MediaUseKind.ActionVideo, action.Id, step.Id, s, action.Name, step.Screen, step.MediaPath);
             }

@@ -173,10 +173,10 @@ internal sealed class LatestGiftAvatar : IAsyncDisposable
     /// </summary>
     internal void Restore(LatestGiftKey? key, byte[]? png)
     {
-        if (key is not { } project || png is not { Length: > 8 and <= MaxPortraitBytes }
+        if (key is not { } photoKey || png is not { Length: > 8 and <= MaxPortraitBytes }
             || !png.AsSpan(0, 8).SequenceEqual(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 })) return;
         lock (_offerGate)
-            _photo = new(project, null, Guid.NewGuid().ToString("N"), png);
+            _photo = new(photoKey, null, Guid.NewGuid().ToString("N"), png);
     }
 
     private async Task LoadAsync()

@@ -58,9 +58,9 @@ internal sealed class LocalSpeechRelay : IDisposable
             if (!process.Start()) return null;
 
             using var timeout = new CancellationTokenSource(
-                RelaySpeech.ReadyTimeoutMilliseconds,
+                RelaySpeech.ReadyTimeout,
                 TimeProvider.System);
-            // The read times out after ReadyTimeoutMilliseconds with OperationCanceledException. A
+            // The read times out after ReadyTimeout with OperationCanceledException. A
             // closed stdout gives null, which AsSpan turns into an empty span instead of throwing.
             var ready = (await process.StandardOutput.ReadLineAsync(timeout.Token)
                         .ConfigureAwait(false)).AsSpan().Trim();

@@ -79,7 +79,7 @@ public sealed class MediaCatalog
     }
 
     /// <summary>
-    /// Builds a semicolon-joined pattern list, such as "*.mp3;*.wav;*.ogg" for Speak. Kinds without
+    /// Builds a semicolon-joined pattern list, such as "*.mp3;*.wav;*.ogg" for Audio. Kinds without
     /// a media type give an empty string.
     /// </summary>
     internal static string ActionMediaMask(SOLLERIA.Core.ActionKind kind) => string.Join(';', Types.Where(entry => MatchesActionType(kind, entry.Value)).Select(entry => "*" + entry.Key));

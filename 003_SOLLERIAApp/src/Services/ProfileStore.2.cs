@@ -65,7 +65,7 @@ public sealed class ProfileStore
         // All three sample actions are built every time, but they are only stored when
         // includeExamples is true.
         ProfileDocument result = new();
-        ActionDefinition heart = new()
+        ActionDefinition addBlock = new()
         {
             Name = "เพิ่มบล็อก",
             Steps = [new()
@@ -95,14 +95,14 @@ public sealed class ProfileStore
                 DurationSeconds = 3
             }]
         };
-        result.Configuration.Actions = includeExamples ? [heart, jump, thanks] : [];
+        result.Configuration.Actions = includeExamples ? [addBlock, jump, thanks] : [];
         // Each sample rule links to an action through that action's Id, so the rules point at the
         // same objects placed in Actions just above.
         result.Configuration.Rules = includeExamples ? [
-            new() { Name = "ได้รับกุหลาบ", Trigger = TriggerKind.Gift, GiftName = "Rose", ActionId = heart.Id },
+            new() { Name = "ได้รับกุหลาบ", Trigger = TriggerKind.Gift, GiftName = "Rose", ActionId = addBlock.Id },
             new() { Name = "ทุก 100 หัวใจ", Trigger = TriggerKind.Like, Threshold = 100, ActionId = jump.Id },
             new() { Name = "มีผู้ติดตามใหม่", Trigger = TriggerKind.Follow, ActionId = thanks.Id },
-            new() { Name = "!block", Trigger = TriggerKind.Chat, CommandText = "!block", ActionId = heart.Id },
+            new() { Name = "!block", Trigger = TriggerKind.Chat, CommandText = "!block", ActionId = addBlock.Id },
             new() { Name = "!jump", Trigger = TriggerKind.Chat, CommandText = "!jump", ActionId = jump.Id }
         ] : [];
         // Each of these seven overlay ids gets a fresh preference object, and assigning through

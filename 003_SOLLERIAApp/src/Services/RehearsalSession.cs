@@ -9,7 +9,7 @@ using SOLLERIA.Core;
 
 namespace SOLLERIA.App.Services;
 
-/// <summary>The local half of v20 testing: real event policy, isolated overlay truth and sound.</summary>
+/// <summary>The local half of testing: real event policy, isolated overlay truth and sound.</summary>
 internal sealed class RehearsalSession
 {
     private readonly StudioRuntime _runtime;
@@ -45,16 +45,16 @@ internal sealed class RehearsalSession
 
     internal Task<EventReceipt> SendAsync(LiveEvent evt)
     {
-        var document = _runtime.Document.Configuration;
+        var configuration = _runtime.Document.Configuration;
         // The reference check skips copying and reconfiguring while the same configuration object
         // is still in use.
-        if (!ReferenceEquals(document, _configured))
+        if (!ReferenceEquals(configuration, _configured))
         {
-            var copy = GameProjects.Copy(document);
+            var copy = GameProjects.Copy(configuration);
             // Sound proves payload receipt locally; the dedicated panel never starts a relay request.
             copy.Settings.ChatSpeech.AutoRead = false;
             Engine.Configure(copy);
-            _configured = document;
+            _configured = configuration;
         }
         // Each event is marked as a simulation before processing.
         evt.IsSimulation = true;

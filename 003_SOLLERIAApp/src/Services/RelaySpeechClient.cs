@@ -30,7 +30,7 @@ internal static class RelaySpeech
     public const int DefaultLoopbackPort = 5123;
     /// <summary>The bundled helper's first stdout line, e.g. "PORT 5123".</summary>
     public const string ReadyLinePrefix = "PORT ";
-    public static readonly TimeSpan ReadyTimeoutMilliseconds = TimeSpan.FromMilliseconds(10_000);
+    public static readonly TimeSpan ReadyTimeout = TimeSpan.FromMilliseconds(10_000);
     private static readonly HttpClient Client = new() { Timeout = TimeSpan.FromSeconds(30) };
     private static readonly TimeSpan PlaybackLimit = TimeSpan.FromMinutes(2);
 

@@ -769,23 +769,23 @@ public sealed class StudioRuntime : IAsyncDisposable
     {
         var previous = Document.RetiredVideoAssets ?? [];
         if (previous.Count == 0 && !scanExisting) return false;
-        var routed = ProjectMedia.List(this)
+        var inUse = ProjectMedia.List(this)
             .Select(use => use.Key)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         var assets = Path.Combine(Store.DirectoryPath, "assets");
-        foreach (var earlierStep in Document.Projects
+        foreach (var step in Document.Projects
             .SelectMany(project => project.Configuration.Actions)
             .SelectMany(action => action.Steps))
         {
-            if (MediaCatalog.TryParseReference(earlierStep.MediaPath, out var reference))
-            { routed.Add(reference.AssetId); continue; }
+            if (MediaCatalog.TryParseReference(step.MediaPath, out var reference))
+            { inUse.Add(reference.AssetId); continue; }
             // Older profiles keep an in-place video copy in the assets folder,
             // which must also be protected.
-            var inspected = Media.InspectPreview(earlierStep.MediaPath);
+            var inspected = Media.InspectPreview(step.MediaPath);
             if (inspected is { State: MediaPreviewState.Ready } &&
                 string.Equals(Path.GetDirectoryName(inspected.Path), assets,
                     StringComparison.OrdinalIgnoreCase))
-                routed.Add(Path.GetFileName(inspected.Path));
+                inUse.Add(Path.GetFileName(inspected.Path));
         }
         // With scanExisting, every stored video copy is a candidate, not only those already marked
         // retired.
@@ -799,7 +799,7 @@ public sealed class StudioRuntime : IAsyncDisposable
             if (!MediaCatalog.TryParseReference(asset, out var reference) ||
                 !seen.Add(reference.AssetId))
                 continue;
-            if (routed.Contains(reference.AssetId))
+            if (inUse.Contains(reference.AssetId))
                 continue;
             if (!Media.ReclaimVideoCopy(asset)) retained.Add(asset);
         }
@@ -1236,8 +1236,8 @@ public sealed class StudioRuntime : IAsyncDisposable
     /// </summary>
     public string OverlayUrl(string kind, int screen = 1)
     {
-        var phantom = kind == "actions" ? "" : "&profile=" + ActiveProjectId;
-        return $"http://127.0.0.1:{Host.Port}/overlay/{kind}?key={Document.ReadKey}&screen={Math.Clamp(screen, 1, 5)}{phantom}&view=.html";
+        var profileQuery = kind == "actions" ? "" : "&profile=" + ActiveProjectId;
+        return $"http://127.0.0.1:{Host.Port}/overlay/{kind}?key={Document.ReadKey}&screen={Math.Clamp(screen, 1, 5)}{profileQuery}&view=.html";
     }
     /// <summary>
     /// The rehearsal's effects, marked as simulations, play on the same screens once it has started.

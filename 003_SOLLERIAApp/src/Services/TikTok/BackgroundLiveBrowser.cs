@@ -6,7 +6,6 @@
  */
 using System.Windows.Interop;
 using Microsoft.Web.WebView2.Core;
-using NativeDrawingRectangle = System.Drawing.Rectangle;
 
 namespace SOLLERIA.App.Services.TikTok
 {
@@ -56,7 +55,7 @@ namespace SOLLERIA.App.Services.TikTok
             }
 
             _controller = controller;
-            controller.Bounds = new NativeDrawingRectangle(0, 0, 680, 580);
+            controller.Bounds = new System.Drawing.Rectangle(0, 0, 680, 580);
             controller.IsVisible = false;
             return controller.CoreWebView2;
         }

@@ -31,13 +31,13 @@ internal sealed partial class ChannelRoomViewer
     /// Dispatcher that owns the browser; sessions are started, confirmed and closed only through
     /// it.
     /// </summary>
-    private Dispatcher bay;
+    private Dispatcher _dispatcher;
     /// <summary>
     /// The single open session; a new ListenAsync closes it before replacing it.
     /// </summary>
     private ViewingSession? _openView;
 
-    public ChannelRoomViewer(Dispatcher ui) { bay = ui; }
+    public ChannelRoomViewer(Dispatcher ui) { _dispatcher = ui; }
 
     /// <summary>
     /// A null result from ReadSocketRoom never equals a long, so unparseable addresses give false.
@@ -88,9 +88,9 @@ internal sealed partial class ChannelRoomViewer
                 // gives 42, while "room_id=42&room_id=42" and "room_id=+42" give null.
                 if (room is not null ||
                     !long.TryParse(value[8..], System.Globalization.NumberStyles.None,
-                        System.Globalization.CultureInfo.InvariantCulture, out var container) ||
-                    container <= 0) return null;
-                room = container;
+                        System.Globalization.CultureInfo.InvariantCulture, out var id) ||
+                    id <= 0) return null;
+                room = id;
             }
         }
         return room;
@@ -131,12 +131,12 @@ internal sealed partial class ChannelRoomViewer
             AllowSynchronousContinuations = false
         });
 
-        var view = new ViewingSession(bay, handle, inbox.Writer, publicRoom);
+        var view = new ViewingSession(_dispatcher, handle, inbox.Writer, publicRoom);
         try
         {
             // Closes any previous session before registering and starting this one; WaitAsync lets
             // cancellation stop the wait even if the dispatcher is busy.
-            await bay.InvokeAsync(() =>
+            await _dispatcher.InvokeAsync(() =>
             {
                 _openView?.Close();
                 _openView = view;
@@ -151,7 +151,7 @@ internal sealed partial class ChannelRoomViewer
             // ReadFeedAsync runs off the UI thread, so feed confirmation is posted back to the
             // dispatcher.
             await ReadFeedAsync(inbox.Reader, room, connected, deliver,
-                () => bay.BeginInvoke(() => view.ConfirmFeed(room)), token)
+                () => _dispatcher.BeginInvoke(() => view.ConfirmFeed(room)), token)
                 .ConfigureAwait(false);
         }
         finally
@@ -159,8 +159,8 @@ internal sealed partial class ChannelRoomViewer
             // The posted close clears _openView only if no newer session has replaced it, and is
             // skipped once the dispatcher is shutting down.
             inbox.Writer.TryComplete();
-            if (!bay.HasShutdownStarted)
-                bay.BeginInvoke(() =>
+            if (!_dispatcher.HasShutdownStarted)
+                _dispatcher.BeginInvoke(() =>
                 {
                     if (ReferenceEquals(_openView, view)) _openView = null;
                     view.Close();
@@ -462,7 +462,7 @@ internal sealed partial class ChannelRoomViewer
                             LiveReceiverTrace.Record("browser-page-without-live-shell");
                         }
 
-                        var first = _firstBlankMs ??= now;
+                        _firstBlankMs ??= now;
                         if (_publicRoom?.IsCompletedSuccessfully != true && BlankPageExpired(_firstBlankMs, now))
                         {
                             Trace.TraceInformation(
@@ -571,7 +571,7 @@ internal sealed partial class ChannelRoomViewer
                     return;
                 }
             }
-            catch (Exception transient) when (transient is FormatException or
+            catch (Exception malformed) when (malformed is FormatException or
                 JsonException or InvalidOperationException or KeyNotFoundException)
             {
                 Fail();

@@ -21,12 +21,12 @@ internal static class ChannelSocket
         using var session = CancellationTokenSource.CreateLinkedTokenSource(token);
         // Room entry, acknowledgements and heartbeats can send from different tasks, while a
         // WebSocket allows only one send in flight, so each frame waits here.
-        using var sender = new SemaphoreSlim(1);
+        using var sendLock = new SemaphoreSlim(1);
         async Task send(string type, byte[] payload, long id = 0)
         {
             byte[] bytes = ChannelEvents.Write(new Wire.WebcastPushFrame { LogId = id, PayloadEncoding = "pb", PayloadType = type, Payload = payload });
-            await sender.WaitAsync(session.Token);
-            try { await socket.SendAsync(bytes.AsMemory(), WebSocketMessageType.Binary, true, session.Token); } finally { sender.Release(); }
+            await sendLock.WaitAsync(session.Token);
+            try { await socket.SendAsync(bytes.AsMemory(), WebSocketMessageType.Binary, true, session.Token); } finally { sendLock.Release(); }
         }
         await send("im_enter_room", ChannelEvents.Write(new Wire.WebcastImEnterRoomMessage { RoomId = room.Id, LiveId = 12, Identity = "audience", FilterWelcomeMsg = "0" }));
         Task heartbeat = HeartbeatAsync();

@@ -410,9 +410,9 @@ internal sealed class TikTokChannelSource : IChannelSource, IDisposable
                 && results[1] is null or ChannelFailure
                     { State: ChannelState.RestartRequired or ChannelState.FeedUnavailable
                         or ChannelState.Unavailable } => results[0],
-            _ when results[0] is ChannelFailure { State: ChannelState.Busy } outerBusy
-                && outerBusy.RetryAfter is { } outerRetry
-                && outerRetry > ((results[1] as ChannelFailure)?.RetryAfter ?? TimeSpan.Zero) => results[0],
+            _ when results[0] is ChannelFailure { State: ChannelState.Busy } nativeBusy
+                && nativeBusy.RetryAfter is { } nativeRetry
+                && nativeRetry > ((results[1] as ChannelFailure)?.RetryAfter ?? TimeSpan.Zero) => results[0],
             _ => results[1] ?? results[0],
         };
         // Rethrows with the original stack trace; a null outcome returns normally.
@@ -735,9 +735,9 @@ internal sealed class TikTokChannelSource : IChannelSource, IDisposable
     {
         using var document = RoomDocument(bytes);
         var root = document.RootElement;
-        var count = Number(Field(root, "statusCode"));
-        if (count == 19881007) throw new ChannelFailure(ChannelState.NotFound);
-        if (count != 0) throw new ChannelFailure(ChannelState.Unavailable);
+        var statusCode = Number(Field(root, "statusCode"));
+        if (statusCode == 19881007) throw new ChannelFailure(ChannelState.NotFound);
+        if (statusCode != 0) throw new ChannelFailure(ChannelState.Unavailable);
         var data = Field(root, "data");
         var user = Field(data, "user");
         if (user.ValueKind != JsonValueKind.Object) throw new ChannelFailure(ChannelState.Unavailable);
