@@ -76,8 +76,8 @@ public sealed class CountdownGiftRowVm : ObservableObject
     }
 
     /// <summary>A rule adds or takes away between 1 and 359,999 units.</summary>
-    public bool IsValid => NumberInput.TryLong(Amount, -359_999, 359_999, out var amount) && amount != 0;
-    public string AmountError => IsValid ? "" : NumberInput.IntegerError(-359_999, 359_999);
+    public bool IsValid => NumberInput.TryLong(Amount, -CountdownTimer.MaxSeconds, CountdownTimer.MaxSeconds, out var amount) && amount != 0;
+    public string AmountError => IsValid ? "" : NumberInput.IntegerError(-CountdownTimer.MaxSeconds, CountdownTimer.MaxSeconds);
 
     public void ChangeGift(string id, string name)
     {
@@ -92,7 +92,7 @@ public sealed class CountdownGiftRowVm : ObservableObject
     {
         GiftId = GiftId,
         GiftName = GiftName,
-        Amount = NumberInput.TryLong(Amount, -359_999, 359_999, out var amount) ? amount : 0,
+        Amount = NumberInput.TryLong(Amount, -CountdownTimer.MaxSeconds, CountdownTimer.MaxSeconds, out var amount) ? amount : 0,
         Unit = Unit,
     };
 

@@ -116,7 +116,7 @@ public sealed class CountdownVm : ObservableObject, IDataErrorInfo
         SubtractTimeCommand = new RelayCommand(_ => Adjust(-1));
         CopyUrlCommand = new RelayCommand(_ => _copy(_runtime.CountdownOverlayUrl));
         // Adding is enabled only while fewer than 100 rows exist.
-        AddGiftCommand = new RelayCommand(_ => PickGift(null), _ => GiftRows.Count < 100);
+        AddGiftCommand = new RelayCommand(_ => PickGift(null), _ => GiftRows.Count < CountdownPreferences.MaxGiftRules);
         ChangeGiftCommand = new RelayCommand(p =>
         {
             if (p is CountdownGiftRowVm row) PickGift(row);
@@ -261,9 +261,9 @@ public sealed class CountdownVm : ObservableObject, IDataErrorInfo
         nameof(Seconds) => NumberInput.TryLong(Seconds, 0, 59, out _) ? TryDuration(out var total) && total == 0
             ? Localization.T("countdown_err_duration")
             : "" : NumberInput.IntegerError(0, 59),
-        nameof(AdjustAmount) => NumberInput.TryLong(AdjustAmount, 1, 359_999, out _) ? "" : NumberInput.IntegerError(1, 359_999),
-        nameof(CoinThreshold) => NumberInput.TryLong(CoinThreshold, 1, 1_000_000_000, out _) ? "" : NumberInput.IntegerError(1, 1_000_000_000),
-        nameof(CoinSeconds) => NumberInput.TryLong(CoinSeconds, 0, 359_999, out _) ? "" : NumberInput.IntegerError(0, 359_999),
+        nameof(AdjustAmount) => NumberInput.TryLong(AdjustAmount, 1, CountdownTimer.MaxSeconds, out _) ? "" : NumberInput.IntegerError(1, CountdownTimer.MaxSeconds),
+        nameof(CoinThreshold) => NumberInput.TryLong(CoinThreshold, 1, CountdownPreferences.MaxCoinThreshold, out _) ? "" : NumberInput.IntegerError(1, CountdownPreferences.MaxCoinThreshold),
+        nameof(CoinSeconds) => NumberInput.TryLong(CoinSeconds, 0, CountdownTimer.MaxSeconds, out _) ? "" : NumberInput.IntegerError(0, CountdownTimer.MaxSeconds),
         _ => ""
     };
 
@@ -369,9 +369,9 @@ public sealed class CountdownVm : ObservableObject, IDataErrorInfo
     {
         // Any single invalid field, a zero duration or any invalid gift row blocks the whole save.
         if (!TryDuration(out var duration) || duration == 0 ||
-            !NumberInput.TryLong(AdjustAmount, 1, 359_999, out var amount) ||
-            !NumberInput.TryLong(CoinThreshold, 1, 1_000_000_000, out var threshold) ||
-            !NumberInput.TryLong(CoinSeconds, 0, 359_999, out var coinSeconds) ||
+            !NumberInput.TryLong(AdjustAmount, 1, CountdownTimer.MaxSeconds, out var amount) ||
+            !NumberInput.TryLong(CoinThreshold, 1, CountdownPreferences.MaxCoinThreshold, out var threshold) ||
+            !NumberInput.TryLong(CoinSeconds, 0, CountdownTimer.MaxSeconds, out var coinSeconds) ||
             GiftRows.Any(r => !r.IsValid)) return null;
         return new CountdownPreferences
         {
@@ -483,7 +483,7 @@ public sealed class CountdownVm : ObservableObject, IDataErrorInfo
 
     private void Adjust(int sign)
     {
-        if (!NumberInput.TryLong(AdjustAmount, 1, 359_999, out var amount))
+        if (!NumberInput.TryLong(AdjustAmount, 1, CountdownTimer.MaxSeconds, out var amount))
         {
             _status(Localization.T("countdown_status_invalid"), true);
             return;

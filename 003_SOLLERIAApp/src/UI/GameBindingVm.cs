@@ -408,7 +408,7 @@ public sealed class GameBindingVm : ObservableObject, IDataErrorInfo
         // The binding passes no threshold, amount or cooldown values, so the constructor fills
         // those text fields from the binding's numeric defaults. The initializer below then
         // overwrites them with the source text.
-        var clone = new GameBindingVm(new GameEventBinding
+        return new GameBindingVm(new GameEventBinding
         {
             Id = newId ? System.Guid.NewGuid().ToString("N") : Id,
             Name = name ?? Name,
@@ -429,6 +429,5 @@ public sealed class GameBindingVm : ObservableObject, IDataErrorInfo
             UserCooldownText = UserCooldownText,
             IsGiftChoiceConfirmed = IsGiftChoiceConfirmed
         };
-        return clone;
     }
 }

@@ -113,7 +113,7 @@ public sealed partial class GiftSoundsVm : ObservableObject, IDisposable
         // duplicate checks.
         var rows=_saved.Rules.Where(rule=>rule!=Selected).ToList();
         // With 64 rules, a new rule is refused, while editing one leaves 63 and passes.
-        if(rows.Count>=64){_status(Localization.T("sound_rule_limit"),true);return;}
+        if(rows.Count>=GiftSoundSettings.MaxRules){_status(Localization.T("sound_rule_limit"),true);return;}
         // Gift rules also clash when either id matches the other as a variant, checked in both
         // directions.
         if(rows.Any(rule=>rule.Key==row.Key||(rule.Kind=="gift"&&row.Kind=="gift"&&(_runtime.MatchesSoundGiftVariant(rule.GiftId,row.GiftId,row.Coins)||_runtime.MatchesSoundGiftVariant(row.GiftId,rule.GiftId,rule.Coins))))){_status(Localization.T("sound_rule_duplicate"),true);return;}

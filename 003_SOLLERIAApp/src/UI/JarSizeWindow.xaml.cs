@@ -32,8 +32,8 @@ public partial class JarSizeWindow : Window
         _workspace = workspace;
         _tiers = workspace.JarTiers.ToList();
         InitializeComponent();
-        SizeSlider.Minimum = 4;
-        SizeSlider.Maximum = 24;
+        SizeSlider.Minimum = JarSizing.MinSize;
+        SizeSlider.Maximum = JarSizing.MaxSize;
         Jar.Source = workspace.JarArt;
         var gift = new BitmapImage();
         gift.BeginInit();
@@ -79,7 +79,7 @@ public partial class JarSizeWindow : Window
         RangeError.Visibility = Visibility.Collapsed;
         SizeSlider.Value = tier.Size;
         ShowSize(tier.Size);
-        AddTier.IsEnabled = _tiers.Count < 32 && _tiers[^1].MinCoins < 1_000_000;
+        AddTier.IsEnabled = _tiers.Count < JarSizing.MaxTiers && _tiers[^1].MinCoins < 1_000_000;
         RemoveTier.IsEnabled = _tiers.Count > 1;
         _refreshing = false;
     }
@@ -148,11 +148,11 @@ public partial class JarSizeWindow : Window
     private void AddLevel(object sender, System.Windows.RoutedEventArgs e)
     {
         var last = _tiers[^1];
-        if (_tiers.Count >= 32 || last.MinCoins >= 1_000_000)
+        if (_tiers.Count >= JarSizing.MaxTiers || last.MinCoins >= 1_000_000)
             return;
         // The new tier starts one coin above the old last tier and is one size step larger, capped
         // at the slider maximum of 24.
-        _tiers.Add(new JarSizeTier(last.MinCoins + 1, Math.Min(24, last.Size + 1)));
+        _tiers.Add(new JarSizeTier(last.MinCoins + 1, Math.Min(JarSizing.MaxSize, last.Size + 1)));
         _workspace.SetJarTiers(_tiers);
         RefreshList(_tiers.Count - 1);
         Start.Focus();

@@ -35,14 +35,14 @@ public sealed class RuleVm : ObservableObject, System.ComponentModel.IDataErrorI
     /// "". Threshold is written with invariant culture, cooldowns go through NumberInput.Format,
     /// and a blank Id gets a fresh GUID. The gift confirmation flag keeps its true default here.
     /// </summary>
-    public RuleVm(EventRule r, System.Func<string, string> actionName) { _actionName = actionName; _actionId = r.ActionId ?? ""; _gift = r.GiftName ?? ""; _giftId = r.GiftId ?? ""; _actionIds = (r.ActionIds ?? new List<string>()).Select(id => id ?? "").ToList(); _command = r.CommandText ?? ""; _match = r.Match; _thresholdText = r.Threshold.ToString(CultureInfo.InvariantCulture); _cooldownText = NumberInput.Format(r.CooldownSeconds); _userCooldownText = NumberInput.Format(r.UserCooldownSeconds); Id = string.IsNullOrWhiteSpace(r.Id) ? Guid.NewGuid().ToString("N") : r.Id; _name = r.Name ?? ""; _enabled = r.Enabled; _trigger = r.Trigger; }
+    public RuleVm(EventRule r, System.Func<string, string> actionName) { _actionName = actionName; _actionId = r.ActionId ?? ""; _giftName = r.GiftName ?? ""; _giftId = r.GiftId ?? ""; _actionIds = (r.ActionIds ?? new List<string>()).Select(id => id ?? "").ToList(); _command = r.CommandText ?? ""; _match = r.Match; _thresholdText = r.Threshold.ToString(CultureInfo.InvariantCulture); _cooldownText = NumberInput.Format(r.CooldownSeconds); _userCooldownText = NumberInput.Format(r.UserCooldownSeconds); Id = string.IsNullOrWhiteSpace(r.Id) ? Guid.NewGuid().ToString("N") : r.Id; _name = r.Name ?? ""; _enabled = r.Enabled; _trigger = r.Trigger; }
 
     private readonly System.Func<string, string> _actionName;   // id -> current action name
     private string _name;
     private bool _enabled;
     private TriggerKind _trigger;
     private string _actionId;        // legacy / primary action link (always ActionIds[0] when non-empty)
-    private string _gift;
+    private string _giftName;
     private string _giftId;
     private string _command;
     private CommandMatch _match;
@@ -159,10 +159,10 @@ public sealed class RuleVm : ObservableObject, System.ComponentModel.IDataErrorI
     }
     public string GiftName
     {
-        get => _gift;
+        get => _giftName;
         // A null assignment is stored as "". Gift edits re-raise the condition label, the summary
         // and the specific-gift flag, which all read both gift fields.
-        set { if (Set(ref _gift, value ?? "")) { Raise(nameof(ConditionLabel)); Raise(nameof(GiftSummary)); Raise(nameof(HasSpecificGift)); } }
+        set { if (Set(ref _giftName, value ?? "")) { Raise(nameof(ConditionLabel)); Raise(nameof(GiftSummary)); Raise(nameof(HasSpecificGift)); } }
     }
 
     /// <summary>TikTok catalog id of the gift.</summary>

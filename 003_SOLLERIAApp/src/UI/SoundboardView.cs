@@ -50,16 +50,16 @@ public class SoundboardView : UserControl, IComponentConnector
 		switch (connectionId)
 		{
 		case 1:
-			((UIElement)(Button)target).LostKeyboardFocus += new KeyboardFocusChangedEventHandler(RecordButtonLostFocus);
+			((Button)target).LostKeyboardFocus += new KeyboardFocusChangedEventHandler(RecordButtonLostFocus);
 			break;
 		case 2:
-			((UIElement)(Button)target).LostKeyboardFocus += new KeyboardFocusChangedEventHandler(RecordButtonLostFocus);
+			((Button)target).LostKeyboardFocus += new KeyboardFocusChangedEventHandler(RecordButtonLostFocus);
 			break;
 		case 3:
-			((UIElement)(Button)target).LostKeyboardFocus += new KeyboardFocusChangedEventHandler(RecordButtonLostFocus);
+			((Button)target).LostKeyboardFocus += new KeyboardFocusChangedEventHandler(RecordButtonLostFocus);
 			break;
 		case 4:
-			((UIElement)(Button)target).LostKeyboardFocus += new KeyboardFocusChangedEventHandler(RecordButtonLostFocus);
+			((Button)target).LostKeyboardFocus += new KeyboardFocusChangedEventHandler(RecordButtonLostFocus);
 			break;
 		default:
 			_contentLoaded = true;

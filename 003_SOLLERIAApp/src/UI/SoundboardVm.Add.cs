@@ -22,7 +22,7 @@ public sealed partial class SoundboardVm
         try
         {
             var reference = await _runtime.ImportMediaAsync(dialog.FileName);
-            if (_disposed || project != _project || Pads.Count >= 24) return;
+            if (_disposed || project != _project || Pads.Count >= SoundboardSettings.MaxPads) return;
             var pad = new SoundPadVm(new(Guid.NewGuid().ToString("N"), Path.GetFileNameWithoutExtension(dialog.FileName), reference));
             Pads.Add(pad);
             Selected = pad;

@@ -101,7 +101,7 @@ public sealed partial class SoundboardVm : ObservableObject, IDisposable
             var selected = await OnlineSoundPicker.ChooseAsync(_runtime, _close.Token);
             // Drops the pick on a null result, after dispose, after a project switch, or when the
             // 24-pad cap was reached while the picker was open.
-            if (selected is null || _disposed || project != _project || Pads.Count >= 24) return;
+            if (selected is null || _disposed || project != _project || Pads.Count >= SoundboardSettings.MaxPads) return;
             // The id is a new Guid in "N" format, and the picked URL is stored as the pad's file
             // value.
             var pad = new SoundPadVm(new(Guid.NewGuid().ToString("N"), selected.Value.Name, selected.Value.Url));
@@ -135,7 +135,7 @@ public sealed partial class SoundboardVm : ObservableObject, IDisposable
     {
         _runtime = runtime;
         // Both add commands stay disabled while importing and once 24 pads exist.
-        AddOnlineCommand = new RelayCommand(async _ => await AddOnlineAsync(), _ => !_importing && Pads.Count < 24);
+        AddOnlineCommand = new RelayCommand(async _ => await AddOnlineAsync(), _ => !_importing && Pads.Count < SoundboardSettings.MaxPads);
         _trimClock.Tick += (_, _) =>
         {
             // Walks backward because Finish removes entries from _playing.
@@ -152,7 +152,7 @@ public sealed partial class SoundboardVm : ObservableObject, IDisposable
         Localization.Instance.LanguageChanged += RefreshKeyLabel;
         _status = status;
         _autosave.Tick += (_, _) => Flush();
-        AddCommand = new RelayCommand(async _ => await AddAsync(), _ => !_importing && Pads.Count < 24);
+        AddCommand = new RelayCommand(async _ => await AddAsync(), _ => !_importing && Pads.Count < SoundboardSettings.MaxPads);
         // Stops any recording first and reports "saved" only when Flush succeeds.
         SavePadCommand = new RelayCommand(_ => { StopRecording(); if (Flush()) _status(Localization.T("status_saved"), false); }, _ => Selected is not null && !IsImporting);
         RemoveCommand = new RelayCommand(_ => Remove(), _ => Selected is not null);

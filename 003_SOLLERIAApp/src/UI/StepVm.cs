@@ -84,7 +84,7 @@ public sealed class StepVm : ObservableObject, IDataErrorInfo
 
     private bool _targetCleared, _isRecordingKeys;
     private string _mediaReference, _mediaDisplayName;
-    private double _mediaScale = 100, _mediaX = 50, _mediaY = 50;
+    private double _mediaScale = MediaPlacement.DefaultScalePercent, _mediaX = MediaPlacement.DefaultPosition, _mediaY = MediaPlacement.DefaultPosition;
     /// <summary>
     /// Sentinel value for the "custom" entry in the preset lists; the preset setters ignore
     /// negative values.

@@ -44,11 +44,11 @@ public static class StudioDialog
         // question; any other tone defaults to confirm.
         bool danger = tone == DialogTone.Danger || tone == DialogTone.Warning;
         var dialog = new StudioDialogWindow(title, message, tone, details);
-        dialog.AddButton(cancelText ?? Localization.T("common_cancel"), 0, "SecondaryButton", isCancel: true, isDefault: danger);
+        dialog.AddButton(cancelText ?? Localization.T("common_cancel"), DialogButtonRole.Cancel, "SecondaryButton", isCancel: true, isDefault: danger);
         // Only Danger styles the confirm button as dangerous; Warning keeps the primary style.
-        dialog.AddButton(confirmText, 1, tone == DialogTone.Danger ? "DangerButton" : "PrimaryButton", isDefault: !danger);
+        dialog.AddButton(confirmText, DialogButtonRole.Primary, tone == DialogTone.Danger ? "DangerButton" : "PrimaryButton", isDefault: !danger);
         // Any result other than 1 counts as declined.
-        return dialog.Run() == 1;
+        return dialog.Run() == DialogButtonRole.Primary;
     }
 
     /// <summary>A single acknowledgement.</summary>
@@ -57,7 +57,7 @@ public static class StudioDialog
     {
         var dialog = new StudioDialogWindow(title, message, tone, details);
         // The one button is both the escape and the default, so Enter and Escape both acknowledge.
-        dialog.AddButton(Localization.T("dialog_understood"), 0, "PrimaryButton", isCancel: true, isDefault: true);
+        dialog.AddButton(Localization.T("dialog_understood"), DialogButtonRole.Cancel, "PrimaryButton", isCancel: true, isDefault: true);
         dialog.Run();
     }
 
@@ -66,16 +66,16 @@ public static class StudioDialog
     {
         var dialog = new StudioDialogWindow(title, message, DialogTone.Warning, iconKey: "Icon.Edit");
         // Stay is both default and escape, so no single key discards work.
-        dialog.AddButton(Localization.T("dialog_stay"), 0, "SecondaryButton", isCancel: true, isDefault: true);
+        dialog.AddButton(Localization.T("dialog_stay"), DialogButtonRole.Cancel, "SecondaryButton", isCancel: true, isDefault: true);
         // Buttons are added as stay, discard, save, while their codes are 0, 2, 1; the switch
         // below maps by code, not by order.
-        dialog.AddButton(discardText ?? Localization.T("dialog_discard"), 2, "DangerButton");
-        dialog.AddButton(saveText ?? Localization.T("dialog_save_continue"), 1, "PrimaryButton");
+        dialog.AddButton(discardText ?? Localization.T("dialog_discard"), DialogButtonRole.Destructive, "DangerButton");
+        dialog.AddButton(saveText ?? Localization.T("dialog_save_continue"), DialogButtonRole.Primary, "PrimaryButton");
         // Any code other than 1 or 2 maps to Cancel.
         return dialog.Run() switch
         {
-            1 => UnsavedChoice.Save,
-            2 => UnsavedChoice.Discard,
+            DialogButtonRole.Primary => UnsavedChoice.Save,
+            DialogButtonRole.Destructive => UnsavedChoice.Discard,
             _ => UnsavedChoice.Cancel,
         };
     }
@@ -88,8 +88,8 @@ public static class StudioDialog
     {
         var dialog = new StudioDialogWindow(title, null, DialogTone.Info);
         var input = dialog.AddInput(label, initial, maxLength);
-        dialog.AddButton(Localization.T("common_cancel"), 0, "SecondaryButton", isCancel: true);
-        dialog.AddButton(confirmText ?? Localization.T("common_ok"), 1, "PrimaryButton", isDefault: true, accept: () =>
+        dialog.AddButton(Localization.T("common_cancel"), DialogButtonRole.Cancel, "SecondaryButton", isCancel: true);
+        dialog.AddButton(confirmText ?? Localization.T("common_ok"), DialogButtonRole.Primary, "PrimaryButton", isDefault: true, accept: () =>
         {
             // The validator sees the trimmed text; a non-null message is shown through ShowError
             // and false is returned to refuse the click.
@@ -99,6 +99,6 @@ public static class StudioDialog
             return false;
         });
         // Trimmed again so the answer matches what was validated: "  Intro " returns "Intro".
-        return dialog.Run() == 1 ? input.Text.Trim() : null;
+        return dialog.Run() == DialogButtonRole.Primary ? input.Text.Trim() : null;
     }
 }

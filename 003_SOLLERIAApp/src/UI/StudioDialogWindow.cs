@@ -229,7 +229,7 @@ namespace SOLLERIA.App.UI
 
             // The content and the action row scroll independently, so both
             // stay reachable even in very small work areas.
-            var header_scroll = new ScrollViewer
+            var contentScroll = new ScrollViewer
             {
                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
                 HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
@@ -242,28 +242,28 @@ namespace SOLLERIA.App.UI
             // The action area may take just over half the usable height: MaxHeight 1000 gives
             // (1000 − 84) × 0.55 = 503.8, while MaxHeight 240 gives 85.8, raised to the floor of
             // 96.
-            var actions_max_height = Math.Max(96, (MaxHeight - 84) * 0.55);
-            var actions_scroll = new ScrollViewer
+            var actionsMaxHeight = Math.Max(96, (MaxHeight - 84) * 0.55);
+            var actionsScroll = new ScrollViewer
             {
                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
                 HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
                 Focusable = false,
-                MaxHeight = actions_max_height,
+                MaxHeight = actionsMaxHeight,
                 Margin = new Thickness(0, 22, 0, 0),
                 Content = _buttons
             };
-            var dialog_layout = new Grid();
+            var dialogLayout = new Grid();
             // The star row takes whatever height the Auto button row leaves, so once the window
             // reaches MaxHeight it is the content that scrolls.
-            dialog_layout.RowDefinitions.Add(new RowDefinition
+            dialogLayout.RowDefinitions.Add(new RowDefinition
             {
                 Height = new GridLength(1, GridUnitType.Star)
             });
-            dialog_layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            Grid.SetRow(header_scroll, 0);
-            Grid.SetRow(actions_scroll, 1);
-            dialog_layout.Children.Add(header_scroll);
-            dialog_layout.Children.Add(actions_scroll);
+            dialogLayout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            Grid.SetRow(contentScroll, 0);
+            Grid.SetRow(actionsScroll, 1);
+            dialogLayout.Children.Add(contentScroll);
+            dialogLayout.Children.Add(actionsScroll);
 
             // The outer margin leaves transparent space inside the window where the blurred shadow
             // is drawn.
@@ -273,7 +273,7 @@ namespace SOLLERIA.App.UI
                 BorderThickness = new Thickness(1),
                 Padding = new Thickness(26, 24, 26, 22),
                 Margin = new Thickness(18),
-                Child = dialog_layout,
+                Child = dialogLayout,
                 Effect = new DropShadowEffect
                 {
                     BlurRadius = 26,

@@ -98,7 +98,7 @@ public sealed class WinCounterVm : ObservableObject, IDisposable
             if (selected == null) { _status(Localization.T("sound_pick_gift"), true); return; }
             // The amount must be 1 to 999999, and the sign comes only from Negative, so typing
             // "-5" is rejected.
-            if (!int.TryParse(Amount, out var amount) || amount < 1 || amount > 999999)
+            if (!int.TryParse(Amount, out var amount) || amount < 1 || amount > WinCounterSettings.Limit)
             {
                 _status(Localization.T("win_limit"), true);
                 return;
@@ -289,7 +289,7 @@ public sealed class WinCounterVm : ObservableObject, IDisposable
     /// <summary>
     /// Score accepts -999999 to 999999; Goal and Step accept 1 to 999999.
     /// </summary>
-    public string Score { get => _settings.Score.ToString(); set => Number(value, _settings.Score, -999999, (s, x) => s with { Score = x }); }
+    public string Score { get => _settings.Score.ToString(); set => Number(value, _settings.Score, -WinCounterSettings.Limit, (s, x) => s with { Score = x }); }
     public string Goal { get => _settings.Goal.ToString(); set => Number(value, _settings.Goal, 1, (s, x) => s with { Goal = x }); }
     public string Step { get => _settings.Step.ToString(); set => Number(value, _settings.Step, 1, (s, x) => s with { Step = x }); }
     /// <summary>
@@ -304,7 +304,7 @@ public sealed class WinCounterVm : ObservableObject, IDisposable
     private void Number(string text, int current, int min, Func<WinCounterSettings, int, WinCounterSettings> edit)
     {
         if (_reloading) return;
-        if (int.TryParse(text, out var value) && value >= min && value <= 999999)
+        if (int.TryParse(text, out var value) && value >= min && value <= WinCounterSettings.Limit)
         {
             if (value != current) Save(s => edit(s, value));
         }
