@@ -348,5 +348,5 @@ public sealed partial class StudioViewModel : ObservableObject, System.Component
     /// <summary>
     /// Starts at 1.
     /// </summary>
-    private int _level = 1;
+    private int _speechMinimumTeamLevel = 1;
 }

@@ -193,11 +193,11 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
         // With nothing pending, it proceeds without asking.
         if (!editorOpen && !unsaved && !overlayEdits) return true;
 
-        var dirty = StudioDialog.AskUnsaved(
+        var choice = StudioDialog.AskUnsaved(
             Localization.T("dialog_unsaved_title"), Localization.T(messageKey));
         // Cancel returns before anything is closed or written.
-        if (dirty == UnsavedChoice.Cancel) return false;
-        if (dirty == UnsavedChoice.Discard)
+        if (choice == UnsavedChoice.Cancel) return false;
+        if (choice == UnsavedChoice.Discard)
         {
             // Sin guardar nada: limpia el estado en curso.
             CloseEditors();
@@ -332,7 +332,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
     private void ReloadFromRuntime()
     {
         // Captured once; the lists below are filled from this project's configuration.
-        var settings = _rt.Document.Configuration;
+        var configuration = _rt.Document.Configuration;
 
         // Editors, game settings and the harness close before the lists are replaced, so none of
         // them keep the previous project's view models.
@@ -347,11 +347,11 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
         SelectedRule = null;
 
         Actions.Clear();
-        foreach (var a in settings.Actions) Actions.Add(new ActionVm(a));
+        foreach (var a in configuration.Actions) Actions.Add(new ActionVm(a));
         // Actions are filled before rules because each RuleVm gets LookupActionName, which
         // searches Actions for display names.
         Rules.Clear();
-        foreach (var r in settings.Rules) Rules.Add(new RuleVm(r, LookupActionName));
+        foreach (var r in configuration.Rules) Rules.Add(new RuleVm(r, LookupActionName));
         Overlays.Clear();
         // The six overlay kinds are fixed here. A kind missing from the document gets a new
         // default OverlayPreference written into it, so later lookups find an entry.
@@ -366,7 +366,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
 
         // Loads the connection settings, then raises each bound connection property so the fields
         // show the new project's values.
-        LoadSettings(settings.Settings);
+        LoadSettings(configuration.Settings);
         Raise(nameof(ObsUrl));
         Raise(nameof(ObsPassword));
         Raise(nameof(RconHost));
@@ -524,7 +524,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
             catch (ArgumentException) { live = false; }
             // The farm card also counts as live once the view has registered its settings opener,
             // even without capabilities.
-            CatalogueGames.Add(new GameCardVm(entry, _rt.GameLibrary, live || (entry.Id == "farm-208" && PreviewSettings != null))
+            CatalogueGames.Add(new GameCardVm(entry, _rt.GameLibrary, live || (entry.Id == "farm-208" && _openFarmSettings != null))
             {
                 IsRunning = _rt.Gameplay.ActiveGameId == entry.Id,
             });
@@ -572,8 +572,8 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
     /// <summary>La vista registra cómo abrir el panel editable de Granja (acordeón).</summary>
     internal void RegisterFarmSettings(Action open)
     {
-        // A rebuild is needed because the farm card's live flag depends on PreviewSettings.
-        PreviewSettings = open;
+        // A rebuild is needed because the farm card's live flag depends on _openFarmSettings.
+        _openFarmSettings = open;
         BuildCatalogue();
     }
 

@@ -412,10 +412,10 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
                     // The open editor's draft is not yet in `Actions`, so it is appended in order
                     // to follow moved media too. Only media steps whose stored path is a key in
                     // `replaced` are updated.
-                    var loadedSteps = (SelectedAction == null || Actions.Contains(SelectedAction)
+                    var loadedActions = (SelectedAction == null || Actions.Contains(SelectedAction)
                         ? Actions
                         : Actions.Append(SelectedAction));
-                    foreach (var step in loadedSteps.SelectMany(a => a.Steps))
+                    foreach (var step in loadedActions.SelectMany(a => a.Steps))
                         if (step.ShowMedia && replaced.TryGetValue(step.StoredMediaPath, out var moved))
                             step.SetStoredMedia(moved);
                 }
@@ -648,7 +648,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
             var names = _editorActionOrder.Select(LookupActionName).OfType<string>().ToList();
             if (names.Count == 0)
                 return Localization.T("events_no_action");
-            return Localization.F("events_selected_count", names.Count, 20)
+            return Localization.F("events_selected_count", names.Count, RuleVm.MaxActions)
                    + "  " + string.Join(" → ", names);
         }
     }
@@ -695,9 +695,9 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
         if (selected)
         {
             // Returning false refuses the toggle once 20 actions are selected.
-            if (_editorActionOrder.Count >= 20)
+            if (_editorActionOrder.Count >= RuleVm.MaxActions)
             {
-                ShowStatus(Localization.F("events_err_too_many_actions", 20), true);
+                ShowStatus(Localization.F("events_err_too_many_actions", RuleVm.MaxActions), true);
                 return false;
             }
             // A re-selected Id keeps its existing position and is not added a second time.
@@ -763,8 +763,8 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
             errors.Add(draft.DisplayName + " · " + Localization.T("picker_required"));
         if (!_editorActionOrder.Any(id => Actions.Any(a => a.Id == id)))
             errors.Add(draft.DisplayName + " · " + Localization.T("events_err_need_action"));
-        if (_editorActionOrder.Count > 20)
-            errors.Add(draft.DisplayName + " · " + Localization.F("events_err_too_many_actions", 20));
+        if (_editorActionOrder.Count > RuleVm.MaxActions)
+            errors.Add(draft.DisplayName + " · " + Localization.F("events_err_too_many_actions", RuleVm.MaxActions));
         if (errors.Count > 0)
         {
             ShowErrors(errors);
@@ -879,7 +879,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
     {
         // Ids are de-duplicated with ordinal comparison and capped at 20, keeping the first
         // occurrence of each.
-        var ids = actionIds.Distinct(StringComparer.Ordinal).Take(20).ToList();
+        var ids = actionIds.Distinct(StringComparer.Ordinal).Take(RuleVm.MaxActions).ToList();
         if (ids.Count == 0)
         {
             ShowStatusKey("events_err_need_action", true);

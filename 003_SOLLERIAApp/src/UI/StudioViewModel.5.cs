@@ -206,13 +206,13 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
                 // A gift needs a count from 1 to 100000 and coins from 0 to 1000000, and likes
                 // need 1 to 100000. Input outside these ranges, or input that does not parse,
                 // shows an error and sends nothing.
-                if (!NumberInput.TryLong(SimCount, 1, 100000, out var count)
-                    || !NumberInput.TryLong(SimCoins, 0, 1000000, out var coins))
+                if (!NumberInput.TryLong(SimCount, 1, EventEngine.MaxDeltaCount, out var count)
+                    || !NumberInput.TryLong(SimCoins, 0, EventEngine.MaxCoinsPerGift, out var coins))
                 { ShowStatus(Localization.T("err_sim_numbers"), true); return; }
                 e.Kind = TriggerKind.Gift; e.GiftName = SimGift.Trim(); e.GiftId = SimGiftId.Trim();
                 e.Count = count; e.CoinsPerGift = coins; break;
             case "like":
-                if (!NumberInput.TryLong(SimLikes, 1, 100000, out var likes))
+                if (!NumberInput.TryLong(SimLikes, 1, EventEngine.MaxDeltaCount, out var likes))
                 { ShowStatus(Localization.T("err_sim_numbers"), true); return; }
                 e.Kind = TriggerKind.Like; e.Count = likes; break;
             case "follow": e.Kind = TriggerKind.Follow; break;
@@ -499,10 +499,10 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
         if (_gameSettings is { GameId: var openId } && openId == gameId) return;
         if (_gameSettings is { } previous && !previous.ConfirmLeave()) return;
         CloseGameSettingsPage();
-        // This game opens through the `PreviewSettings` hook, when one is set and the library
+        // This game opens through the `_openFarmSettings` hook, when one is set and the library
         // allows play, instead of a settings page.
-        if (gameId == "farm-208" && PreviewSettings != null && _rt.GameLibrary.Access(gameId).CanPlay)
-        { PreviewSettings(); return; }
+        if (gameId == "farm-208" && _openFarmSettings != null && _rt.GameLibrary.Access(gameId).CanPlay)
+        { _openFarmSettings(); return; }
         try
         {
             GameSettings = new GameSettingsVm(gameId, _rt, GiftPicker, ShowStatus, OpenHarness, StopGame, LeaveGameSettings,

@@ -182,9 +182,9 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
         nameof(Port) when !NumberInput.TryInt(Port, 1, 65535, out _) => NumberInput.IntegerError(1, 65535),
         nameof(ObsUrl) when !IsWebSocketUrl(ObsUrl) => Localization.T("err_obs_url"),
         nameof(RconHost) when string.IsNullOrWhiteSpace(RconHost) || RconHost.Length > 255 => Localization.T("err_host"),
-        nameof(SimCount) when !NumberInput.TryLong(SimCount, 1, 100_000, out _) => NumberInput.IntegerError(1, 100_000),
-        nameof(SimCoins) when !NumberInput.TryLong(SimCoins, 0, 1_000_000, out _) => NumberInput.IntegerError(0, 1_000_000),
-        nameof(SimLikes) when !NumberInput.TryLong(SimLikes, 1, 100_000, out _) => NumberInput.IntegerError(1, 100_000),
+        nameof(SimCount) when !NumberInput.TryLong(SimCount, 1, EventEngine.MaxDeltaCount, out _) => NumberInput.IntegerError(1, EventEngine.MaxDeltaCount),
+        nameof(SimCoins) when !NumberInput.TryLong(SimCoins, 0, EventEngine.MaxCoinsPerGift, out _) => NumberInput.IntegerError(0, EventEngine.MaxCoinsPerGift),
+        nameof(SimLikes) when !NumberInput.TryLong(SimLikes, 1, EventEngine.MaxDeltaCount, out _) => NumberInput.IntegerError(1, EventEngine.MaxDeltaCount),
         _ => string.Empty
     };
 
@@ -642,9 +642,9 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
         {
             // Counts UTF-8 bytes of the filtered text when the filter accepts it, else of the
             // trimmed input; "café" counts 5 bytes, because "é" takes two.
-            var count = ChatSpeechFilter.Prepare(_voiceText, _speechDraft);
+            var prepared = ChatSpeechFilter.Prepare(_voiceText, _speechDraft);
             var bytes = System.Text.Encoding.UTF8.GetByteCount(
-                count.IsAccepted ? count.Text : _voiceText.Trim());
+                prepared.IsAccepted ? prepared.Text : _voiceText.Trim());
             return Localization.F("voice_bytes", bytes, VoiceMaxUtf8Bytes);
         }
     }
@@ -708,7 +708,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
         set
         {
             // Clamped to 1..VoiceMaxVolume and rounded to a whole number, so 0.4 becomes 1.
-            if (!Set(ref _voiceVolume, Math.Round(Math.Clamp(value, 1, VoiceMaxVolume)))) return;
+            if (!Set(ref _voiceVolume, Math.Round(Math.Clamp(value, VoiceMinVolume, VoiceMaxVolume)))) return;
             Raise(nameof(VoiceVolumeText));
             MarkSpeechChanged();
         }
@@ -758,7 +758,7 @@ public sealed partial class StudioViewModel : ObservableObject, IDataErrorInfo, 
     {
         get => _speechInterval;
         // Clamped to 0..10, so 15 becomes 10.
-        set { if (Set(ref _speechInterval, Math.Clamp(value, 0, 10))) MarkSpeechChanged(); }
+        set { if (Set(ref _speechInterval, Math.Clamp(value, 0, ChatSpeechSettings.MaxIntervalSeconds))) MarkSpeechChanged(); }
     }
 
     public double SpeechSpeed

@@ -65,10 +65,9 @@ public sealed partial class StudioViewModel
 
         // The timeout cancels the token on its own, so a slow server ends in
         // OperationCanceledException, which is caught below.
-        using var localLoad = new CancellationTokenSource(SpeechAvatarTimeout);
-        // The local copy is what the lambda and the finally block compare against, since
+        // The local is what the lambda and the finally block compare against, since
         // `_avatarLoad` may be replaced by a newer status meanwhile.
-        var load = localLoad;
+        using var load = new CancellationTokenSource(SpeechAvatarTimeout);
         _avatarLoad = load;
         try
         {
@@ -115,7 +114,7 @@ public sealed partial class StudioViewModel
         }
         // The limit is 524,288 bytes. A missing Content-Length compares false and falls through to
         // the streaming cap below.
-        if (response.Content.Headers.ContentLength > 512 * 1024)
+        if (response.Content.Headers.ContentLength > SpeechAvatarMaxBytes)
         {
             return null;
         }
@@ -129,7 +128,7 @@ public sealed partial class StudioViewModel
             // The cap also holds for bodies without a declared length. With 516,096 bytes
             // buffered, a further 16,384-byte read gives 532,480, which is more than 524,288, so
             // the method returns null. A body of exactly 524,288 bytes is accepted.
-            if (buffer.Length + read > 512 * 1024)
+            if (buffer.Length + read > SpeechAvatarMaxBytes)
             {
                 return null;
             }
@@ -224,8 +223,7 @@ public sealed partial class StudioViewModel
         // An extension is offered only if every impacted use accepts it. For example, impacted
         // [Art, SoundPad] share none, so the filter is empty and the incompatibility notice is
         // shown.
-        var exts = ProjectMedia.Offered(impacted).Select(e => "*" + e);
-        var filter = string.Join(";", exts);
+        var filter = string.Join(";", ProjectMedia.Offered(impacted).Select(e => "*" + e));
         if (filter.Length == 0)
         {
             StudioDialog.Inform(Localization.T("lib_title"), Localization.T("lib_incompatible"), DialogTone.Info, null);
@@ -262,25 +260,24 @@ public sealed partial class StudioViewModel
             }
 
             // The visible slots follow the rewritten project files.
-            var affected = moved;
             // Each action-step use is matched to its action by Owner and its step by Slot. A use with no
             // matching action or step is skipped by the null-conditional calls.
-            foreach (var use in affected.Where(u => u.Kind is MediaUseKind.ActionImage or MediaUseKind.ActionAudio or MediaUseKind.ActionVideo))
+            foreach (var use in moved.Where(u => u.Kind is MediaUseKind.ActionImage or MediaUseKind.ActionAudio or MediaUseKind.ActionVideo))
             {
                 var action = Actions.FirstOrDefault(a => a.Id == use.Owner);
                 action?.Steps.FirstOrDefault(s => s.Id == use.Slot)?.SetStoredMedia(replacement);
             }
-            if (affected.Any(u => u.Kind == MediaUseKind.SoundPad))
+            if (moved.Any(u => u.Kind == MediaUseKind.SoundPad))
             {
                 Soundboard.Reload();
             }
 
-            if (affected.Any(u => u.Kind == MediaUseKind.GiftSound))
+            if (moved.Any(u => u.Kind == MediaUseKind.GiftSound))
             {
                 GiftSounds.Reload();
             }
 
-            if (affected.Any(u => u.Kind == MediaUseKind.Art))
+            if (moved.Any(u => u.Kind == MediaUseKind.Art))
             {
                 ImageCreator.ProjectChanged();
             }

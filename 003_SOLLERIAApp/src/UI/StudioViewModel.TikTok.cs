@@ -187,7 +187,7 @@ public sealed partial class StudioViewModel
         _speechPitch = saved.Pitch;
         // The saved fraction is scaled back to the slider range and clamped to at least 1, so a
         // saved volume of 0 loads as 1.
-        _voiceVolume = Math.Round(Math.Clamp(saved.Volume * VoiceMaxVolume, 1, VoiceMaxVolume));
+        _voiceVolume = Math.Round(Math.Clamp(saved.Volume * VoiceMaxVolume, VoiceMinVolume, VoiceMaxVolume));
         _speechOutputDeviceId = saved.OutputDeviceId;
         // Block terms are shown one per line, and RefreshSpeechDraft parses this text back into a
         // list.

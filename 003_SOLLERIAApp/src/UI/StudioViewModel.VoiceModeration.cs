@@ -52,15 +52,15 @@ public sealed partial class StudioViewModel
     /// OnSpeechAudienceChanged.
     /// </summary>
     public bool SpeechReadEveryone { get => _speechReadEveryone; set { if (Set(ref _speechReadEveryone, value)) OnSpeechAudienceChanged(); } }
-    public bool SpeechTeam { get => _team; set { if (Set(ref _team, value)) OnSpeechAudienceChanged(); } }
+    public bool SpeechTeam { get => _speechReadTeam; set { if (Set(ref _speechReadTeam, value)) OnSpeechAudienceChanged(); } }
     public string TeamLevel
     {
-        get => _level.ToString();
+        get => _speechMinimumTeamLevel.ToString();
         set
         {
             // Accepts whole numbers from 1 to 999. Input such as "0", "abc" or "1000" re-raises
             // the property so the bound box shows the stored level again.
-            if (int.TryParse(value, out var next) && next is >= 1 and <= 999) { if (Set(ref _level, next)) OnSpeechAudienceChanged(); }
+            if (int.TryParse(value, out var next) && next is >= 1 and <= 999) { if (Set(ref _speechMinimumTeamLevel, next)) OnSpeechAudienceChanged(); }
             else Raise(nameof(TeamLevel));
         }
     }
@@ -72,7 +72,7 @@ public sealed partial class StudioViewModel
     /// <summary>
     /// True only when every audience switch is off. The minimum team level plays no part.
     /// </summary>
-    public bool ShowSpeechAudienceNone => !_team && !_speechReadEveryone
+    public bool ShowSpeechAudienceNone => !_speechReadTeam && !_speechReadEveryone
         && !_speechReadFollowers && !_speechReadSuperfans && !_speechReadModerators;
 
     public string SpeechLookupText
@@ -153,8 +153,8 @@ public sealed partial class StudioViewModel
         _speechSkipBang = saved.SkipBangPrefix;
         _speechSkipSlash = saved.SkipSlashPrefix;
         _speechSkipStar = saved.SkipStarPrefix;
-        _team = saved.ReadTeam;
-        _level = saved.MinimumTeamLevel;
+        _speechReadTeam = saved.ReadTeam;
+        _speechMinimumTeamLevel = saved.MinimumTeamLevel;
         _speechReadEveryone = saved.ReadEveryone;
         _speechReadFollowers = saved.ReadFollowers;
         _speechReadSuperfans = saved.ReadSuperfans;
@@ -177,8 +177,8 @@ public sealed partial class StudioViewModel
         draft.SkipBangPrefix = _speechSkipBang;
         draft.SkipSlashPrefix = _speechSkipSlash;
         draft.SkipStarPrefix = _speechSkipStar;
-        draft.ReadTeam = _team;
-        draft.MinimumTeamLevel = _level;
+        draft.ReadTeam = _speechReadTeam;
+        draft.MinimumTeamLevel = _speechMinimumTeamLevel;
         draft.ReadEveryone = _speechReadEveryone;
         draft.ReadFollowers = _speechReadFollowers;
         draft.ReadSuperfans = _speechReadSuperfans;

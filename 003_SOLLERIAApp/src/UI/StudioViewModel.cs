@@ -33,7 +33,7 @@ namespace SOLLERIA.App.UI
         private bool _loadingSettings;
         private ProjectVm _activeProject;
         private bool _syncingProjects;
-        private Action PreviewSettings;
+        private Action _openFarmSettings;
         private ActionVm _selectedAction;
         private StepVm _selectedStep;
         private StepVm _keyRecordingStep;
@@ -101,7 +101,7 @@ namespace SOLLERIA.App.UI
         private ImageSource _speechPreviewAvatar;
         private CancellationTokenSource _speechAvatarCts;
         private CancellationTokenSource _speechProfileCts;
-        private bool _team;
+        private bool _speechReadTeam;
 
         public ICommand PortableBackupCommand { get; }
 
