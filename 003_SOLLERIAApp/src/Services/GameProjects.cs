@@ -1,46 +1,47 @@
 /*
- * Holds one project's saved studio settings, including configuration, overlays, sounds, win
- * counter and two farm boards, along with its games and per-game settings. Every member starts
- * with a non-null default except the optional image draft.
+ * Keeps a profile document's game projects consistent and fills them from its current settings.
+ * Ensure guarantees at least one project and an active id that matches one. Capture relies on
+ * that, then overwrites the active project's five sections with JSON round-trip copies, so later
+ * edits to the document don't reach it.
  */
-using SOLLERIA.Core;
-
-namespace SOLLERIA.App.Services;
-
-public sealed record FarmBoardSettings(bool Vertical = false, int Across = 4,
-    int Gap = 12, int Size = 144, int Badge = 44, int Font = 32,
-    double X = 0.5, double Y = 0.25, bool ShowTitle = false)
+namespace SOLLERIA.App.Services
 {
-    /// <summary>
-    /// Names and Order can be replaced only during initialization, but the collections themselves
-    /// stay mutable.
-    /// </summary>
-    public Dictionary<string, string> Names { get; init; } = [];
-    public string[] Order { get; init; } = [];
-}
-
-public sealed class GameProject
-{
-    /// <summary>
-    /// Each new project gets a random GUID written as 32 hex digits without hyphens.
-    /// </summary>
-    public string Id { get; set; } = Guid.NewGuid().ToString("N");
-    public string Name { get; set; } = "";
-    public StudioConfiguration Configuration { get; set; } = new();
-    public Dictionary<string, OverlayPreference> Overlays { get; set; } = new();
-    public RehearsalLayout Rehearsal { get; set; } = new();
-    public SoundboardSettings Soundboard { get; set; } = new();
-    public GiftSoundSettings GiftSounds { get; set; } = new();
-    public Dictionary<string, string> FarmGifts { get; set; } = new();
-    public FarmBoardSettings Helpers { get; set; } = new();
-    /// <summary>
-    /// Pranks differs from Helpers only in its Y default, 0.66 instead of 0.25.
-    /// </summary>
-    public FarmBoardSettings Pranks { get; set; } = new() { Y = 0.66 };
-    public string FarmReceipt { get; set; } = "";
-    public WinCounterSettings Wins { get; set; } = new(0, 10, 1);
-    public LiveOverlaySettings LiveOverlays { get; set; } = new();
-    public List<LocalGame> Games { get; set; } = [];
-    public Dictionary<string, OwnedGameSettings> GameConfigurations { get; set; } = new();
-    public ImageDraft? ImageDraft { get; set; }
+    public static class GameProjects
+    {
+        /// <summary>
+        /// Round-trips through JSON with the store's options, so the copy holds only what those
+        /// options serialise.
+        /// </summary>
+        public static T Copy<T>(T source) => System.Text.Json.JsonSerializer.Deserialize<T>(System.Text.Json.JsonSerializer.Serialize(source, ProfileStore.JsonOptions), ProfileStore.JsonOptions)!;
+        public static void Ensure(ProfileDocument document)
+        {
+            if (document.Projects.Count == 0)
+            {
+                // Seeds the project with the document's own section objects, without Copy.
+                var project = new GameProject { Name = "SOLLERIA", Configuration = document.Configuration, Overlays = document.Overlays, LiveOverlays = document.LiveOverlays, Games = document.Games, GameConfigurations = document.GameConfigurations };
+                document.Projects.Add(project); document.ActiveProjectId = project.Id;
+            }
+            // Falls back to the first project when the active id matches none; the list cannot be
+            // empty here.
+            if (!document.Projects.Any(p => p.Id == document.ActiveProjectId)) document.ActiveProjectId = document.Projects[0].Id;
+        }
+        public static void Capture(ProfileDocument document)
+        {
+            Ensure(document);
+            var project = document.Projects.First(p => p.Id == document.ActiveProjectId);
+            project.Configuration = Copy(document.Configuration);
+            project.Overlays = Copy(document.Overlays);
+            project.LiveOverlays = Copy(document.LiveOverlays);
+            project.Games = Copy(document.Games);
+            project.GameConfigurations = Copy(document.GameConfigurations);
+        }
+        public static string ValidName(string name)
+        {
+            var trimmed = (name ?? string.Empty).Trim();
+            // For example, an all-space name trims to empty and throws, as does a control
+            // character anywhere inside.
+            if (trimmed.Length is < 1 or > 80 || trimmed.Any(char.IsControl)) throw new ArgumentException("Project name must be 1–80 characters.");
+            return trimmed;
+        }
+    }
 }
