@@ -95,12 +95,12 @@ public sealed class ImageCanvasSurface : FrameworkElement
 		{
 			// Set only for the duration of SetCurrentValue, whose change callback runs
 			// synchronously and reads it.
-			_zoomAnchor = ((MouseEventArgs)e).GetPosition(this);
+			_zoomAnchor = e.GetPosition(this);
 			// One notch of 120 multiplies the zoom by 1.2 and a notch back divides by 1.2; smaller
 			// deltas give fractional powers.
 			SetCurrentValue(ViewZoomProperty, ViewZoom * Math.Pow(1.2, e.Delta / 120d));
 			_zoomAnchor = null;
-			((RoutedEventArgs)e).Handled = true;
+			e.Handled = true;
 		}
 		else if (Keyboard.Modifiers == ModifierKeys.None)
 		{
@@ -109,7 +109,7 @@ public sealed class ImageCanvasSurface : FrameworkElement
 			// One notch moves 57.6 pixels; when the artwork fits vertically, the clamp in
 			// UpdateTransform forces the pan back to 0, so the wheel has no visible effect.
 			RefreshViewport();
-			((RoutedEventArgs)e).Handled = true;
+			e.Handled = true;
 		}
 	}
 
@@ -123,10 +123,10 @@ public sealed class ImageCanvasSurface : FrameworkElement
 		if (!CaptureMouse()) return;
 		Focus();
 		// The pan follows the pointer's offset from this point, added to the pan saved beside it.
-		_panStart = ((MouseEventArgs)e).GetPosition(this);
+		_panStart = e.GetPosition(this);
 		_panAtStart = _pan;
 		Cursor = Cursors.SizeAll;
-		((RoutedEventArgs)e).Handled = true;
+		e.Handled = true;
 	}
 
 	protected override void OnMouseUp(MouseButtonEventArgs e)
@@ -136,7 +136,7 @@ public sealed class ImageCanvasSurface : FrameworkElement
 		if (e.ChangedButton != MouseButton.Middle || !_panStart.HasValue) return;
 		// Releasing capture raises OnLostMouseCapture, which clears _panStart and ends the pan.
 		ReleaseMouseCapture();
-		((RoutedEventArgs)e).Handled = true;
+		e.Handled = true;
 	}
 	/// <summary>
 	/// Holds the backdrop and layer visuals in document units under the zoom and pan transform.
@@ -502,8 +502,7 @@ public sealed class ImageCanvasSurface : FrameworkElement
 		var screen = e.GetPosition(this);
 		if (_panStart.HasValue)
 		{
-			var start = _panStart.Value;
-			_pan = _panAtStart + (screen - start);
+			_pan = _panAtStart + (screen - _panStart.Value);
 			// Clamp while panning: pinning to box edges confines the artwork from
 			// the first pixel, so geometry math never sees off-canvas coordinates.
 			RefreshViewport();

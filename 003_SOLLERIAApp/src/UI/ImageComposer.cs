@@ -53,10 +53,9 @@ public static class ImageComposer
             FontStyles.Normal,
             layer.Bold ? FontWeights.Bold : FontWeights.Normal,
             FontStretches.Normal);
-        var culture = TextCulture(text);
         // Black is only a layout brush, because callers take the geometry and paint it with their
         // own brushes. One pixel per DIP keeps the glyph geometry the same on every display.
-        return new FormattedText(text, culture, FlowDirection.LeftToRight, typeface, layer.FontSize, Brushes.Black, 1);
+        return new FormattedText(text, TextCulture(text), FlowDirection.LeftToRight, typeface, layer.FontSize, Brushes.Black, 1);
     }
 
     /// <summary>
@@ -201,10 +200,10 @@ public static class ImageComposer
             }
 
             var brush = Frozen(layer.Shadow);
-            using (var shadowGeometry = shadow.RenderOpen())
+            using (var shadowContext = shadow.RenderOpen())
             {
                 // The shadow covers the outline too, so fill and outline are drawn in one call.
-                shadowGeometry.DrawGeometry(
+                shadowContext.DrawGeometry(
                     brush,
                     layer.OutlineEnabled && (layer.OutlineWidth > 0) ? CreatePen(layer.Shadow, layer.OutlineWidth * 2) : null,
                     geometry);

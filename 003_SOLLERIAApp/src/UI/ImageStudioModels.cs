@@ -17,7 +17,7 @@ public sealed class ImageLayer : ObservableObject
 {
     private double _x, _y, _width, _height;
     private double _fontSize = 96, _outlineWidth = 6, _shadowX, _shadowY = 4, _shadowBlur = 8;
-    private string _text = "", _fontKey = "bundled:Mali", _name;
+    private string _text = "", _fontKey = ImageFonts.DefaultKey, _name;
     private bool _bold = true, _outlineEnabled, _shadowEnabled, _keepAspect = true;
     private Color _fill = Colors.White;
     private Color _outline = Color.FromRgb(27, 33, 64);
@@ -169,12 +169,12 @@ public sealed class ImageLayer : ObservableObject
     private void ApplyTextShape(double fontSize, double outline, double shadowX, double shadowY, double shadowBlur)
     {
         // Same clamp-and-round rule as Number; a non-finite value keeps the current field.
-        double value(double v, double min, double max, double current) => double.IsFinite(v) ? Math.Round(Math.Clamp(v, min, max), 1) : current;
-        double newFont = value(fontSize, 8, 400, _fontSize);
-        double newOutline = value(outline, 0, 40, _outlineWidth);
-        double newShadowX = value(shadowX, -200, 200, _shadowX);
-        double newShadowY = value(shadowY, -200, 200, _shadowY);
-        double newBlur = value(shadowBlur, 0, 64, _shadowBlur);
+        double Clamped(double v, double min, double max, double current) => double.IsFinite(v) ? Math.Round(Math.Clamp(v, min, max), 1) : current;
+        double newFont = Clamped(fontSize, 8, 400, _fontSize);
+        double newOutline = Clamped(outline, 0, 40, _outlineWidth);
+        double newShadowX = Clamped(shadowX, -200, 200, _shadowX);
+        double newShadowY = Clamped(shadowY, -200, 200, _shadowY);
+        double newBlur = Clamped(shadowBlur, 0, 64, _shadowBlur);
         // The comparison runs before assignment; all five properties are raised anyway so bindings
         // pick up the rounded values, but Changed fires only when something differs.
         bool changed = !_fontSize.Equals(newFont) || !_outlineWidth.Equals(newOutline) || !_shadowX.Equals(newShadowX) || !_shadowY.Equals(newShadowY) || !_shadowBlur.Equals(newBlur);

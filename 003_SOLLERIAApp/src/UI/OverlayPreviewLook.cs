@@ -204,7 +204,7 @@ namespace SOLLERIA.App.UI
                 TitleFont = Font(ThemeFont(settings.Theme, title.Font, "rounded")),
                 NameFont = Font(ThemeFont(settings.Theme, name.Font, "sans")),
                 TitleSize = 20 * title.SizePercent / 100d,
-                NameSize = 16 * settings.NameSizePercent / 100d,
+                NameSize = nameSize,
                 GlowColor = accent,
                 GlowOpacity = glow,
             };

@@ -227,11 +227,10 @@ public static class OverlayPreviewMotion
         }
         // Ribbon and lantern use a 1.1 s timeline and every other mode uses 1.64 s. The local
         // helpers below all read duration.
-        var effect = replay.Mode is "ribbon" or "lantern" ? TimeSpan.FromSeconds(1.1) : TimeSpan.FromSeconds(1.64);
+        var duration = replay.Mode is "ribbon" or "lantern" ? TimeSpan.FromSeconds(1.1) : TimeSpan.FromSeconds(1.64);
         // Size is clamped to at least 1 px, so an element that has not been laid out yet still
         // gets a nonzero offset scale.
         var height = Math.Max(1, element.ActualHeight);
-        var duration = effect;
         var width = Math.Max(1, element.ActualWidth);
         // In ribbon and lantern modes only gift and text animate; other roles end here with their
         // animations cleared.
@@ -266,13 +265,13 @@ public static class OverlayPreviewMotion
                 break;
             case "mole":
                 // Gif plays once
-                if (element is Image taterImage && element.Tag is ImageSource[] taterSprites && taterSprites.Length == 3)
+                if (element is Image moleImage && element.Tag is ImageSource[] moleSprites && moleSprites.Length == 3)
                 {
                     var anim = new ObjectAnimationUsingKeyFrames { Duration = duration, FillBehavior = FillBehavior.Stop };
-                    anim.KeyFrames.Add(new DiscreteObjectKeyFrame(taterSprites[0], KeyTime.FromPercent(0)));
-                    anim.KeyFrames.Add(new DiscreteObjectKeyFrame(taterSprites[1], KeyTime.FromPercent(0.28)));
-                    anim.KeyFrames.Add(new DiscreteObjectKeyFrame(taterSprites[2], KeyTime.FromPercent(0.495)));
-                    taterImage.BeginAnimation(Image.SourceProperty, anim);
+                    anim.KeyFrames.Add(new DiscreteObjectKeyFrame(moleSprites[0], KeyTime.FromPercent(0)));
+                    anim.KeyFrames.Add(new DiscreteObjectKeyFrame(moleSprites[1], KeyTime.FromPercent(0.28)));
+                    anim.KeyFrames.Add(new DiscreteObjectKeyFrame(moleSprites[2], KeyTime.FromPercent(0.495)));
+                    moleImage.BeginAnimation(Image.SourceProperty, anim);
                 }
                 // The mole starts 105% of its height below and holds until 16%. It rises to 56% of
                 // its height at 30%, dips back to 62% at 34%, and is fully up at 56% (about 918
@@ -312,9 +311,9 @@ public static class OverlayPreviewMotion
             // The fade completes 0.12 after start, capped at 1; for example, start .52 finishes at
             // .64, about 1.05 s of 1.64 s. Meanwhile the text slides in from 6% of its width to
             // the left.
-            var fairEnd = Math.Min(1, start + .12);
-            Start([(0, 0), (start, 0), (fairEnd, 1), (1, 1)]);
-            Stop(move!, TranslateTransform.XProperty, [(0, -.06 * width), (start, -.06 * width), (fairEnd, 0), (1, 0)]);
+            var fadeEnd = Math.Min(1, start + .12);
+            Start([(0, 0), (start, 0), (fadeEnd, 1), (1, 1)]);
+            Stop(move!, TranslateTransform.XProperty, [(0, -.06 * width), (start, -.06 * width), (fadeEnd, 0), (1, 0)]);
         }
     }
 

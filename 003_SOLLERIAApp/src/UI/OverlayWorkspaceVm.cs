@@ -154,7 +154,7 @@ public sealed class OverlayWorkspaceVm : ObservableObject
     /// Cache of every image LoadImage has decoded, keyed by full path. Missing or undecodable files
     /// are stored as null, so they are not read again.
     /// </summary>
-    private readonly Dictionary<string, ImageSource> _jarArt = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, ImageSource> _imageCache = new(StringComparer.Ordinal);
     /// <summary>
     /// Placement state of the jar sample. Null means it must be rebuilt; it is set to null when the
     /// jar is hidden or inactive, and when tiers change on the live jar.
@@ -957,8 +957,8 @@ public sealed class OverlayWorkspaceVm : ObservableObject
         {
             var cleaned = value ?? "";
             // Longer input is cut to its first 40 characters, so a 45-character paste keeps 40.
-            if (cleaned.Length > 40)
-                cleaned = cleaned[..40];
+            if (cleaned.Length > TitleMaxLength)
+                cleaned = cleaned[..TitleMaxLength];
             if (cleaned == Current.Title) return;
             Current.Title = cleaned;
             Raise(nameof(PreviewTitle));
@@ -1270,7 +1270,7 @@ public sealed class OverlayWorkspaceVm : ObservableObject
         {
             // A blank title falls back to the tool's name only for rank, top-gifter and chat
             // widgets; other widgets then show no title.
-            var title = LiveOverlayText.Clean(Current.Title, 40);
+            var title = LiveOverlayText.Clean(Current.Title, TitleMaxLength);
             if (title.Length > 0) return title;
             return IsRanks || IsLeader || IsChat ? SelectedTool.Title : "";
         }
@@ -1303,7 +1303,7 @@ public sealed class OverlayWorkspaceVm : ObservableObject
             // With no rows a sample caption is shown; a row with a blank caption shows its gift's
             // display name.
             if (row is null) return Localization.T("ovw_sample_caption");
-            var caption = LiveOverlayText.Clean(row.Caption, 40);
+            var caption = LiveOverlayText.Clean(row.Caption, CaptionMaxLength);
             return caption.Length > 0 ? caption : row.DisplayName;
         }
     }
@@ -1414,7 +1414,7 @@ public sealed class OverlayWorkspaceVm : ObservableObject
         ? name : Localization.T("ovw_latest_gift_word");
     public string LatestSender => SampleNames[0];
     public string LatestInitials => InitialOf(LatestSender);
-    public string LatestCountText => "×" + Localization.Instance.Number((long)LatestSampleCount);
+    public string LatestCountText => "×" + Localization.Instance.Number(LatestSampleCount);
 
     /// <summary>
     /// The per-gift coins come from the sample entry, falling back to 1 when it is missing or not
@@ -1683,8 +1683,7 @@ public sealed class OverlayWorkspaceVm : ObservableObject
                 return;
             }
 
-            var gift = _picker.Describe(id);
-            row.ChangeGift(id, gift);
+            row.ChangeGift(id, _picker.Describe(id));
         }, false, false);
     }
 
@@ -1961,14 +1960,14 @@ public sealed class OverlayWorkspaceVm : ObservableObject
 
         // Sprites outside the jar are drawn with a radius of at most 5.2 units, whatever size the
         // overflow path reports.
-        var maxRadius = Math.Min(overflow.Radius, 5.2);
+        var radius = Math.Min(overflow.Radius, 5.2);
         PreviewSprites.Add(new OverlayPreviewSprite
         {
             Number = number,
             GroupId = ShouldGroup(entry) ? entry?.Id : null,
-            Left = (50 + overflow.EndX - maxRadius) * JarPixelsPerUnit,
-            Top = (overflow.EndY - maxRadius) * JarPixelsPerUnit,
-            Size = maxRadius * 2 * JarPixelsPerUnit,
+            Left = (50 + overflow.EndX - radius) * JarPixelsPerUnit,
+            Top = (overflow.EndY - radius) * JarPixelsPerUnit,
+            Size = radius * 2 * JarPixelsPerUnit,
             Rotation = LiveOverlayJar.Rotation(number),
             Layer = OverflowLayer,
             Gift = gift,
@@ -2189,7 +2188,7 @@ public sealed class OverlayWorkspaceVm : ObservableObject
     /// </summary>
     private ImageSource LoadImage(string path, int width)
     {
-        if (_jarArt.TryGetValue(path, out var cached)) return cached;
+        if (_imageCache.TryGetValue(path, out var cached)) return cached;
         ImageSource image = null;
         if (File.Exists(path))
         {
@@ -2209,7 +2208,7 @@ public sealed class OverlayWorkspaceVm : ObservableObject
             {
             }
         }
-        _jarArt[path] = image;
+        _imageCache[path] = image;
         return image;
     }
 }
